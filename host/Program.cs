@@ -1,0 +1,71 @@
+/*
+ * The host example: does BepInEx's part and no more. It lays out a BepInEx folder (plugins,
+ * config) under the directory given as the first argument, or a new temporary one, puts
+ * Vespa.dll in the plugins folder and loads it from there, creates each BaseUnityPlugin that
+ * carries BepInPlugin on a GameObject, as BepInEx's chainloader does, runs frames, destroys it
+ * and prints what it did. A plug-in whose hard dependency is not installed is skipped; the
+ * FsmUtil stand-in in stubs/ counts as the installed plug-in org.silksong-modding.fsmutil.
+ */
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+static class Program
+{
+    const int Frames = 3;
+
+    static int Main(string[] args)
+    {
+        string root = args.Length > 0 ? Path.GetFullPath(args[0]) : Path.Combine(Path.GetTempPath(), "vespa-host-" + Guid.NewGuid().ToString("N"));
+        Paths.PluginPath = Path.Combine(root, "BepInEx", "plugins");
+        Paths.ConfigPath = Path.Combine(root, "BepInEx", "config");
+        string pluginDir = Path.Combine(Paths.PluginPath, "Vespa");
+        Directory.CreateDirectory(pluginDir);
+        Directory.CreateDirectory(Paths.ConfigPath);
+        Console.WriteLine($"host: BepInEx folder {Path.Combine(root, "BepInEx")}");
+
+        string dll = Path.Combine(pluginDir, "Vespa.dll");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "Vespa.dll"), dll, true);
+        Assembly assembly = Assembly.LoadFrom(dll);
+        Console.WriteLine($"host: loaded {dll}");
+
+        Chainloader.PluginInfos["org.silksong-modding.fsmutil"] = new PluginInfo { Metadata = new BepInPlugin("org.silksong-modding.fsmutil", "FsmUtil", "0.3.0") };
+
+        var types = assembly.GetTypes()
+            .Where(t => !t.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null)
+            .ToList();
+        if (types.Count == 0)
+        {
+            Console.WriteLine("host: no plug-in was found in Vespa.dll");
+            return 0;
+        }
+
+        var manager = new GameObject("BepInEx_Manager");
+        foreach (var type in types)
+        {
+            var meta = type.GetCustomAttribute<BepInPlugin>();
+            var missing = type.GetCustomAttributes<BepInDependency>()
+                .Where(d => d.Flags.HasFlag(BepInDependency.DependencyFlags.HardDependency) && !Chainloader.PluginInfos.ContainsKey(d.DependencyGUID))
+                .Select(d => d.DependencyGUID).ToList();
+            if (missing.Count > 0)
+            {
+                Console.WriteLine($"host: skipped {meta.Name} {meta.Version}: missing {string.Join(", ", missing)}");
+                continue;
+            }
+            var plugin = (BaseUnityPlugin)manager.AddComponent(type);
+            Chainloader.PluginInfos[meta.GUID] = plugin.Info;
+            Console.WriteLine($"host: created {meta.Name} {meta.Version} ({meta.GUID}), config {plugin.Config.ConfigFilePath}");
+        }
+
+        for (int i = 0; i < Frames; i++) PlayerLoop.RunFrame();
+        Console.WriteLine($"host: ran {Frames} frames");
+
+        UnityEngine.Object.Destroy(manager);
+        Console.WriteLine("host: destroyed the plug-ins' object");
+        return 0;
+    }
+}
