@@ -1,7 +1,7 @@
 /*
  * The host example: does BepInEx's part and no more. It lays out a BepInEx folder (plugins,
  * config) under the directory given as the first argument, or a new temporary one, puts
- * Vespa.dll in the plugins folder and loads it from there, creates each BaseUnityPlugin that
+ * Vespa.dll in the plugins folder and loads it as that plug-in file, creates each BaseUnityPlugin that
  * carries BepInPlugin on a GameObject, as BepInEx's chainloader does, runs frames, destroys it
  * and prints what it did. A plug-in whose hard dependency is not installed is skipped; the
  * FsmUtil stand-in in stubs/ counts as the installed plug-in org.silksong-modding.fsmutil.
@@ -56,8 +56,8 @@ static class Program
                 Console.WriteLine($"host: skipped {meta.Name} {meta.Version}: missing {string.Join(", ", missing)}");
                 continue;
             }
+            Chainloader.PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Location = dll };
             var plugin = (BaseUnityPlugin)manager.AddComponent(type);
-            Chainloader.PluginInfos[meta.GUID] = plugin.Info;
             Console.WriteLine($"host: created {meta.Name} {meta.Version} ({meta.GUID}), config {plugin.Config.ConfigFilePath}");
         }
 

@@ -60,7 +60,11 @@ namespace BepInEx
         {
             var metadata = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin))
                 ?? throw new InvalidOperationException(GetType().FullName + " has no BepInPlugin attribute");
-            Info = new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location, Instance = this };
+            // The chainloader registers the plug-in's file before it creates the plug-in.
+            if (!Bootstrap.Chainloader.PluginInfos.TryGetValue(metadata.GUID, out var info))
+                info = new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location };
+            Info = info;
+            Info.Instance = this;
             Logger = Logging.Logger.CreateLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
         }
