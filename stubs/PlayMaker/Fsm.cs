@@ -190,16 +190,18 @@ namespace HutongGames.PlayMaker
         public void Event(string eventName) => Event(FsmEvent.GetFsmEvent(eventName));
 
         /// <summary>
-        /// Offers the event to the active state's actions (one may take it), then follows the
-        /// state's transition on it, else a global transition on it.
+        /// Offers the event to the active state's actions that handle events (one may take it),
+        /// then follows the state's transition on it, else a global transition on it. A machine
+        /// whose component is off or whose object is inactive ignores events.
         /// </summary>
         public void Event(FsmEvent fsmEvent)
         {
             var state = ActiveState;
             if (fsmEvent == null || state == null || exiting) return;
+            if (Owner != null && (!Owner.enabled || !Owner.gameObject.activeInHierarchy)) return;
             foreach (var a in state.Actions)
             {
-                if (a == null || !a.Active) continue;
+                if (a == null || !a.Active || !a.HandlesOnEvent) continue;
                 if (a.Event(fsmEvent)) return;
                 if (ActiveState != state) return;
             }

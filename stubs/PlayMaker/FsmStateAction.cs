@@ -40,7 +40,13 @@ namespace HutongGames.PlayMaker
         public virtual void OnLateUpdate() { }
         public virtual void OnExit() { }
 
-        /// <summary>Sees each event sent to the active state; true keeps it from the transitions.</summary>
+        /// <summary>Whether the action's Event hears the events sent to its state.</summary>
+        public bool HandlesOnEvent { get; set; }
+
+        /// <summary>
+        /// Sees each event sent to the active state while HandlesOnEvent is set; true keeps it
+        /// from the transitions.
+        /// </summary>
         public virtual bool Event(FsmEvent fsmEvent) => false;
 
         /// <summary>
