@@ -14,6 +14,7 @@ using BossKit.Core;
 using BossKit.Fight;
 using BossKit.World;
 using Vespa.Boss;
+using Kit = BossKit.Kit;
 
 namespace Vespa;
 

@@ -13,7 +13,7 @@ using HutongGames.PlayMaker;
 using Silksong.FsmUtil;
 using UnityEngine;
 using static Vespa.Boss.Kit;
-using static Vespa.Boss.Move;
+using static Vespa.Boss.Moves.Move;
 
 namespace Vespa.Boss.Moves;
 

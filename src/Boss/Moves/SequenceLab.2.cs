@@ -141,7 +141,7 @@ internal partial class SequenceLab : Move
     /// </summary>
     public override void Build(Kit k)
     {
-        var live = new Live();
+        var live = new Runner();
         live.k = k;
         live.lab = this;
         Prepared(k);

@@ -18,13 +18,13 @@ namespace Vespa.Boss.Moves;
 
 internal partial class SequenceLab : Move
 {
-	private sealed partial class lj
+	private sealed partial class Runner
 	{
 		/// <summary>Jump away and drop back in where the thrown needle comes to rest, or by the wall it flew toward.</summary>
 		internal void WarpToLanding()
 		{
-			lw warp = new lw();
-			warp.bpk = this;
+			Blink warp = new Blink();
+			warp.run = this;
 			warp.tr = k.Self.transform;
 			warp.z = warp.tr.position.z;
 			List<Beat> seq = new List<Beat>();
@@ -106,17 +106,17 @@ internal partial class SequenceLab : Move
 
 			Vector2 from = warp.tr.position;
 			for (int i = 0; i < hold; i++)
-				seq.Add(warp.bpm(i / 4 % 2 == 0 ? "throw_old0004" : "throw_old0003", from, facing, 0f, false, null));
+				seq.Add(warp.PoseAt(i / 4 % 2 == 0 ? "throw_old0004" : "throw_old0003", from, facing, 0f, false, null));
 
 			Vector2 launch = hasNeedle ? (Vector2)warp.tr.position : new Vector2(warp.tr.position.x, floorY);
 			Vector2 up = Vector2.up;
 			Vector2 rise = launch + FrameOffset("jump0001", facing, 0f);
-			seq.Add(warp.bpn("jump0001", rise, facing, 20f * facing, false, () => k.Sfx("grasshopper_slasher_dash_1", 1.3f, 0.8f)));
-			seq.Add(warp.bpn("jump0001", rise + up * ArcLaunch, facing, 20f * facing, false, null));
+			seq.Add(warp.PoseBy("jump0001", rise, facing, 20f * facing, false, () => k.Sfx("grasshopper_slasher_dash_1", 1.3f, 0.8f)));
+			seq.Add(warp.PoseBy("jump0001", rise + up * ArcLaunch, facing, 20f * facing, false, null));
 			string[] outFrames = { "tele_in0002", "tele_in0002", "tele_in0001", "tele_in0001", "tele_in0000" };
 			Vector2 top = rise + up * ArcLaunch;
 			for (int i = 1; i <= 5; i++)
-				seq.Add(warp.bpn(outFrames[i - 1], top + up * (14.400001f * i / 5f), facing, bhx(outFrames[i - 1], up, facing), true, null));
+				seq.Add(warp.PoseBy(outFrames[i - 1], top + up * (14.400001f * i / 5f), facing, ArcAimOffAir(outFrames[i - 1], up, facing), true, null));
 
 			seq.Add(new Beat { Frames = hidden, Parts = { new Part { Key = "hide" } } });
 
@@ -130,18 +130,18 @@ internal partial class SequenceLab : Move
 			{
 				// The first half of the frames use tele_in0000; with fall 8 that is i < 4.
 				string frame = i < (fall + 1) / 2 ? "tele_in0000" : "tele_in0001";
-				float deg = bhx(frame, down, warp.faceIn);
+				float deg = ArcAimOffAir(frame, down, warp.faceIn);
 				Vector2 at = land - down * (8.5f * Mathf.Pow(ease, i));
 				// Shifted by the rotated box's half extent so the box edge, not its pivot, follows
 				// the eased height.
-				seq.Add(warp.bpn(frame, at - down * HalfExtentAlong(frame, deg, down), warp.faceIn, deg, true, i == 0 ? new Action(warp.bpo) : null));
+				seq.Add(warp.PoseBy(frame, at - down * HalfExtentAlong(frame, deg, down), warp.faceIn, deg, true, i == 0 ? new Action(warp.DashSound) : null));
 			}
 
 			bool heroClose = Mathf.Abs(k.HeroPos.x - warp.spot.x) < 1.6f;
 			if (hasNeedle)
-				seq.Add(warp.bpm("tele_in0004", warp.spot, warp.faceIn, 0f, heroClose, warp.bpp));
+				seq.Add(warp.PoseAt("tele_in0004", warp.spot, warp.faceIn, 0f, heroClose, warp.LandIn));
 			else
-				seq.Add(warp.bpm("flourish_idle0000", warp.spot, warp.faceIn, 0f, heroClose, warp.bpq));
+				seq.Add(warp.PoseAt("flourish_idle0000", warp.spot, warp.faceIn, 0f, heroClose, warp.FaceOut));
 
 			// The first beat plays now and the rest queue after the current step. When hold is 0
 			// the first beat is the jump.
@@ -186,8 +186,8 @@ internal partial class SequenceLab : Move
 		/// <summary>Lay out the slam frame by frame: appear, dive through the rows, hit the floor and hold the stun.</summary>
 		internal void Slam(string[] args)
 		{
-			mb slam = new mb();
-			slam.bpw = this;
+			Slam slam = new Slam();
+			slam.run = this;
 			slam.tr = k.Self.transform;
 			slam.body = k.Self.GetComponent<MeshRenderer>();
 			slam.z = slam.tr.position.z;
@@ -212,8 +212,8 @@ internal partial class SequenceLab : Move
 			k.Health.IsInvincible = true;
 			slam.s = slam.from.x >= k.HeroPos.x ? 1f : -1f;
 			// SlamRows is used as-is when the dive count matches its length; otherwise one height
-			// per row comes from slam.bpx.
-			slam.heights = slam.dive != SlamRows.Length ? Enumerable.Range(0, slam.dive).Select<int, float>(slam.bpx).ToArray() : SlamRows;
+			// per row comes from slam.DiveHeight.
+			slam.heights = slam.dive != SlamRows.Length ? Enumerable.Range(0, slam.dive).Select<int, float>(slam.DiveHeight).ToArray() : SlamRows;
 			slam.appear = 2 + delay;
 			slam.floorAt = slam.appear + slam.heights.Length;
 			// For example, delay 9 and 6 rows give appear 11 and floorAt 17, and the sequence runs
@@ -243,8 +243,8 @@ internal partial class SequenceLab : Move
 			// One single-frame beat per frame index, 0 through last, each carrying its index q.
 			for (int i = 0; i <= last; i++)
 			{
-				mc frame = new mc { bqa = slam, q = i };
-				seq.Add(new Beat { Frames = 1f, Parts = { new Part { Key = "run", Run = frame.bqb } } });
+				SlamFrame frame = new SlamFrame { slam = slam, q = i };
+				seq.Add(new Beat { Frames = 1f, Parts = { new Part { Key = "run", Run = frame.Run } } });
 			}
 			seq[0].Parts[0].Run();
 			beats.InsertRange(step + 1, seq.Skip(1));
@@ -253,8 +253,8 @@ internal partial class SequenceLab : Move
 		/// <summary>Leap off after the thrown needle and come back in at the seat, on its near or far side.</summary>
 		internal void LeapToSeat(Vector3 seat, bool onFar)
 		{
-			md leap = new md();
-			leap.bqc = this;
+			Slide leap = new Slide();
+			leap.lab = this;
 			if (thrownNeedle == null)
 			{
 				// Without a needle there is nothing to follow, so she goes straight to the seat.
@@ -272,8 +272,8 @@ internal partial class SequenceLab : Move
 			leap.side = Mathf.Abs(leap.u.x) > 0.001f ? Mathf.Sign(leap.u.x) : facing;
 			// Tilt is 45° by default, or airThrowDeg + 7 when one is set, mirrored by side.
 			float tilt = -(float.IsNaN(airThrowDeg) ? 45f : airThrowDeg + 7f) * leap.side;
-			seq.Add(leap.bqe("jump0001", start, leap.side, tilt, false, () => k.Sfx("grasshopper_slasher_dash_1", 1.35f, 0.85f)));
-			seq.Add(leap.bqe("jump0001", start + leap.u * ArcLaunch, leap.side, tilt, false, null));
+			seq.Add(leap.PoseAt("jump0001", start, leap.side, tilt, false, () => k.Sfx("grasshopper_slasher_dash_1", 1.35f, 0.85f)));
+			seq.Add(leap.PoseAt("jump0001", start + leap.u * ArcLaunch, leap.side, tilt, false, null));
 			Vector2 off = start + leap.u * ArcLaunch;
 			string[] outFrames = { "tele_in0002", "tele_in0001", "tele_in0000" };
 			float[] reach = { 1.8f, 4.2f, 6.4f };
@@ -281,7 +281,7 @@ internal partial class SequenceLab : Move
 			// scale is 3.5 / 6.4 ≈ 0.55.
 			float scale = Mathf.Min(6.4f, 0.35f * toNeedle.magnitude) / 6.4f;
 			for (int i = 0; i < outFrames.Length; i++)
-				seq.Add(leap.bqe(outFrames[i], off + leap.u * (reach[i] * scale), leap.side, bhy(outFrames[i], leap.u, leap.side), true, null));
+				seq.Add(leap.PoseAt(outFrames[i], off + leap.u * (reach[i] * scale), leap.side, ArcAimOffThrow(outFrames[i], leap.u, leap.side), true, null));
 
 			seq.Add(new Beat { Frames = 2, Parts = { new Part { Key = "hide" } } });
 
@@ -305,7 +305,7 @@ internal partial class SequenceLab : Move
 			bool first = true;
 			foreach ((string frame, float along, float lift) in arrive)
 			{
-				seq.Add(leap.bqe(frame, leap.bqf(frame, along, lift), leap.side, bhy(frame, leap.u, leap.side), true, first ? new Action(leap.bqg) : null));
+				seq.Add(leap.PoseAt(frame, leap.Anchor(frame, along, lift), leap.side, ArcAimOffThrow(frame, leap.u, leap.side), true, first ? new Action(leap.Whoosh) : null));
 				first = false;
 			}
 

@@ -24,7 +24,7 @@ namespace Vespa.Boss.Moves
 {
     internal partial class SequenceLab : Move
     {
-        private sealed partial class RunState
+        private sealed partial class Runner
         {
             internal bool EndsLunge(Part q)
             {
@@ -353,7 +353,7 @@ namespace Vespa.Boss.Moves
                         t = 0f;
                     step++;
                     beatShown = 0;
-                    RunBeat(beats[step]);
+                    Apply(beats[step]);
                     // After a "woundnow" beat with a DPCut wound still pending, the wound hitbox
                     // is disarmed if it is the same object as the "DP Spin" hit.
                     if (step < beats.Count
@@ -406,7 +406,7 @@ namespace Vespa.Boss.Moves
                         laterSfx.Clear();
                         beats.AddRange(Parse(more));
                         step++;
-                        RunBeat(beats[step]);
+                        Apply(beats[step]);
                         return;
                     }
                 }
@@ -548,7 +548,7 @@ namespace Vespa.Boss.Moves
             public Vector2 cstL;
             public string[] inL;
             public float bkL;
-            public TeleBuild build;
+            public Hop build;
 
             /// <summary>
             /// Runs only once per instance, guarded by readL, so repeated steps reuse the same
@@ -559,25 +559,25 @@ namespace Vespa.Boss.Moves
                 if (readL)
                     return;
                 readL = true;
-                TPOut.Reappears(build.run.k, string.Join(",", build.args));
-                Vector2 hero = (Vector2)build.run.k.HeroPos + new Vector2(0f, 0.3f);
+                TPOut.Reappears(build.lab.k, string.Join(",", build.a));
+                Vector2 hero = (Vector2)build.lab.k.HeroPos + new Vector2(0f, 0.3f);
                 // dir is +1 when standX is at or left of the hero, so a positive dxL places the
                 // target beyond the hero from where the boss stood.
                 float dir = standX <= hero.x ? 1f : -1f;
-                float x = build.run.k.ClampX(hero.x + dir * dxL, 1.2f);
+                float x = build.lab.k.ClampX(hero.x + dir * dxL, 1.2f);
                 // If clamping moved x by more than 0.01, and swapping is allowed, the mirrored
                 // side of the hero is tried instead (also clamped).
                 if (swapL && Mathf.Abs(x - (hero.x + dir * dxL)) > 0.01f)
-                    x = build.run.k.ClampX(hero.x - dir * dxL, 1.2f);
+                    x = build.lab.k.ClampX(hero.x - dir * dxL, 1.2f);
                 tgtL = new Vector2(x, hero.y + dyL);
                 sideL = hero.x >= tgtL.x ? 1f : -1f;
                 // uL points downward, tilted by tL radians toward the sideL side. Frame j is
                 // placed dIn0 * bkL^j back along it from cstL; for example, dIn0 4 and bkL 0.5
                 // give 4, 2, 1.
                 uL = new Vector2(sideL * Mathf.Sin(tL), -Mathf.Cos(tL));
-                cstL = tgtL + build.run.DrawOffset("tele_in0004", sideL, 0f);
+                cstL = tgtL + build.lab.FrameOffset("tele_in0004", sideL, 0f);
                 // Moves the run's anchor to the teleport target.
-                build.run.anchor = tgtL;
+                build.lab.anchor = tgtL;
                 AudioClip dash = Borrow.Get<AudioClip>("grasshopper_slasher_dash_1") ?? Sound.Loaded("grasshopper_slasher_dash_1");
                 if (dash != null)
                     Sound.Play(dash, new Vector3(tgtL.x, tgtL.y, build.z), 1f, 0.9f);
@@ -596,7 +596,7 @@ namespace Vespa.Boss.Moves
 
             internal Beat Landing()
             {
-                return build.Pose("tele_in0004", tgtL, sideL, 0f, false, null);
+                return build.PoseAt("tele_in0004", tgtL, sideL, 0f, false, null);
             }
         }
 
@@ -622,11 +622,11 @@ namespace Vespa.Boss.Moves
 
             internal Beat Make()
             {
-                return line.build.PoseCentred(
+                return line.build.PoseAround(
                     line.inL[j],
                     line.cstL - line.uL * (line.build.dIn0 * Mathf.Pow(line.bkL, j)),
                     line.sideL,
-                    AngleFor(line.inL[j], line.uL, line.sideL),
+                    ArcAimOff(line.inL[j], line.uL, line.sideL),
                     true,
                     null);
             }
@@ -653,7 +653,7 @@ namespace Vespa.Boss.Moves
             public float bkIn;
             public int keep;
             public ValueTuple<string, int>[] landSeq;
-            public TeleBuild build;
+            public Hop build;
 
             internal void Read()
             {
@@ -662,22 +662,22 @@ namespace Vespa.Boss.Moves
                 readS = true;
                 // The hero position is captured once, at read time, and the drop and diagonal
                 // frames reuse it.
-                hp = build.run.k.HeroPos;
-                TPOut.Reappears(build.run.k, string.Join(",", build.args));
+                hp = build.lab.k.HeroPos;
+                TPOut.Reappears(build.lab.k, string.Join(",", build.a));
                 Vector2 above = hp + new Vector2(0f, 0.3f);
                 float dir = standX <= hp.x ? 1f : -1f;
-                tgt = build.PickSpot(hp, above, dir);
+                tgt = build.Landing(hp, above, dir);
                 sideIn = hp.x >= tgt.x ? 1f : -1f;
-                Cin = tgt + build.run.DrawOffset("antic0002", sideIn, 0f);
+                Cin = tgt + build.lab.FrameOffset("antic0002", sideIn, 0f);
                 // 0.61086524 radians is 35 degrees; uD tilts that far from straight down toward
                 // sideIn.
                 float tilt = 0.61086524f;
                 uD = new Vector2(sideIn * Mathf.Sin(tilt), -Mathf.Cos(tilt));
-                Cst = tgt + build.run.DrawOffset("tele_in0004", sideIn, 0f);
+                Cst = tgt + build.lab.FrameOffset("tele_in0004", sideIn, 0f);
                 // The landing counts as on the floor when the target is within 0.01 of the run's
                 // floorY.
-                onFloor = tgt.y <= build.run.floorY + 0.01f;
-                build.run.anchor = tgt;
+                onFloor = tgt.y <= build.lab.floorY + 0.01f;
+                build.lab.anchor = tgt;
                 AudioClip dash = Borrow.Get<AudioClip>("grasshopper_slasher_dash_1") ?? Sound.Loaded("grasshopper_slasher_dash_1");
                 if (dash != null)
                     Sound.Play(dash, new Vector3(tgt.x, tgt.y, build.z), 1f, 0.9f);
@@ -709,11 +709,11 @@ namespace Vespa.Boss.Moves
 
             internal Beat Make()
             {
-                return strike.build.PoseCentred(
+                return strike.build.PoseAround(
                     strike.inD[j],
                     strike.Cst - strike.uD * (strike.build.dIn0 * Mathf.Pow(strike.bkD, j)),
                     strike.sideIn,
-                    AngleFor(strike.inD[j], strike.uD, strike.sideIn),
+                    ArcAimOff(strike.inD[j], strike.uD, strike.sideIn),
                     true,
                     null);
             }
@@ -733,11 +733,11 @@ namespace Vespa.Boss.Moves
                 {
                     after = () =>
                     {
-                        if (!TPOut.AfterIn(strike.build.run.k))
-                            strike.build.run.jumpTo = "\0end";
+                        if (!TPOut.AfterIn(strike.build.lab.k))
+                            strike.build.lab.jumpTo = "\0end";
                     };
                 }
-                return strike.build.Pose("tele_in0004", strike.tgt, strike.sideIn, 0f, false, after);
+                return strike.build.PoseAt("tele_in0004", strike.tgt, strike.sideIn, 0f, false, after);
             }
         }
 
@@ -750,13 +750,13 @@ namespace Vespa.Boss.Moves
             {
                 // Frames 0 to 3 use tele_in0000, and later frames use tele_in0001.
                 string drawing = j < 4 ? "tele_in0000" : "tele_in0001";
-                float deg = AngleFor(drawing, strike.dn, strike.sideIn);
+                float deg = ArcAimOff(drawing, strike.dn, strike.sideIn);
                 // The centre steps back along dn by dIn0 * bkIn^j and is then shifted further back
                 // by Reach for that drawing and angle before the pose is centred.
                 Vector2 centre = strike.Cin - strike.dn * (strike.build.dIn0 * Mathf.Pow(strike.bkIn, j));
-                return strike.build.PoseCentred(
+                return strike.build.PoseAround(
                     drawing,
-                    centre - strike.dn * strike.build.run.Reach(drawing, deg, strike.dn),
+                    centre - strike.dn * strike.build.lab.HalfExtentAlong(drawing, deg, strike.dn),
                     strike.sideIn,
                     deg,
                     true,
@@ -782,20 +782,20 @@ namespace Vespa.Boss.Moves
                 {
                     extra = () =>
                     {
-                        strike.build.run.k.Sfx("Vespa_land", 1.2f, 0.35f);
-                        strike.build.run.k.Dust(0f, false);
+                        strike.build.lab.k.Sfx("Vespa_land", 1.2f, 0.35f);
+                        strike.build.lab.k.Dust(0f, false);
                     };
                 }
                 else if (last)
                 {
                     extra = () =>
                     {
-                        strike.build.run.k.Grounding();
-                        if (!TPOut.AfterIn(strike.build.run.k))
-                            strike.build.run.jumpTo = "\0end";
+                        strike.build.lab.k.Grounding();
+                        if (!TPOut.AfterIn(strike.build.lab.k))
+                            strike.build.lab.jumpTo = "\0end";
                     };
                 }
-                return strike.build.Pose(strike.landSeq[jj].Item1, strike.tgt, strike.sideIn, 0f, false, extra);
+                return strike.build.PoseAt(strike.landSeq[jj].Item1, strike.tgt, strike.sideIn, 0f, false, extra);
             }
         }
 
@@ -809,7 +809,7 @@ namespace Vespa.Boss.Moves
             public float z;
             public Vector2 spot;
             public float faceIn;
-            public RunState run;
+            public Runner run;
 
             internal Beat PoseAt(string d, Vector2 pv, float side, float deg, bool pass, Action extra)
             {
@@ -903,7 +903,7 @@ namespace Vespa.Boss.Moves
         {
             public Vector2 B;
             public float z;
-            public RunState run;
+            public Runner run;
 
             internal void Play()
             {
@@ -940,7 +940,7 @@ namespace Vespa.Boss.Moves
             public GameObject ground;
             public float colHalf;
             public SlamLook look;
-            public RunState run;
+            public Runner run;
 
             /// <summary>
             /// Height falls linearly from SlamRows[0] at i = 0 to 0 at i = dive; for example, 6

@@ -15,7 +15,7 @@ namespace Vespa.Boss.Moves;
 
 internal partial class SequenceLab : Move
 {
-    private sealed partial class mb
+    private sealed partial class Slam
     {
         /// <summary>
         /// Advances the slam to frame q in order: teleport-in pose for frames 0 and 1, a pinned
@@ -25,58 +25,58 @@ internal partial class SequenceLab : Move
         /// </summary>
         internal void Step(int q)
         {
-            bpw.slamFrame = q;
+            run.slamFrame = q;
             // The lance's rotation and scale are reset every frame, so the sideways pose set on
             // the landing frame lasts only for that frame.
             lance.transform.localRotation = Quaternion.identity;
             lance.transform.localScale = Vector3.one;
             if (q == 0)
             {
-                bpw.slamArmed = true;
-                bpw.k.Sfx("grasshopper_slasher_dash_1", 1.3f, WallCutBrake);
+                run.slamArmed = true;
+                run.k.Sfx("grasshopper_slasher_dash_1", 1.3f, WallCutBrake);
                 // With readOnOut the target column is read once, on frame 0, and no later branch
                 // overwrites hx.
                 if (readOnOut)
                 {
-                    hx = bpw.k.HeroPos.x;
+                    hx = run.k.HeroPos.x;
                 }
             }
             if (q < 2)
             {
-                bpy("tele_in0001", new Vector2(from.x, stand), s, 2f, 85f * s, true);
+                Place("tele_in0001", new Vector2(from.x, stand), s, 2f, 85f * s, true);
                 return;
             }
             // Before appear she is pinned at from with zero velocity and zero gravity, so she
             // stays in place while hidden.
             if (q < appear)
             {
-                bpw.k.Pass(true);
+                run.k.Pass(true);
                 if (body != null)
                 {
                     body.enabled = false;
                 }
                 tr.rotation = Quaternion.identity;
                 tr.position = new Vector3(from.x, stand, z);
-                if (bpw.k.Body != null)
+                if (run.k.Body != null)
                 {
-                    bpw.k.Body.position = new Vector2(from.x, stand);
-                    bpw.k.Body.linearVelocity = Vector2.zero;
-                    bpw.k.Body.gravityScale = 0f;
+                    run.k.Body.position = new Vector2(from.x, stand);
+                    run.k.Body.linearVelocity = Vector2.zero;
+                    run.k.Body.gravityScale = 0f;
                 }
-                bpw.k.Mover.Stop();
-                bpw.bmx();
+                run.k.Mover.Stop();
+                run.KillMotion();
                 // A negative lockLate locks the target early. For example, with appear 6 and
                 // lockLate -2 the hero's x is read on frame 4 and kept through the dive.
                 if (lockLate < 0 && !readOnOut && q == appear + lockLate)
                 {
-                    hx = bpw.k.HeroPos.x;
-                    over = new Vector2(bpw.k.ClampX(hx, 1.2f), stand);
+                    hx = run.k.HeroPos.x;
+                    over = new Vector2(run.k.ClampX(hx, 1.2f), stand);
                 }
                 return;
             }
             if (q == appear)
             {
-                Voice.Say(bpw.k, "slam.dive", null, false);
+                Voice.Say(run.k, "slam.dive", null, false);
             }
             // This skips frame appear only when the early lock has already set over, so the early
             // lock is not overwritten.
@@ -86,14 +86,14 @@ internal partial class SequenceLab : Move
                 {
                     if (!readOnOut)
                     {
-                        hx = bpw.k.HeroPos.x;
+                        hx = run.k.HeroPos.x;
                     }
-                    over = new Vector2(bpw.k.ClampX(hx, 1.2f), stand);
+                    over = new Vector2(run.k.ClampX(hx, 1.2f), stand);
                 }
                 else if (lockLate > 0 && !readOnOut && q <= appear + lockLate)
                 {
-                    hx = bpw.k.HeroPos.x;
-                    over = new Vector2(bpw.k.ClampX(hx, 1.2f), stand);
+                    hx = run.k.HeroPos.x;
+                    over = new Vector2(run.k.ClampX(hx, 1.2f), stand);
                 }
             }
             if (q < floorAt)
@@ -101,7 +101,7 @@ internal partial class SequenceLab : Move
                 // heights is indexed from appear, so it needs at least floorAt minus appear
                 // entries.
                 Vector2 at = over + new Vector2(0f, heights[q - appear]);
-                bpy("attack_dash0007", at, s, 1f, -90f * s, true);
+                Place("attack_dash0007", at, s, 1f, -90f * s, true);
                 if (body != null)
                 {
                     body.enabled = false;
@@ -151,20 +151,20 @@ internal partial class SequenceLab : Move
             }
             // The pose faces -s: stun0003 for the first SlamStun frames on the floor, then
             // antic0002.
-            bpy(q < floorAt + SlamStun ? "stun0003" : "antic0002", over, -s, 1f, 0f, false);
+            Place(q < floorAt + SlamStun ? "stun0003" : "antic0002", over, -s, 1f, 0f, false);
             int hit = floorAt + hitLate;
             // Contact damage stays off until hitLate frames after landing.
-            if (q < hit && bpw.k.Touch != null)
+            if (q < hit && run.k.Touch != null)
             {
-                bpw.k.Touch.enabled = false;
+                run.k.Touch.enabled = false;
             }
             // Guard, invincibility and the bnr call happen once, on the frame she touches the
             // floor.
             if (q == floorAt)
             {
-                bpw.k.Guarded = false;
-                bpw.k.Health.IsInvincible = false;
-                bpw.bnr(true, "her slamdown's landing");
+                run.k.Guarded = false;
+                run.k.Health.IsInvincible = false;
+                run.SetKnockback(true, "her slamdown's landing");
                 if (diveHalf <= 0f)
                 {
                     lance.transform.localRotation = Quaternion.Euler(0f, 0f, 90f);
@@ -187,14 +187,14 @@ internal partial class SequenceLab : Move
                     bx0.size = new Vector2(2f * colHalf, 40f);
                     bx0.offset = Vector2.zero;
                 }
-                diveBox.transform.position = new Vector3(over.x, bpw.k.Floor + 20f, z);
+                diveBox.transform.position = new Vector3(over.x, run.k.Floor + 20f, z);
                 diveBox.SetActive(true);
             }
             // slamArmed is cleared once both windows have ended. When half is zero or less, this
             // happens from frame hit + 1.
             if (!halfOn && !whole0 && q >= hit + (half > 0f ? live : 1))
             {
-                bpw.slamArmed = false;
+                run.slamArmed = false;
             }
         }
     }
@@ -206,14 +206,14 @@ internal partial class SequenceLab : Move
     private sealed class SlamFrame
     {
         public int q;
-        public mb slam;
+        public Slam slam;
 
         internal void Run()
         {
             slam.Step(q);
             // The look follows the frame-0 column when readOnOut is combined with an early lock,
             // and over.x otherwise.
-            slam.look.Frame(q, slam.readOnOut && slam.lockLate < 0 ? slam.bpw.k.ClampX(slam.hx, 1.2f) : slam.over.x, slam.stabTip);
+            slam.look.Frame(q, slam.readOnOut && slam.lockLate < 0 ? slam.run.k.ClampX(slam.hx, 1.2f) : slam.over.x, slam.stabTip);
             slam.stabTip = float.NaN;
         }
     }
@@ -232,7 +232,7 @@ internal partial class SequenceLab : Move
         public float side;
         public Vector2 Cs;
         public float headC;
-        public lj lab;
+        public Runner lab;
         public System.Action after;
 
         /// <summary>
@@ -242,7 +242,7 @@ internal partial class SequenceLab : Move
         /// </summary>
         internal Beat PoseAt(string d, Vector2 c, float side, float deg, bool pass, System.Action extra)
         {
-            Vector2 pivot = lab.bnp(d, side, deg);
+            Vector2 pivot = lab.SeatOffset(d, side, deg);
             Vector2 pv = c - pivot;
             int idx = System.Array.IndexOf(lab.drawings, d);
             return new Beat
@@ -273,7 +273,7 @@ internal partial class SequenceLab : Move
                             {
                                 sprite.color = Color.white;
                             }
-                            lab.bmx();
+                            lab.KillMotion();
                             extra?.Invoke();
                         }
                     }
@@ -292,7 +292,7 @@ internal partial class SequenceLab : Move
             {
                 return C - u * centreBack;
             }
-            float angle = bhy(d, u, side) * Mathf.Deg2Rad;
+            float angle = ArcAimOffThrow(d, u, side) * Mathf.Deg2Rad;
             Vector2 size = TeleportLab.Box(lab.k, d).Item2 * lab.baseScale;
             // reach is half the horizontal extent of the drawing's box when it is rotated by
             // angle.
@@ -315,7 +315,7 @@ internal partial class SequenceLab : Move
     private sealed class HoldFrame
     {
         public int held;
-        public lj lab;
+        public Runner lab;
 
         /// <summary>
         /// Re-applies a fixed drawing index so a held frame stays shown.
@@ -331,7 +331,7 @@ internal partial class SequenceLab : Move
         public float hg;
         public float hbx;
         public float hby;
-        public lj lab;
+        public Runner lab;
 
         /// <summary>
         /// When hg is positive, gravity is that multiple of the configured gravity. Otherwise
@@ -358,17 +358,17 @@ internal partial class SequenceLab : Move
         /// </summary>
         internal bool MatchesFirst(Beat q)
         {
-            return bib(q, first);
+            return Draws(q, first);
         }
 
         internal bool MatchesStart(Beat q)
         {
-            return bib(q, start);
+            return Draws(q, start);
         }
 
         internal bool MatchesFirstAgain(Beat q)
         {
-            return bib(q, first);
+            return Draws(q, first);
         }
     }
 
@@ -394,7 +394,7 @@ internal partial class SequenceLab : Move
         internal void Run()
         {
             lay();
-            scope.bpr.bmx();
+            scope.bpr.KillMotion();
             whoosh();
         }
     }
@@ -423,7 +423,7 @@ internal partial class SequenceLab : Move
             lz scope = from.step.scope;
             // Lays sd from laFrom toward the scope's B.
             TeleportLab.Lay(scope.bpr.k, scope.bpr.baseScale, sd, false, shold, sat, from.laFrom, scope.B, false, false, true);
-            scope.bpr.bmx();
+            scope.bpr.KillMotion();
             // Only the first sub-lay plays the whoosh, so a chain of sub-lays sounds once, at B.
             if (!first)
             {
@@ -476,7 +476,7 @@ internal partial class SequenceLab : Move
         public bool inOnly;
         public Vector2 stand;
         public Vector2 spot;
-        public lj lab;
+        public Runner lab;
 
         /// <summary>
         /// Unlike Slide.PoseAt, this places the transform origin directly at pv, stops the mover,
@@ -516,7 +516,7 @@ internal partial class SequenceLab : Move
                             {
                                 sprite.color = Color.white;
                             }
-                            lab.bmx();
+                            lab.KillMotion();
                             extra?.Invoke();
                         }
                     }
@@ -528,7 +528,7 @@ internal partial class SequenceLab : Move
         {
             // bnc gives the drawing's centre offset, so subtracting it puts the drawing's centre
             // on c.
-            return PoseAt(d, c - lab.bnc(d, side, deg), side, deg, pass, extra);
+            return PoseAt(d, c - lab.FrameOffset(d, side, deg), side, deg, pass, extra);
         }
 
         internal void Launch()

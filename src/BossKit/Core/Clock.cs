@@ -7,7 +7,7 @@ namespace BossKit.Core;
 /// <summary>
 /// Static, so one flag serves the whole process.
 /// </summary>
-static class Clock
+static partial class Clock
 {
     /// <summary>
     /// Mirrors Settings.LogHitches: set from its loaded value, then again on each change.
