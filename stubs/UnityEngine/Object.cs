@@ -63,6 +63,7 @@ namespace UnityEngine
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value) => activeSelf = value;
+        public int layer { get; set; }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -109,6 +110,9 @@ namespace UnityEngine
         internal readonly List<Transform> children = new List<Transform>();
 
         public Transform parent { get; private set; }
+        public Vector3 position { get; set; } public Vector3 localPosition { get; set; } public Quaternion rotation { get; set; } = Quaternion.identity;
+        public Vector3 lossyScale { get; set; } = Vector3.one; public Vector3 localScale { get; set; } = Vector3.one;
+        public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(p, lossyScale);
         public int childCount => children.Count;
 
         public Transform GetChild(int index) => children[index];
@@ -153,3 +157,5 @@ namespace UnityEngine
         }
     }
 }
+
+namespace UnityEngine { [System.AttributeUsage(System.AttributeTargets.Class, AllowMultiple = true)] public class RequireComponent : System.Attribute { public RequireComponent(System.Type t) {} } }
