@@ -100,7 +100,7 @@ namespace UnityEngine
     public static class Resources
     {
         /// <summary>Every live object of the type, assets and inactive objects included.</summary>
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.all.OfType<T>().Where(o => o).ToArray();
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.registry.OfType<T>().Where(o => o).ToArray();
     }
 
     public class YieldInstruction { }
@@ -154,6 +154,7 @@ namespace UnityEngine
         readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         object waiting;
         float waitUntil;
+        int frame;
         internal bool done;
         internal string invoke;
 
@@ -164,7 +165,7 @@ namespace UnityEngine
             stack.Push(routine);
         }
 
-        internal bool Ready() => waiting switch
+        internal bool Ready() => Time.frameCount > frame && waiting switch
         {
             WaitForSeconds _ => Time.time >= waitUntil,
             Coroutine c => c.done,
@@ -175,6 +176,7 @@ namespace UnityEngine
         internal void Step()
         {
             waiting = null;
+            frame = Time.frameCount;
             while (!done && stack.Count > 0)
             {
                 var top = stack.Peek();

@@ -21,11 +21,11 @@ namespace UnityEngine
     public class Object
     {
         internal bool destroyed;
-        internal static readonly List<Object> all = new List<Object>();
+        internal static readonly List<Object> registry = new List<Object>();
         static int nextId;
         readonly int id = ++nextId;
 
-        public Object() { all.Add(this); }
+        public Object() { registry.Add(this); }
 
         string name_ = "";
 
@@ -60,7 +60,7 @@ namespace UnityEngine
                 c.gameObject.components.Remove(c);
             }
             obj.destroyed = true;
-            all.Remove(obj);
+            registry.Remove(obj);
         }
 
         public static void Destroy(Object obj, float t)
@@ -190,7 +190,7 @@ namespace UnityEngine
 
         /// <summary>Live objects in scenes (assets such as sprites and clips count too when asked for).</summary>
         internal static IEnumerable<T> Find<T>(bool includeInactive) where T : Object =>
-            all.OfType<T>().Where(o => !o.destroyed && (o is GameObject g ? includeInactive || g.activeInHierarchy
+            registry.OfType<T>().Where(o => !o.destroyed && (o is GameObject g ? includeInactive || g.activeInHierarchy
                 : o is Component c ? c.owner != null && (includeInactive || c.gameObject.activeInHierarchy && (c is not Behaviour b || b.enabled)) : true)).ToList();
 
         static bool IsNull(Object o) => o is null || o.destroyed;
@@ -519,7 +519,7 @@ namespace UnityEngine
             foreach (var due in later.Where(l => l.at <= Time.time).ToList()) { later.Remove(due); due.run(); }
         }
 
-        static List<MonoBehaviour> Ready() => Object.all.OfType<MonoBehaviour>().Where(mb => !mb.destroyed && mb.owner != null && mb.awoken && mb.isActiveAndEnabled).ToList();
+        static List<MonoBehaviour> Ready() => Object.registry.OfType<MonoBehaviour>().Where(mb => !mb.destroyed && mb.owner != null && mb.awoken && mb.isActiveAndEnabled).ToList();
 
         internal static void Send(MonoBehaviour mb, string message)
         {

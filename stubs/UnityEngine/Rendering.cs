@@ -34,6 +34,8 @@ namespace UnityEngine
         public virtual int width { get => w; set => Resize(value, h); }
         public virtual int height { get => h; set => Resize(w, value); }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        /// <summary>True when the stored colours are sRGB-encoded (the default for imported art).</summary>
+        public bool isDataSRGB { get; set; } = true;
         /// <summary>Both axes' wrap mode (reads the horizontal one).</summary>
         public TextureWrapMode wrapMode { get => wrapModeU; set { wrapModeU = value; wrapModeV = value; } }
         public TextureWrapMode wrapModeU { get; set; } = TextureWrapMode.Repeat;
