@@ -771,7 +771,7 @@ namespace Vespa.Boss.Moves
                     }
                     if (sig == "som")
                     {
-                        Somersault(p.Args);
+                        PlanSomersault(p.Args);
                         continue;
                     }
                     if (sig == "floorbrake")
