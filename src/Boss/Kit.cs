@@ -16,7 +16,7 @@ using UnityEngine;
 namespace Vespa.Boss;
 
 // The Vespa rig
-internal sealed class Kit : Fight.Rig
+internal sealed class Kit : BossKit.Fight.Rig
 {
     public readonly Motion Mover;
     /// <summary>
@@ -30,10 +30,10 @@ internal sealed class Kit : Fight.Rig
     public float Facing = 1f;       // 1 right, -1 left
 
     /// <summary>Turn the drawn art towards the hero.</summary>
-    public void FaceHero(bool drawnRight) => Face(DX >= 0f ? 1f : -1f, drawnRight);
+    public void FaceHero(bool drawnRight = true) => Face(DX >= 0f ? 1f : -1f, drawnRight);
 
     /// <summary>Turn the drawn art.</summary>
-    public void Face(float side, bool drawnRight)
+    public void Face(float side, bool drawnRight = true)
     {
         // Only the sign of the x scale changes. With right-drawn art, side 1 gives +|x| and side
         // -1 gives -|x|, and left-drawn art swaps them. Facing records the side asked for.

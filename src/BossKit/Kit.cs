@@ -43,6 +43,9 @@ static class Kit
     /// </summary>
     internal static readonly List<UnityEngine.Events.UnityAction<Scene, LoadSceneMode>> SceneHooks = new();
 
+    /// <summary>What the plug-in's parts undo when it goes, run by Lent in the order given.</summary>
+    internal static readonly List<(string what, Action undo)> Teardowns = new();
+
     /// <summary>
     /// First of all: the kit logs through <paramref name="log"/> from here on, and names its own
     /// objects after <paramref name="name"/>.

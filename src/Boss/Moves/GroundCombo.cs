@@ -158,12 +158,12 @@ internal sealed class GroundCombo : Move
         bool soft = !Settings.WallSpark.Value;
         Dictionary<string, GameObject> hits = new Dictionary<string, GameObject>
         {
-            ["tele_slash0008"] = k.HitPoly("Combo Cut 0008", Cut0008, soft: soft),
-            ["tele_slash0009"] = k.HitPoly("Combo Cut 0009", Cut0009, soft: soft),
-            ["tele_slash0013"] = k.HitPoly("Combo Cut 0013", Cut0013, soft: soft),
-            ["tele_slash0014"] = k.HitPoly("Combo Cut 0014", Cut0014, soft: soft),
+            ["tele_slash0008"] = k.HitPoly("Combo Cut 0008", Cut0008, quiet: soft),
+            ["tele_slash0009"] = k.HitPoly("Combo Cut 0009", Cut0009, quiet: soft),
+            ["tele_slash0013"] = k.HitPoly("Combo Cut 0013", Cut0013, quiet: soft),
+            ["tele_slash0014"] = k.HitPoly("Combo Cut 0014", Cut0014, quiet: soft),
         };
-        GameObject spin = k.HitPoly("Combo Spin", Spin, soft: soft);
+        GameObject spin = k.HitPoly("Combo Spin", Spin, quiet: soft);
         // All four uppercut drawings share one spin object, so stepping between them leaves lit
         // unchanged and the spin stays on.
         foreach (string d in new[] { "attack_uppercut0004", "attack_uppercut0005", "attack_uppercut0006", "attack_uppercut0007" })

@@ -8,7 +8,7 @@
  */
 using System.Linq;
 using BossKit.Core;
-using BossKit.Fight.Shot;
+using static BossKit.Fight.Shot;
 using BossKit.World;
 using UnityEngine;
 

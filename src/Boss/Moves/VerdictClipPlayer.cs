@@ -1455,7 +1455,7 @@ internal sealed class VerdictClipPlayer : MonoBehaviour
                 var rb2d = hero.GetComponent<Rigidbody2D>();
                 if (rb2d != null) rb2d.rotation = 0f;
             }
-            if (Pin.Active) Pin.End($"the clip's end ({why})", placed: true);
+            if (Pin.Active) Pin.End($"the clip's end ({why})");
             released = true;
             m?.ClipReleased();
         }

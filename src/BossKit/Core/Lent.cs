@@ -40,6 +40,12 @@ static class Lent
         foreach (var hook in Kit.SceneHooks) SceneManager.sceneLoaded -= hook;
         var count = Kit.SceneHooks.Count;
         Kit.SceneHooks.Clear();
+        foreach (var (what, undo) in Kit.Teardowns)
+        {
+            try { undo(); }
+            catch (System.Exception e) { Kit.Log.LogError($"lent: undoing {what} failed: {e}"); }
+        }
+        Kit.Teardowns.Clear();
         Kit.Log.LogInfo($"lent: the plug-in's patches are gone; {count} scene hook(s) taken back");
     }
 
