@@ -1,6 +1,6 @@
 // Stand-in for the game's combat classes: HitInstance, IHitResponder, HealthManager (hit
 // points, damage scaling, death), DamageEnemies, EnemyHitEffectsProfile and its regular
-// responder, SpriteFlash, Recoil and ClockworkHatchling.
+// responder, SpriteFlash, Recoil and ClockworkHatchling. DamageHero is in HeroDamage.cs.
 // Private fields stand for the game's own; the plug-in reaches them by name.
 #pragma warning disable CS0169, CS0414, CS0649
 using System;
@@ -23,6 +23,8 @@ public partial struct HitInstance
     public AttackTypes AttackType;
     public NailElements NailElement;
     public bool IsHeroDamage;
+    /// <summary>The tool the hit came from, or null.</summary>
+    public ToolItem RepresentingTool;
 }
 
 /// <summary>Anything a damager can hit.</summary>
@@ -133,6 +135,9 @@ public partial class DamageEnemies : MonoBehaviour
     /// <summary>Spares that responder from this damager's hits.</summary>
     public void PreventDamage(IHitResponder responder) { if (responder != null) prevented.Add(responder); }
 
+    /// <summary>Spares that collider from this damager's hits.</summary>
+    public void PreventDamage(Collider2D col) { if (col != null) prevented.Add(col); }
+
     public bool IsPrevented(object target) => target != null && prevented.Contains(target);
 
     /// <summary>Marks the damager parried and raises ParriedEvent.</summary>
@@ -203,6 +208,11 @@ public class Recoil : MonoBehaviour
     private float recoilSpeedBase = 15f;
     private float recoilDuration = 0.15f;
     private bool IsUpBlocked;
+
+    /// <summary>The speed of the knock-back.</summary>
+    public float RecoilSpeedBase => recoilSpeedBase;
+
+    public void SetRecoilSpeed(float newSpeed) => recoilSpeedBase = newSpeed;
 }
 
 /// <summary>A tool's summoned flier; Break ends it.</summary>

@@ -1,6 +1,7 @@
 // Stand-in for the game's hero: HeroController (the control, input, lock and damage state the
 // plug-in reads and changes, its death and leave events, the private members it reaches by
-// name), HeroControllerStates (cState), HeroLockStates and HeroChargeEffects.
+// name), HeroControllerStates (cState), HeroLockStates, HeroAnimationController (AnimCtrl),
+// the crest's ConfigGroup and HeroChargeEffects.
 // Private fields stand for the game's own; the plug-in reaches them by name.
 #pragma warning disable CS0169, CS0414, CS0649
 using System;
@@ -240,5 +241,118 @@ public partial class HeroController : MonoBehaviour
     public void ClearEffects()
     {
         if (SpriteFlash != null) SpriteFlash.CancelSingleFlash();
+    }
+}
+
+/// <summary>The hero's animation driver: while control is on it picks the clips itself.</summary>
+public class HeroAnimationController : MonoBehaviour
+{
+    /// <summary>True while the driver chooses the hero's clips.</summary>
+    public bool controlEnabled = true;
+
+    private tk2dSpriteAnimator animator;
+
+    tk2dSpriteAnimator Animator => animator != null ? animator : (animator = GetComponent<tk2dSpriteAnimator>());
+
+    /// <summary>The hero's clip of that name, or null.</summary>
+    public tk2dSpriteAnimationClip GetClip(string clipName) => Animator != null ? Animator.GetClipByName(clipName) : null;
+
+    /// <summary>Plays that clip from its start, even when it is already playing.</summary>
+    public void PlayClipForced(string clipName)
+    {
+        tk2dSpriteAnimationClip clip = GetClip(clipName);
+        if (clip != null) Animator.Play(clip, 0f, -1f);
+    }
+
+    public void StartControl() => controlEnabled = true;
+
+    /// <summary>Takes control back and shows the idle clip.</summary>
+    public void StartControlToIdle()
+    {
+        controlEnabled = true;
+        PlayClipForced("Idle");
+    }
+
+    public void StopControl() => controlEnabled = false;
+}
+
+/// <summary>A crest's settings and the objects that go with it.</summary>
+public class HeroControllerConfig : ScriptableObject
+{
+}
+
+/// <summary>The hero's charge effects; ChargeEnd is raised when a charge finishes.</summary>
+public class HeroChargeEffects : ManagerSingleton<HeroChargeEffects>
+{
+    /// <summary>Raised when a charge ends.</summary>
+    public event Action ChargeEnd;
+
+    /// <summary>Ends the charge and raises ChargeEnd.</summary>
+    public void EndCharge() => ChargeEnd?.Invoke();
+}
+
+public partial class HeroController
+{
+    /// <summary>The objects of the equipped crest.</summary>
+    public class ConfigGroup
+    {
+        public HeroControllerConfig Config;
+        public GameObject TauntSlash;
+    }
+
+    /// <summary>The group of the equipped crest, or null.</summary>
+    public ConfigGroup CurrentConfigGroup;
+
+    private float defaultGravityScale = -1f;
+    private HeroAnimationController animCtrl;
+
+    /// <summary>The hero's animation driver, or null.</summary>
+    public HeroAnimationController AnimCtrl => animCtrl != null ? animCtrl : (animCtrl = GetComponent<HeroAnimationController>());
+
+    Rigidbody2D Body => GetComponent<Rigidbody2D>();
+
+    float DefaultGravity(Rigidbody2D rb)
+    {
+        if (defaultGravityScale < 0f) defaultGravityScale = rb.gravityScale;
+        return defaultGravityScale;
+    }
+
+    /// <summary>Turns gravity on (the hero's own scale) or off (scale 0).</summary>
+    public void AffectedByGravity(bool gravityApplies)
+    {
+        Rigidbody2D rb = Body;
+        if (rb == null) return;
+        float normal = DefaultGravity(rb);
+        rb.gravityScale = gravityApplies ? normal : 0f;
+    }
+
+    /// <summary>Puts the hero's own gravity scale back.</summary>
+    public void ResetGravity()
+    {
+        Rigidbody2D rb = Body;
+        if (rb != null) rb.gravityScale = DefaultGravity(rb);
+    }
+
+    public void StartAnimationControl() => AnimCtrl?.StartControl();
+
+    public void StartAnimationControlToIdle() => AnimCtrl?.StartControlToIdle();
+
+    public void StopAnimationControl() => AnimCtrl?.StopControl();
+
+    /// <summary>Stops the animation control, as StopAnimationControl.</summary>
+    public void StopAnimationControlVersioned() => AnimCtrl?.StopControl();
+
+    /// <summary>Faces right: cState.facingRight set, scale x made positive.</summary>
+    public void FaceRight() => Face(true);
+
+    /// <summary>Faces left: cState.facingRight cleared, scale x made negative.</summary>
+    public void FaceLeft() => Face(false);
+
+    void Face(bool right)
+    {
+        cState.facingRight = right;
+        Vector3 scale = transform.localScale;
+        scale.x = right ? Mathf.Abs(scale.x) : -Mathf.Abs(scale.x);
+        transform.localScale = scale;
     }
 }

@@ -4,6 +4,7 @@
 // object's MeshRenderer, tinted and scaled. No mesh is built; the sprite only keeps which drawing
 // it shows and hands the drawing's material to the renderer.
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>One drawing of a collection: its mesh (positions, uvs, indices), bounds and material.</summary>
@@ -20,6 +21,8 @@ public class tk2dSpriteDefinition
     public Vector2 texelSize;
     public Vector3[] positions = new Vector3[0];
     public Vector2[] uvs = new Vector2[0];
+    public Vector3[] normals = new Vector3[0];
+    public Vector4[] tangents = new Vector4[0];
     public int[] indices = new int[0];
     public Material material;
     public Material materialInst;
@@ -36,14 +39,29 @@ public class tk2dSpriteCollectionData : MonoBehaviour
     public tk2dSpriteDefinition[] spriteDefinitions = new tk2dSpriteDefinition[0];
     public Material[] materials = new Material[0];
 
+    /// <summary>Drawing index by name, built by InitDictionary; null until then.</summary>
+    public Dictionary<string, int> spriteNameLookupDict;
+
     public int Count => spriteDefinitions.Length;
+
+    /// <summary>Builds the name lookup from the drawings; the first drawing of a name wins.</summary>
+    public void InitDictionary()
+    {
+        spriteNameLookupDict = new Dictionary<string, int>();
+        for (int i = 0; i < spriteDefinitions.Length; i++)
+            if (spriteDefinitions[i] != null && !spriteNameLookupDict.ContainsKey(spriteDefinitions[i].name))
+                spriteNameLookupDict[spriteDefinitions[i].name] = i;
+    }
 
     /// <summary>The index of the first drawing with this name, or -1.</summary>
     public int GetSpriteIdByName(string name) => GetSpriteIdByName(name, -1);
 
-    /// <summary>The index of the first drawing with this name, or <paramref name="defaultValue"/>.</summary>
+    /// <summary>The index of the first drawing with this name, or <paramref name="defaultValue"/>;
+    /// through the name lookup once it is built.</summary>
     public int GetSpriteIdByName(string name, int defaultValue)
     {
+        if (spriteNameLookupDict != null)
+            return name != null && spriteNameLookupDict.TryGetValue(name, out int found) ? found : defaultValue;
         for (int i = 0; i < spriteDefinitions.Length; i++)
             if (spriteDefinitions[i] != null && spriteDefinitions[i].name == name) return i;
         return defaultValue;

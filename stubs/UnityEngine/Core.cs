@@ -31,6 +31,8 @@ namespace UnityEngine
         public static float smoothDeltaTime => deltaTime;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static bool inFixedTimeStep { get; internal set; }
+        /// <summary>When above zero, the fixed step a frame capture advances by; 0 when not capturing.</summary>
+        public static float captureDeltaTime { get; set; }
     }
 }
 

@@ -836,4 +836,22 @@ namespace UnityEngine
         public override int GetHashCode() => HashCode.Combine(m_center, m_extents);
         public override string ToString() => $"Center: {m_center}, Extents: {m_extents}";
     }
+
+    /// <summary>A 4x4 transform matrix, row-major fields mRC.</summary>
+    public struct Matrix4x4
+    {
+        public float m00, m01, m02, m03;
+        public float m10, m11, m12, m13;
+        public float m20, m21, m22, m23;
+        public float m30, m31, m32, m33;
+
+        /// <summary>The direction turned and scaled by the matrix, without its translation.</summary>
+        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
+            m00 * v.x + m01 * v.y + m02 * v.z,
+            m10 * v.x + m11 * v.y + m12 * v.z,
+            m20 * v.x + m21 * v.y + m22 * v.z);
+
+        /// <summary>The point through the affine part of the matrix.</summary>
+        public Vector3 MultiplyPoint3x4(Vector3 p) => MultiplyVector(p) + new Vector3(m03, m13, m23);
+    }
 }

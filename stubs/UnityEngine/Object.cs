@@ -391,6 +391,9 @@ namespace UnityEngine
         public bool IsInvoking(string methodName) => routines.Any(c => c.invoke == methodName);
     }
 
+    /// <summary>The space a position or move is given in.</summary>
+    public enum Space { World, Self }
+
     public class Transform : Component, IEnumerable
     {
         internal readonly List<Transform> children = new List<Transform>();
@@ -429,6 +432,31 @@ namespace UnityEngine
             return new Vector3(s.x != 0 ? local.x / s.x : 0, s.y != 0 ? local.y / s.y : 0, s.z != 0 ? local.z / s.z : 0);
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
+        /// <summary>The world direction in local space: turned back by the rotation, not scaled.</summary>
+        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
+
+        /// <summary>World to local space: the inverse of position, rotation and lossy scale.</summary>
+        public Matrix4x4 worldToLocalMatrix
+        {
+            get
+            {
+                Quaternion back = Quaternion.Inverse(rotation);
+                Vector3 s = lossyScale;
+                Vector3 Local(Vector3 w)
+                {
+                    Vector3 r = back * w;
+                    return new Vector3(s.x != 0 ? r.x / s.x : 0, s.y != 0 ? r.y / s.y : 0, s.z != 0 ? r.z / s.z : 0);
+                }
+                Vector3 cx = Local(Vector3.right), cy = Local(Vector3.up), cz = Local(Vector3.forward), t = -Local(position);
+                return new Matrix4x4
+                {
+                    m00 = cx.x, m01 = cy.x, m02 = cz.x, m03 = t.x,
+                    m10 = cx.y, m11 = cy.y, m12 = cz.y, m13 = t.y,
+                    m20 = cx.z, m21 = cy.z, m22 = cz.z, m23 = t.z,
+                    m33 = 1f,
+                };
+            }
+        }
         public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(v, lossyScale);
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { rotation = r; position = p; }
         public void Translate(Vector3 d) => position += rotation * d;
