@@ -27,8 +27,8 @@ namespace Vespa.Boss {
 
         // Ask for both templates ahead of their use.
         public static void Ask() {
-            World.Borrow.Ask<FsmTemplate>(Template, File);
-            World.Borrow.Ask<FsmTemplate>(CatchTemplate, CatchFile);
+            BossKit.World.Borrow.Ask<FsmTemplate>(Template, File);
+            BossKit.World.Borrow.Ask<FsmTemplate>(CatchTemplate, CatchFile);
         }
 
         // Give an object the game's catch box. byObject, it is lit by its object's
@@ -37,7 +37,7 @@ namespace Vespa.Boss {
             // A box that already carries Box has been given the machine, so a repeated call
             // returns true without stacking a second FSM.
             if (box.GetComponent<Box>() != null) { return true; }
-            var t = World.Borrow.Get<FsmTemplate>(Template);
+            var t = BossKit.World.Borrow.Get<FsmTemplate>(Template);
             if (t == null) {
                 VespaPlugin.Log.LogWarning("catcher: no " + Template + " borrowed: " + box.name + " has no grab");
                 return false;
@@ -131,7 +131,7 @@ namespace Vespa.Boss {
             foreach (var f in k.Self.GetComponents<PlayMakerFSM>()) {
                 if (f.FsmName == "Circle Slash Catch") { return f; }
             }
-            var t = World.Borrow.Get<FsmTemplate>(CatchTemplate);
+            var t = BossKit.World.Borrow.Get<FsmTemplate>(CatchTemplate);
             if (t == null) {
                 VespaPlugin.Log.LogWarning("catcher: no " + CatchTemplate + " borrowed: her catch points pull nothing");
                 return null;

@@ -25,9 +25,9 @@ namespace Vespa.Boss.Moves {
         /// </summary>
         public static void Bind(ConfigFile c, string section)
         {
-            World.Borrow.Ask<GameObject>("Spells Anim", "sharedeffects_assets_all");
-            World.Borrow.Ask<AudioClip>("song_knight_white_cross_attack_big_burst", "sfxstatic_assets_areasong");
-            World.Borrow.Ask<AudioClip>("hornet_needle_art_release_burst", "herosfxstatic_assets_all");
+            BossKit.World.Borrow.Ask<GameObject>("Spells Anim", "sharedeffects_assets_all");
+            BossKit.World.Borrow.Ask<AudioClip>("song_knight_white_cross_attack_big_burst", "sfxstatic_assets_areasong");
+            BossKit.World.Borrow.Ask<AudioClip>("hornet_needle_art_release_burst", "herosfxstatic_assets_all");
         }
 
         /// <summary>

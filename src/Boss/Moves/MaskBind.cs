@@ -11,6 +11,7 @@ using BossKit.Entities;
 using BossKit.World;
 using BepInEx.Configuration;
 using HutongGames.PlayMaker;
+using Silksong.FsmUtil;
 using UnityEngine;
 
 namespace Vespa.Boss.Moves
