@@ -199,6 +199,7 @@ public class SpriteFlash : MonoBehaviour
 
     public void FlashEnemyHit() => Flash("enemy hit");
     public void FlashBossFinalHit() => Flash("boss final hit");
+    public void flashFocusHeal() => Flash("focus heal");
     public void CancelSingleFlash() => Flashing = false;
 }
 

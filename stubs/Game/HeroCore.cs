@@ -279,6 +279,12 @@ public class HeroAnimationController : MonoBehaviour
 /// <summary>A crest's settings and the objects that go with it.</summary>
 public class HeroControllerConfig : ScriptableObject
 {
+    /// <summary>The crest's own clips, used over the hero's, or null.</summary>
+    public tk2dSpriteAnimation heroAnimOverrideLib;
+
+    /// <summary>The crest's clip of that name, or null when it has none.</summary>
+    public tk2dSpriteAnimationClip GetAnimationClip(string clipName) =>
+        heroAnimOverrideLib != null ? heroAnimOverrideLib.GetClipByName(clipName) : null;
 }
 
 /// <summary>The hero's charge effects; ChargeEnd is raised when a charge finishes.</summary>

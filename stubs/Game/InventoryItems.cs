@@ -5,7 +5,8 @@
 // inventory slot classes (InventoryItemSelectable, InventoryItemCollectable, whose hold-to-use
 // runs the item's display callbacks and, after a short wait, the item's use),
 // CustomInventoryItemCollectableDisplay, InventoryItemManager (the pane with its description
-// text) and CollectableUIMsg (the pick-up message).
+// text), CollectableUIMsg (the pick-up message) and the tools and crests (ToolItem, ToolCrest,
+// ToolItemManager).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -370,6 +371,15 @@ public class ToolItem : ScriptableObject
     private ToolItemType type;
 
     public ToolItemType Type { get => type; set => type = value; }
+}
+
+/// <summary>A crest Hornet can wear; it is equipped while the save's current crest has its name.</summary>
+public class ToolCrest : ScriptableObject
+{
+    /// <summary>The hero's settings while it is worn.</summary>
+    public HeroControllerConfig HeroConfig;
+
+    public bool IsEquipped => PlayerData.instance != null && PlayerData.instance.CurrentCrestID == name;
 }
 
 /// <summary>Whether Hornet's tools can be used: freely, not at all, or held during a cutscene.</summary>

@@ -148,6 +148,14 @@ public class GameManager : MonoBehaviour
             { FreezeMomentTypes.HeroDamage, (0f, 0.1f, 0.05f, 0f) },
         };
 
+    /// <summary>The freeze of that kind, run on this manager with its timings from FreezeTimings;
+    /// a kind without timings freezes nothing and calls onComplete at once.</summary>
+    public void FreezeMoment(FreezeMomentTypes type, Action onComplete = null)
+    {
+        if (!FreezeTimings.TryGetValue(type, out var t) || !isActiveAndEnabled) { onComplete?.Invoke(); return; }
+        StartCoroutine(FreezeMoment(t.down, t.wait, t.up, t.speed, onComplete));
+    }
+
     /// <summary>Slows time down to targetSpeed over rampDown seconds, holds it for waitTime,
     /// brings it back up over rampUp seconds, then calls onComplete. Real time is used.</summary>
     public IEnumerator FreezeMoment(float rampDownTime, float waitTime, float rampUpTime, float targetSpeed, Action onComplete = null)

@@ -3,6 +3,7 @@
 // material), and a sprite (tk2dBaseSprite / tk2dSprite) shows one drawing of a collection on its
 // object's MeshRenderer, tinted and scaled. No mesh is built; the sprite only keeps which drawing
 // it shows and hands the drawing's material to the renderer.
+// tk2dCamera is the toolkit camera the game hangs effects under.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -200,5 +201,10 @@ public class tk2dBaseSprite : MonoBehaviour
 
 /// <summary>The plain sprite: one quad per drawing.</summary>
 public class tk2dSprite : tk2dBaseSprite
+{
+}
+
+/// <summary>The toolkit's camera: the game parents its ambient effects under it.</summary>
+public class tk2dCamera : MonoBehaviour
 {
 }
