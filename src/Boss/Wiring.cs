@@ -268,7 +268,7 @@ namespace Vespa.Boss
             {
                 // Any other text collection runs the game's own GetRandom. Hers skips it by
                 // returning false with the chosen key.
-                if (!System.ReferenceEquals(__instance, hers)) return true;
+                if (!ReferenceEquals(__instance, hers)) return true;
                 if (boxFirstAsk) nextLine = 0;
                 int i = nextLine;
                 __result = new TeamCherry.Localization.LocalisedString(Sheet, NeedolinLines[i].Key);

@@ -30,6 +30,9 @@ public abstract class InteractableBase : MonoBehaviour
 
     public void EnableInteraction() => interactable = true;
 
+    /// <summary>Takes the prompt away: no longer interactable.</summary>
+    public void Deactivate(bool allowQueueing) => interactable = false;
+
     /// <summary>The hero acted on it: runs Interact when it is interactable.</summary>
     public void TryInteract()
     {
