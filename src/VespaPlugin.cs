@@ -64,7 +64,7 @@ public class VespaPlugin : BaseUnityPlugin
         Kit.LiveRecipes = () => Settings.LiveRecipes.Value;
         Kit.LogNotes = () => Settings.LogNotes.Value;
         Brain.Bind(Config);
-        Marks.Bind(Config);
+        Wiring.Bind(Config);
         // Falls back to the plugins folder when the assembly's location yields no directory.
         Recipe.Load(Path.GetDirectoryName(Info.Location) ?? Paths.PluginPath);
 

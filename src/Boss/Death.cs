@@ -288,7 +288,7 @@ internal sealed class Death : Part<Kit>
             {
                 k.AllHitsOff();
                 k.Mover.Stop();
-                k.FaceHero(flip: true);
+                k.FaceHero(true);
                 // Any value other than Flourish plays Idle from frame 3. Off never reaches here,
                 // because the watcher sends nothing in that mode.
                 if (hornetDown.Value == "Flourish") k.Play("Flourish");

@@ -48,6 +48,6 @@ namespace Vespa.Boss
             return Gate.Wound;
         }
 
-        internal enum Gate { Cancel, CrossStitch, Parried, ParryWindow, BellBind, Wound }
+        internal enum Gate { None, Cancel, CrossStitch, Parried, ParryWindow, BellBind, Wound }
     }
 }

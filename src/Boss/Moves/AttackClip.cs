@@ -47,7 +47,7 @@ internal sealed class AttackClip
     /// Start frames of boss moves whose kind is "put". The set keeps repeated frames once.
     /// </summary>
     public readonly HashSet<int> BossPuts = new HashSet<int>();
-    public readonly List<(string id, string[] parts)> Ties = new List<(string, string[])>();
+    public readonly List<(string id, string[] Ids)> Ties = new List<(string, string[])>();
     /// <summary>
     /// Distinct non-null Boss drawings, in the order of their first frame.
     /// </summary>

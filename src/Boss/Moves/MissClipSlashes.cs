@@ -535,7 +535,7 @@ internal sealed class MissClipSlashes
             }
             // x is mirrored about clipB and moved to herB: row x clipB+3 with s -1 and herB 10
             // gives 7; rotation and x scale flip with s.
-            v.Show(found.col, found.spriteId,
+            v.Show(found.c, found.i,
                 new Vector3(herB + s * (row.X - clipB), row.Y, z), row.Rot * s,
                 row.Sx * s, row.Sy, row.Alpha, layer, order);
             v.Seen = true;
