@@ -168,6 +168,76 @@ internal static class CrossStitchBreak
     /// </summary>
     private static string BrokenClips() => BrokenSound;
 
+    // takes Hornet's Silk Specials off the game's own path: Parry Stance to Vespa Overpowered?, which sends Bonk to the contact and
+    // Sprint Bonk, and the rest to Parry Clash; after the clash Vespa Clash? skips the riposte of a stance she overpowered (Stock)
+    public static void Hook(PlayMakerFSM sp)
+    {
+        var stance = sp?.Fsm?.GetState("Parry Stance");
+        var clash = sp?.Fsm?.GetState("Parry Clash");
+        var facing = sp?.Fsm?.GetState("Change Facing?");
+        var end = sp?.Fsm?.GetState("Parry End");
+        if (stance == null || clash == null || facing == null || end == null) { VespaPlugin.Log.LogWarning("Cross Stitch overpowered: Silk Specials' parry states not found: her stance is left to the game"); return; }
+        if (sp.Fsm.GetState(CheckState) == null)
+        {
+            var hero = sp.GetComponent<HeroController>();
+            var check = sp.AddState(CheckState);
+            check.AddAction(new BossKit.Core.Do { What = "Cross Stitch: overpowered?", Enter = () =>
+            {
+                overpowered = Overpowers();
+                VespaPlugin.Log.LogInfo($"Cross Stitch struck: {(overpowered ? Mode : "not overpowered")} ({Flags(hero)})");
+                if (overpowered && Mode == Bonk) sp.SendEvent(ContactEvent);
+            } });
+            check.AddTransition("FINISHED", clash.Name);
+            check.AddTransition(ContactEvent, ContactState);
+
+            var after = sp.AddState(ClashState);
+            after.AddAction(new BossKit.Core.Do { What = "Cross Stitch: skip the riposte?", Enter = () => { if (overpowered) sp.SendEvent(SkipEvent); } });
+            after.AddTransition("FINISHED", facing.Name);
+            after.AddTransition(SkipEvent, SkipState);
+            sp.AddState(SkipState).AddTransition("FINISHED", (sp.Fsm.GetState("Parry Catch") ?? end).Name);
+
+            // the contact drawing, spark and ring, held by the clash's own freeze
+            var contact = sp.AddState(ContactState);
+            contact.AddAction(new BossKit.Core.Do { What = "Cross Stitch: guard contact", Enter = () =>
+            {
+                hero.cState.parrying = true;
+                Face(hero, Kit);
+                var before = Drawing(hero);
+                var now = ContactDrawing == CtNone ? before : ShowContact(hero, ContactDrawing);
+                if (HoldInPlace) InPlace(hero, before, now, Kit);
+                contacted = now != before;
+                AtContact(sp, hero, Kit);
+                var freeze = clash.Actions.OfType<HutongGames.PlayMaker.Actions.SendMessage>().FirstOrDefault(m => m.functionCall?.FunctionName == "FreezeMoment");
+                if (freeze?.functionCall.Parameter is FsmInt type && GameManager.instance != null)
+                    GameManager.instance.FreezeMoment((GlobalEnums.FreezeMomentTypes)type.Value, () => sp.SendEvent(ContactEndEvent));
+                else sp.SendEvent(ContactEndEvent);
+            } });
+            contact.AddTransition(ContactEndEvent, BonkState);
+
+            // Sprint Bonk: pushed back from Vespa at BonkSpeed, slowed by BonkDecel a step, for 0.2 s
+            var bonk = sp.AddState(BonkState);
+            float left = 0f, push = 0f;
+            bonk.AddAction(new BossKit.Core.Do { What = "Cross Stitch: guard broken", Enter = () =>
+            {
+                left = 0.2f;
+                var self = Kit != null && Kit.Self != null ? Kit.Self.transform.position.x : hero.transform.position.x - hero.transform.localScale.x;
+                push = BonkSpeed * (hero.transform.position.x >= self ? 1f : -1f);
+                hero.GetComponent<tk2dSpriteAnimator>()?.Play("Sprint Bonk");
+            }, Update = () =>
+            {
+                var body = hero.GetComponent<Rigidbody2D>();
+                if (body != null) body.linearVelocity = new Vector2(push, body.linearVelocity.y);
+                push *= BonkDecel;
+                left -= Time.deltaTime;
+                if (left <= 0f) sp.SendEvent(BonkEvent);
+            } });
+            bonk.AddTransition(BonkEvent, end.Name);
+        }
+        stance.ChangeTransition("PARRIED", CheckState);
+        clash.ChangeTransition("FINISHED", ClashState);
+        VespaPlugin.Log.LogInfo($"Cross Stitch overpowered: Hornet's Silk Specials hooked ({Mode})");
+    }
+
     // puts Hornet's Silk Specials back on the game's own path: Parry Stance to Parry Clash (its freeze on) to Change Facing?
     public static void Unhook(PlayMakerFSM sp, GameObject body)
     {
