@@ -44,7 +44,9 @@ static class Program
             return 0;
         }
 
+        Game.Make();
         var manager = new GameObject("BepInEx_Manager");
+        UnityEngine.Object.DontDestroyOnLoad(manager);
         foreach (var type in types)
         {
             var meta = type.GetCustomAttribute<BepInPlugin>();
@@ -63,6 +65,21 @@ static class Program
 
         for (int i = 0; i < Frames; i++) PlayerLoop.RunFrame();
         Console.WriteLine($"host: ran {Frames} frames");
+
+        Console.WriteLine("host: -- the memory item --");
+        if (Player.UseItem())
+            Game.RunUntil(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Memory_Red", 5f);
+        Console.WriteLine($"host: now in {UnityEngine.SceneManagement.SceneManager.GetActiveScene().name}");
+        Game.RunUntil(() => Game.Hero.acceptingInput, 5f);
+        Console.WriteLine("host: -- the challenge --");
+        if (Player.Challenge())
+        {
+            Game.RunUntil(() => false, 6f);
+            Console.WriteLine("host: -- the fight --");
+            Console.WriteLine($"host: {Player.StrikeUntilDown(180f)} needle strikes; Hornet's health {PlayerData.instance.health}");
+            Game.RunUntil(() => false, 10f);
+        }
+        Console.WriteLine($"host: ends in {UnityEngine.SceneManagement.SceneManager.GetActiveScene().name}");
 
         UnityEngine.Object.Destroy(manager);
         Console.WriteLine("host: destroyed the plug-ins' object");

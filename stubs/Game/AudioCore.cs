@@ -52,6 +52,7 @@ public class MusicCue : UnityEngine.Object
 /// <summary>The game's audio manager: which atmos and music cues play.</summary>
 public partial class AudioManager : MonoBehaviour
 {
+    private AudioMixer musicMixer;
     public AtmosCue CurrentAtmosCue { get; private set; }
     public MusicCue CurrentMusicCue { get; private set; }
 

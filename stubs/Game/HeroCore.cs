@@ -64,6 +64,7 @@ public partial class HeroController : MonoBehaviour
     private bool isSilkRegenBlocked;
     private object recoilRoutine; // the running recoil coroutine
     private float invulnerableUntil;
+    private float invulnerableFreezeDuration, invulnerableDuration;
     private readonly HashSet<object> inputBlockers = new HashSet<object>();
     private int queuedInputs;
 
@@ -295,6 +296,13 @@ public class HeroChargeEffects : ManagerSingleton<HeroChargeEffects>
 
     /// <summary>Ends the charge and raises ChargeEnd.</summary>
     public void EndCharge() => ChargeEnd?.Invoke();
+
+    /// <summary>An item used at a bench: its use, then the charge's end.</summary>
+    public void DoUseBenchItem(CollectableItem item)
+    {
+        item?.ConsumeItemResponse();
+        EndCharge();
+    }
 }
 
 public partial class HeroController

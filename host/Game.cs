@@ -1,0 +1,160 @@
+/*
+ * The game's part in the host example, and no more: the managers, the save, the hero with her
+ * Silk Specials machine and her animations, the inventory, her boss's animation library as the
+ * game would have it loaded, and the scenes: a transition loads the scene it names, and
+ * Memory_Red is laid out with the door's "Wake Up" machine and the objects her room reads. Player
+ * is the scripted player: it uses the memory item, takes the challenge and strikes her.
+ */
+using System;
+using System.Linq;
+using GlobalEnums;
+using HutongGames.PlayMaker;
+using Silksong.FsmUtil;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+static class Game
+{
+    public static GameManager Manager;
+    public static HeroController Hero;
+
+    /// <summary>The game before the plug-in: a first scene, the managers, the hero and the library.</summary>
+    public static void Make()
+    {
+        SceneManager.sceneLoaded += (scene, _) => { if (scene.name == "Memory_Red") LayMemory(); };
+        SceneManager.LoadScene("Bellhart");
+        PlayerData.instance = new PlayerData { health = 5, maxHealth = 5, respawnScene = "Bellhart", respawnMarkerName = "Bench" };
+        Manager = Keep(new GameObject("_GameManager")).AddComponent<GameManager>();
+        Manager.SceneTransitionBegan += info => Travel(info.SceneName, info.EntryGateName);
+        Keep(new GameObject("CollectableItemManager")).AddComponent<CollectableItemManager>();
+        Keep(new GameObject("HeroChargeEffects")).AddComponent<HeroChargeEffects>();
+
+        var hero = Keep(new GameObject("Hero_Hornet"));
+        hero.AddComponent<Rigidbody2D>();
+        hero.AddComponent<BoxCollider2D>();
+        hero.AddComponent<MeshRenderer>();
+        hero.AddComponent<tk2dSprite>();
+        hero.AddComponent<tk2dSpriteAnimator>().Library = Library(hero, "Hero Anim", "Idle", "Taunt", "Sprint Bonk", "Parry Clash", "hero_damage", "Wake Up Ground");
+        Hero = hero.AddComponent<HeroController>();
+        var sp = hero.AddComponent<PlayMakerFSM>();
+        sp.FsmName = "Silk Specials";
+        sp.AddState("Idle").AddTransition("PARRY", "Parry Stance");
+        sp.AddState("Parry Stance").AddTransition("PARRIED", "Parry Clash");
+        sp.AddState("Parry Clash").AddTransition("FINISHED", "Change Facing?");
+        sp.AddState("Change Facing?").AddTransition("FINISHED", "Parry End");
+        sp.AddState("Parry Catch").AddTransition("FINISHED", "Parry End");
+        sp.AddState("Parry End").AddTransition("FINISHED", "Idle");
+        sp.SetState("Idle");
+
+        // Her sheet, as the game's bundle would have it loaded.
+        Library(Keep(new GameObject("Vespa Boss Anim Holder")), "Vespa Boss Anim", "Flourish", "Idle", "Idle Loop", "Taunt", "Fall Loop",
+            "Stun Stagger", "Stun Land", "Stun Fall", "Sting Thunk", "Sting Fly", "Slam", "Sharp Flash");
+    }
+
+    static GameObject Keep(GameObject go)
+    {
+        UnityEngine.Object.DontDestroyOnLoad(go);
+        return go;
+    }
+
+    /// <summary>A library named <paramref name="name"/> on <paramref name="on"/>: each clip four frames at 12 fps.</summary>
+    static tk2dSpriteAnimation Library(GameObject on, string name, params string[] clips)
+    {
+        var lib = on.AddComponent<tk2dSpriteAnimation>();
+        lib.name = name;
+        lib.clips = clips.Select(c => new tk2dSpriteAnimationClip
+        {
+            name = c, fps = 12f, wrapMode = tk2dSpriteAnimationClip.WrapMode.Once,
+            frames = Enumerable.Range(0, 4).Select(i => new tk2dSpriteAnimationFrame { spriteId = i }).ToArray(),
+        }).ToArray();
+        return lib;
+    }
+
+    /// <summary>The game's scene change: the scene loads, the hero stands at its gate, the transition ends.</summary>
+    static void Travel(string scene, string gate)
+    {
+        Console.WriteLine($"host: the game loads {scene} (gate {gate})");
+        SceneManager.LoadScene(scene);
+        var at = GameObject.Find(gate);
+        Hero.transform.position = at != null ? at.transform.position : Vector3.zero;
+        Manager.FinishSceneTransition();
+    }
+
+    /// <summary>Memory_Red as the game lays it out: the door Hornet wakes at, and the memory's timeline and camera lock.</summary>
+    static void LayMemory()
+    {
+        var door = new GameObject("door_wakeInRedMemory Hive");
+        door.transform.position = new Vector3(877f, 711f, 0f);
+        var wake = door.AddComponent<PlayMakerFSM>();
+        wake.FsmName = "Wake Up";
+        wake.AddState("Take Control").AddTransition("FINISHED", "Regain Control");
+        wake.AddState("Regain Control");
+        wake.Fsm.StartState = "Take Control";
+        var control = new GameObject("Memory Control");
+        var timeline = new GameObject("hive_memory");
+        timeline.transform.SetParent(control.transform);
+        var lockArea = new GameObject("CameraLockArea_memory_02_hive");
+        lockArea.transform.SetParent(timeline.transform);
+        lockArea.AddComponent<CameraLockArea>();
+    }
+
+    /// <summary>Frames run until <paramref name="done"/> holds or <paramref name="seconds"/> of game time pass.</summary>
+    public static bool RunUntil(Func<bool> done, float seconds)
+    {
+        for (float t = 0f; t < seconds; t += 1f / 60f)
+        {
+            if (done()) return true;
+            PlayerLoop.RunFrame();
+        }
+        return done();
+    }
+}
+
+/// <summary>The scripted player.</summary>
+static class Player
+{
+    /// <summary>Opens the inventory on the memory item and holds the use button to the end.</summary>
+    public static bool UseItem()
+    {
+        var item = CollectableItemManager.GetItemByName("Vespa Memory") ?? Resources.FindObjectsOfTypeAll<CollectableItem>().FirstOrDefault(i => i.GetType().Name == "MemoryItem");
+        if (item == null) { Console.WriteLine("host: no memory item in the inventory"); return false; }
+        Console.WriteLine($"host: the player uses {item.name} ({item.GetDisplayName(SavedItem.ReadSource.Inventory)})");
+        var slot = new GameObject("Inventory Slot").AddComponent<InventoryItemCollectable>();
+        slot.Item = item;
+        slot.ConsumeStart();
+        Game.RunUntil(() => false, 1f);
+        slot.ConsumeComplete();
+        return true;
+    }
+
+    /// <summary>Walks up to the challenge's prompt and interacts with it.</summary>
+    public static bool Challenge()
+    {
+        var prompt = UnityEngine.Object.FindObjectsByType<InteractableBase>(FindObjectsSortMode.None).FirstOrDefault();
+        if (prompt == null) { Console.WriteLine("host: no challenge prompt in the room"); return false; }
+        Game.Hero.transform.position = prompt.transform.position;
+        Console.WriteLine($"host: the player challenges at {prompt.name}");
+        prompt.Interact();
+        return true;
+    }
+
+    /// <summary>Strikes her with the needle every half second, from her side, until she falls.</summary>
+    public static int StrikeUntilDown(float seconds)
+    {
+        int hits = 0;
+        Game.RunUntil(() =>
+        {
+            var her = GameObject.Find("Vespa");
+            var health = her != null ? her.GetComponent<HealthManager>() : null;
+            if (health == null || health.hp <= 0) return true;
+            if (Time.frameCount % 30 == 0)
+            {
+                Game.Hero.transform.position = her.transform.position + Vector3.left;
+                health.Hit(new HitInstance { Source = Game.Hero.gameObject, AttackType = AttackTypes.Nail, DamageDealt = 21, Multiplier = 1f, Direction = 0f });
+                hits++;
+            }
+            return false;
+        }, seconds);
+        return hits;
+    }
+}
