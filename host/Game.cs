@@ -24,6 +24,7 @@ static class Game
         SceneManager.sceneLoaded += (scene, _) => { if (scene.name == "Memory_Red") LayMemory(); };
         SceneManager.LoadScene("Bellhart");
         PlayerData.instance = new PlayerData { health = 5, maxHealth = 5, respawnScene = "Bellhart", respawnMarkerName = "Bench" };
+        SceneData.instance = new SceneData();
         Manager = Keep(new GameObject("_GameManager")).AddComponent<GameManager>();
         Manager.SceneTransitionBegan += info => Travel(info.SceneName, info.EntryGateName);
         Keep(new GameObject("CollectableItemManager")).AddComponent<CollectableItemManager>();
@@ -44,7 +45,14 @@ static class Game
         sp.AddState("Change Facing?").AddTransition("FINISHED", "Parry End");
         sp.AddState("Parry Catch").AddTransition("FINISHED", "Parry End");
         sp.AddState("Parry End").AddTransition("FINISHED", "Idle");
+        sp.FsmVariables.BoolVariables = new[] { new FsmBool("In Challenge Region") };
         sp.SetState("Idle");
+
+        // The area title card, whose machine shows the lines its Area Event names.
+        var card = Keep(new GameObject("Area Title"));
+        card.AddComponent<AreaTitle>();
+        card.AddComponent<PlayMakerFSM>().FsmVariables.StringVariables = new[] { new FsmString("Area Event") };
+        card.SetActive(false);
 
         // Her sheet, as the game's bundle would have it loaded.
         Library(Keep(new GameObject("Vespa Boss Anim Holder")), "Vespa Boss Anim", "Flourish", "Idle", "Idle Loop", "Taunt", "Fall Loop",
@@ -113,6 +121,23 @@ static class Game
 /// <summary>The scripted player.</summary>
 static class Player
 {
+    /// <summary>The player's way through her: the item, the wake-up, the challenge, the fight, the way out.</summary>
+    public static void Journey()
+    {
+        Console.WriteLine("host: -- the memory item --");
+        if (UseItem()) Game.RunUntil(() => SceneManager.GetActiveScene().name == "Memory_Red", 5f);
+        Console.WriteLine($"host: now in {SceneManager.GetActiveScene().name}");
+        Game.RunUntil(() => GameObject.Find("door_wakeInRedMemory Hive")?.GetComponent<PlayMakerFSM>()?.ActiveStateName == "Regain Control", 10f);
+        Console.WriteLine("host: Hornet is awake in her memory");
+        Console.WriteLine("host: -- the challenge --");
+        if (!Challenge()) return;
+        Game.RunUntil(() => false, 6f);
+        Console.WriteLine("host: -- the fight --");
+        Console.WriteLine($"host: {StrikeUntilDown(180f)} needle strikes; Hornet's health {PlayerData.instance.health}");
+        Game.RunUntil(() => SceneManager.GetActiveScene().name != "Memory_Red", 30f);
+        Console.WriteLine($"host: ends in {SceneManager.GetActiveScene().name}");
+    }
+
     /// <summary>Opens the inventory on the memory item and holds the use button to the end.</summary>
     public static bool UseItem()
     {
@@ -141,17 +166,25 @@ static class Player
     /// <summary>Strikes her with the needle every half second, from her side, until she falls.</summary>
     public static int StrikeUntilDown(float seconds)
     {
-        int hits = 0;
+        int hits = 0, told = 0;
+        string was = null;
         Game.RunUntil(() =>
         {
             var her = GameObject.Find("Vespa");
+            var now = her != null ? her.GetComponents<PlayMakerFSM>().FirstOrDefault(f => f.FsmName == "Control")?.ActiveStateName : null;
+            if (now != was) Console.WriteLine($"host: her Control machine: {was = now}");
             var health = her != null ? her.GetComponent<HealthManager>() : null;
             if (health == null || health.hp <= 0) return true;
             if (Time.frameCount % 30 == 0)
             {
                 Game.Hero.transform.position = her.transform.position + Vector3.left;
-                health.Hit(new HitInstance { Source = Game.Hero.gameObject, AttackType = AttackTypes.Nail, DamageDealt = 21, Multiplier = 1f, Direction = 0f });
+                // Red tool strikes until one lands; the rest are her needle's, at its last level.
+                var tool = told < 1 ? ScriptableObject.CreateInstance<ToolItem>() : null;
+                if (tool != null) tool.Type = ToolItemType.Red;
+                int before = health.hp;
+                health.Hit(new HitInstance { Source = Game.Hero.gameObject, AttackType = tool != null ? AttackTypes.Generic : AttackTypes.Nail, DamageDealt = 21, Multiplier = 1f, RepresentingTool = tool });
                 hits++;
+                if (before > health.hp && told++ < 2) Console.WriteLine($"host: a {(tool != null ? "red tool" : "needle")} strike of 21 took {before - health.hp}");
             }
             return false;
         }, seconds);

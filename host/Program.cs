@@ -30,6 +30,12 @@ static class Program
 
         string dll = Path.Combine(pluginDir, "Vespa.dll");
         File.Copy(Path.Combine(AppContext.BaseDirectory, "Vespa.dll"), dll, true);
+        string recipes = Path.Combine(AppContext.BaseDirectory, "Recipes");
+        if (Directory.Exists(recipes))
+        {
+            Directory.CreateDirectory(Path.Combine(pluginDir, "Recipes"));
+            foreach (var f in Directory.GetFiles(recipes)) File.Copy(f, Path.Combine(pluginDir, "Recipes", Path.GetFileName(f)), true);
+        }
         Assembly assembly = Assembly.LoadFrom(dll);
         Console.WriteLine($"host: loaded {dll}");
 
@@ -66,20 +72,7 @@ static class Program
         for (int i = 0; i < Frames; i++) PlayerLoop.RunFrame();
         Console.WriteLine($"host: ran {Frames} frames");
 
-        Console.WriteLine("host: -- the memory item --");
-        if (Player.UseItem())
-            Game.RunUntil(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Memory_Red", 5f);
-        Console.WriteLine($"host: now in {UnityEngine.SceneManagement.SceneManager.GetActiveScene().name}");
-        Game.RunUntil(() => Game.Hero.acceptingInput, 5f);
-        Console.WriteLine("host: -- the challenge --");
-        if (Player.Challenge())
-        {
-            Game.RunUntil(() => false, 6f);
-            Console.WriteLine("host: -- the fight --");
-            Console.WriteLine($"host: {Player.StrikeUntilDown(180f)} needle strikes; Hornet's health {PlayerData.instance.health}");
-            Game.RunUntil(() => false, 10f);
-        }
-        Console.WriteLine($"host: ends in {UnityEngine.SceneManagement.SceneManager.GetActiveScene().name}");
+        Player.Journey();
 
         UnityEngine.Object.Destroy(manager);
         Console.WriteLine("host: destroyed the plug-ins' object");
