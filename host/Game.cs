@@ -31,8 +31,13 @@ static class Game
         Keep(new GameObject("HeroChargeEffects")).AddComponent<HeroChargeEffects>();
 
         var hero = Keep(new GameObject("Hero_Hornet"));
-        hero.AddComponent<Rigidbody2D>();
-        hero.AddComponent<BoxCollider2D>();
+        hero.AddComponent<Rigidbody2D>().gravityScale = 0f;   // the floor holds her: no fall without ground
+        hero.AddComponent<BoxCollider2D>().size = new Vector2(0.5f, 1.3f);
+        var box = new GameObject("HeroBox");
+        box.transform.SetParent(hero.transform, false);
+        box.AddComponent<BoxCollider2D>().isTrigger = true;
+        box.GetComponent<BoxCollider2D>().size = new Vector2(0.5f, 1.3f);
+        box.AddComponent<HeroBox>();
         hero.AddComponent<MeshRenderer>();
         hero.AddComponent<tk2dSprite>();
         hero.AddComponent<tk2dSpriteAnimator>().Library = Library(hero, "Hero Anim", "Idle", "Taunt", "Sprint Bonk", "Parry Clash", "hero_damage", "Wake Up Ground");
@@ -85,6 +90,7 @@ static class Game
         SceneManager.LoadScene(scene);
         var at = GameObject.Find(gate);
         Hero.transform.position = at != null ? at.transform.position : Vector3.zero;
+        Hero.EnterScene();
         Manager.FinishSceneTransition();
     }
 
@@ -133,8 +139,18 @@ static class Player
         if (!Challenge()) return;
         Game.RunUntil(() => false, 6f);
         Console.WriteLine("host: -- the fight --");
-        Console.WriteLine($"host: {StrikeUntilDown(180f)} needle strikes; Hornet's health {PlayerData.instance.health}");
-        Game.RunUntil(() => SceneManager.GetActiveScene().name != "Memory_Red", 30f);
+        PlayerData.instance.health = PlayerData.instance.maxHealth = 1000;   // strong enough to see her through
+        Needolin(13f);
+        Console.WriteLine($"host: {StrikeUntilDown(180f)} strikes; Hornet's health {PlayerData.instance.health} of {PlayerData.instance.maxHealth}");
+        // Her last words: the player reads each line and moves on.
+        string line = null;
+        Game.RunUntil(() =>
+        {
+            var now = DialogueBox.CurrentLine?.Text;
+            if (now != null && now != line) Console.WriteLine($"host: she says: {line = now}");
+            if (now != null && Time.frameCount % 60 == 0) DialogueBox.Advance();
+            return SceneManager.GetActiveScene().name != "Memory_Red";
+        }, 60f);
         Console.WriteLine($"host: ends in {SceneManager.GetActiveScene().name}");
     }
 
@@ -163,6 +179,22 @@ static class Player
         return true;
     }
 
+    /// <summary>Plays the Needolin by her for <paramref name="seconds"/>: the game's box shows what she answers, line by line.</summary>
+    public static void Needolin(float seconds)
+    {
+        var her = GameObject.Find("Vespa")?.GetComponent<NeedolinTextOwner>();
+        if (her == null) { Console.WriteLine("host: she has nothing to say to the Needolin"); return; }
+        var box = new GameObject("Needolin Msg Box").AddComponent<NeedolinMsgBox>();
+        box.Show(her);
+        string said = null;
+        Game.RunUntil(() =>
+        {
+            if (box.CurrentText != said) Console.WriteLine($"host: the Needolin draws from her: {said = box.CurrentText}");
+            return false;
+        }, seconds);
+        box.Hide();
+    }
+
     /// <summary>Strikes her with the needle every half second, from her side, until she falls.</summary>
     public static int StrikeUntilDown(float seconds)
     {
@@ -177,7 +209,9 @@ static class Player
             if (health == null || health.hp <= 0) return true;
             if (Time.frameCount % 30 == 0)
             {
-                Game.Hero.transform.position = her.transform.position + Vector3.left;
+                // She is struck from beside her body, close enough for her to strike back.
+                var body = her.transform.Find("Body Damager")?.GetComponent<Collider2D>();
+                Game.Hero.transform.position = (body != null ? body.bounds.center : her.transform.position) + new Vector3(-0.6f, 0f, 0f);
                 // Red tool strikes until one lands; the rest are her needle's, at its last level.
                 var tool = told < 1 ? ScriptableObject.CreateInstance<ToolItem>() : null;
                 if (tool != null) tool.Type = ToolItemType.Red;

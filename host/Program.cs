@@ -2,8 +2,9 @@
  * The host example: does BepInEx's part and no more. It lays out a BepInEx folder (plugins,
  * config) under the directory given as the first argument, or a new temporary one, puts
  * Vespa.dll in the plugins folder and loads it as that plug-in file, creates each BaseUnityPlugin that
- * carries BepInPlugin on a GameObject, as BepInEx's chainloader does, runs frames, destroys it
- * and prints what it did. A plug-in whose hard dependency is not installed is skipped; the
+ * carries BepInPlugin on a GameObject, as BepInEx's chainloader does, runs frames, plays the
+ * game and the player's part (Game.cs), destroys it and prints what it did. Further arguments "Section/Key=value" are written into the plug-in's .cfg
+ * before it loads, as a player sets them. A plug-in whose hard dependency is not installed is skipped; the
  * FsmUtil stand-in in stubs/ counts as the installed plug-in org.silksong-modding.fsmutil.
  */
 using System;
@@ -20,7 +21,8 @@ static class Program
 
     static int Main(string[] args)
     {
-        string root = args.Length > 0 ? Path.GetFullPath(args[0]) : Path.Combine(Path.GetTempPath(), "vespa-host-" + Guid.NewGuid().ToString("N"));
+        string folder = args.FirstOrDefault(a => !a.Contains('='));
+        string root = folder != null ? Path.GetFullPath(folder) : Path.Combine(Path.GetTempPath(), "vespa-host-" + Guid.NewGuid().ToString("N"));
         Paths.PluginPath = Path.Combine(root, "BepInEx", "plugins");
         Paths.ConfigPath = Path.Combine(root, "BepInEx", "config");
         string pluginDir = Path.Combine(Paths.PluginPath, "Vespa");
@@ -64,6 +66,11 @@ static class Program
                 Console.WriteLine($"host: skipped {meta.Name} {meta.Version}: missing {string.Join(", ", missing)}");
                 continue;
             }
+            // Settings from the command line, as a player writes them into the .cfg before the game starts.
+            var settings = args.Select(a => a.Split('=', 2)).Where(kv => kv.Length == 2 && kv[0].Contains('/')).ToList();
+            if (settings.Count > 0)
+                File.WriteAllLines(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), settings.GroupBy(kv => kv[0].Substring(0, kv[0].LastIndexOf('/')))
+                    .SelectMany(g => new[] { $"[{g.Key}]" }.Concat(g.Select(kv => $"{kv[0].Substring(kv[0].LastIndexOf('/') + 1)} = {kv[1]}"))));
             Chainloader.PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Location = dll };
             var plugin = (BaseUnityPlugin)manager.AddComponent(type);
             Console.WriteLine($"host: created {meta.Name} {meta.Version} ({meta.GUID}), config {plugin.Config.ConfigFilePath}");

@@ -23,6 +23,7 @@ public sealed class Journey
         Paths.PluginPath = Path.Combine(root, "plugins");
         Paths.ConfigPath = Path.Combine(root, "config");
         Directory.CreateDirectory(Paths.ConfigPath);
+        File.WriteAllLines(Path.Combine(Paths.ConfigPath, VespaPlugin.Id + ".cfg"), new[] { "[4. Stagger]", "Staggers = true" });
         Chainloader.PluginInfos["org.silksong-modding.fsmutil"] = new PluginInfo { Metadata = new BepInPlugin("org.silksong-modding.fsmutil", "FsmUtil", "0.3.0") };
         var was = Console.Out;
         var log = new StringWriter();
@@ -72,17 +73,21 @@ public class JourneyTests : IClassFixture<Journey>
     [Fact]
     public void The_challenge_starts_the_fight_her_title_and_her_moves()
     {
-        Saw("challenge: taken", "room Memory_Red: the fight starts", "title: Vespa's title shown (MENTOR / VESPA)", "brain: Vespa's Control machine built from code");
+        Saw("challenge: taken", "room Memory_Red: the fight starts", "title: Vespa's title shown (MENTOR / VESPA)", "brain: Vespa's Control machine built from code", "record: Hornet hit");
         Assert.Matches("her Control machine: [A-Za-z ]+ Seq", j.Log);
     }
 
     [Fact]
-    public void Her_share_of_a_hit_follows_the_tool_share_and_the_needle_curve() =>
-        Saw("a red tool strike of 21 took 10", "a needle strike of 21 took 20");
+    public void Her_share_of_a_hit_follows_the_tool_share_and_the_needle_curve_and_enough_hits_stagger_her() =>
+        Saw("a red tool strike of 21 took 10", "a needle strike of 21 took 20", "her Control machine: Stun Knock");
+
+    [Fact]
+    public void The_Needolin_draws_her_lines_in_turn() =>
+        Assert.Matches("draws from her: Cease your weaving!\\n(.*\\n)*.*draws from her: Fight!\\n(.*\\n)*.*draws from her: Do you mock me, Child\\?", j.Log.Replace("\r", ""));
 
     [Fact]
     public void Her_defeat_is_recorded_as_the_first_clear() =>
-        Saw("her Control machine: Death Hit", "record: attempt 1 won", "the first clear, the best", "wiring: beaten, saved");
+        Saw("her Control machine: Death Hit", "record: attempt 1 won", "the first clear, the best", "wiring: beaten, saved", "entry: her win: out to Hornet's respawn", "host: ends in Bellhart");
 
     [Fact]
     public void Destroying_the_plugin_takes_its_patches_back() => Assert.False(j.PatchedAfter);

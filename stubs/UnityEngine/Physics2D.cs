@@ -354,6 +354,38 @@ namespace UnityEngine
             Rigidbody2D.all.RemoveAll(b => b.destroyed);
             foreach (var body in Rigidbody2D.all.ToArray())
                 if (!body.destroyed && body.owner != null) body.Step(step);
+            Triggers();
+        }
+
+        static HashSet<(Collider2D, Collider2D)> touching = new HashSet<(Collider2D, Collider2D)>();
+
+        /// <summary>
+        /// The trigger messages of this step: each pair of live colliders that touch, one of them a
+        /// trigger and one with a body, not ignored, gets OnTriggerEnter2D on its first step,
+        /// OnTriggerStay2D on the next ones and OnTriggerExit2D when they part; each side is told of the other.
+        /// </summary>
+        static void Triggers()
+        {
+            Collider2D.all.RemoveAll(c => c.destroyed);
+            var live = Collider2D.all.Where(c => c.Live).ToList();
+            var now = new HashSet<(Collider2D, Collider2D)>();
+            for (int i = 0; i < live.Count; i++)
+                for (int j = i + 1; j < live.Count; j++)
+                {
+                    Collider2D a = live[i], b = live[j];
+                    if (a.gameObject == b.gameObject || !(a.isTrigger || b.isTrigger) || ignored.Contains((a, b))) continue;
+                    if (a.attachedRigidbody == null && b.attachedRigidbody == null) continue;
+                    if (a.IsTouching(b)) now.Add((a, b));
+                }
+            foreach (var (a, b) in now) Tell(a, b, touching.Contains((a, b)) ? "OnTriggerStay2D" : "OnTriggerEnter2D");
+            foreach (var (a, b) in touching) if (!now.Contains((a, b)) && a.Live && b.Live) Tell(a, b, "OnTriggerExit2D");
+            touching = now;
+        }
+
+        static void Tell(Collider2D a, Collider2D b, string message)
+        {
+            a.gameObject.SendMessage(message, b);
+            if (b.Live && a.Live) b.gameObject.SendMessage(message, a);
         }
 
         /// <summary>The engine copies moved transforms into the physics world here; these colliders read their transforms at each query, so there is nothing to copy.</summary>
