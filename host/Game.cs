@@ -91,6 +91,14 @@ static class Game
         var at = GameObject.Find(gate);
         Hero.transform.position = at != null ? at.transform.position : Vector3.zero;
         Hero.EnterScene();
+        if (Hero.cState.dead)
+        {
+            // Up again at the respawn, whole.
+            Hero.cState.dead = false;
+            PlayerData.instance.health = PlayerData.instance.maxHealth;
+            PlayerData.instance.nonLethalRespawnScene = "";
+            Hero.RegainControl();
+        }
         Manager.FinishSceneTransition();
     }
 
@@ -130,14 +138,7 @@ static class Player
     /// <summary>The player's way through her: the item, the wake-up, the challenge, the fight, the way out.</summary>
     public static void Journey()
     {
-        Console.WriteLine("host: -- the memory item --");
-        if (UseItem()) Game.RunUntil(() => SceneManager.GetActiveScene().name == "Memory_Red", 5f);
-        Console.WriteLine($"host: now in {SceneManager.GetActiveScene().name}");
-        Game.RunUntil(() => GameObject.Find("door_wakeInRedMemory Hive")?.GetComponent<PlayMakerFSM>()?.ActiveStateName == "Regain Control", 10f);
-        Console.WriteLine("host: Hornet is awake in her memory");
-        Console.WriteLine("host: -- the challenge --");
-        if (!Challenge()) return;
-        Game.RunUntil(() => false, 6f);
+        if (!Visit()) return;
         Console.WriteLine("host: -- the fight --");
         PlayerData.instance.health = PlayerData.instance.maxHealth = 1000;   // strong enough to see her through
         Needolin(13f);
@@ -152,8 +153,28 @@ static class Player
             return SceneManager.GetActiveScene().name != "Memory_Red";
         }, 60f);
         Console.WriteLine($"host: ends in {SceneManager.GetActiveScene().name}");
+
+        Console.WriteLine("host: -- a rematch: Hornet falls --");
+        if (!Visit()) return;
+        PlayerData.instance.health = 1;
+        StrikeUntilDown(120f, strike: false);
+        if (Game.Hero.cState.dead) Game.Manager.ReadyForRespawn(false);
+        Console.WriteLine($"host: Hornet wakes in {SceneManager.GetActiveScene().name}");
     }
 
+    /// <summary>Into her memory by the item, awake there, and the challenge taken.</summary>
+    static bool Visit()
+    {
+        Console.WriteLine("host: -- the memory item --");
+        if (UseItem()) Game.RunUntil(() => SceneManager.GetActiveScene().name == "Memory_Red", 5f);
+        Console.WriteLine($"host: now in {SceneManager.GetActiveScene().name}");
+        Game.RunUntil(() => GameObject.Find("door_wakeInRedMemory Hive")?.GetComponent<PlayMakerFSM>()?.ActiveStateName == "Regain Control", 10f);
+        Console.WriteLine("host: Hornet is awake in her memory");
+        Console.WriteLine("host: -- the challenge --");
+        if (!Challenge()) return false;
+        Game.RunUntil(() => false, 6f);
+        return true;
+    }
     /// <summary>Opens the inventory on the memory item and holds the use button to the end.</summary>
     public static bool UseItem()
     {
@@ -195,8 +216,8 @@ static class Player
         box.Hide();
     }
 
-    /// <summary>Strikes her with the needle every half second, from her side, until she falls.</summary>
-    public static int StrikeUntilDown(float seconds)
+    /// <summary>Strikes her every half second, from her side, until she falls (or Hornet does); without <paramref name="strike"/> only stands there.</summary>
+    public static int StrikeUntilDown(float seconds, bool strike = true)
     {
         int hits = 0, told = 0;
         string was = null;
@@ -206,12 +227,13 @@ static class Player
             var now = her != null ? her.GetComponents<PlayMakerFSM>().FirstOrDefault(f => f.FsmName == "Control")?.ActiveStateName : null;
             if (now != was) Console.WriteLine($"host: her Control machine: {was = now}");
             var health = her != null ? her.GetComponent<HealthManager>() : null;
-            if (health == null || health.hp <= 0) return true;
+            if (health == null || health.hp <= 0 || Game.Hero.cState.dead) return true;
             if (Time.frameCount % 30 == 0)
             {
                 // She is struck from beside her body, close enough for her to strike back.
                 var body = her.transform.Find("Body Damager")?.GetComponent<Collider2D>();
                 Game.Hero.transform.position = (body != null ? body.bounds.center : her.transform.position) + new Vector3(-0.6f, 0f, 0f);
+                if (!strike) return false;
                 // Red tool strikes until one lands; the rest are her needle's, at its last level.
                 var tool = told < 1 ? ScriptableObject.CreateInstance<ToolItem>() : null;
                 if (tool != null) tool.Type = ToolItemType.Red;

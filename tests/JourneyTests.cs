@@ -63,8 +63,9 @@ public class JourneyTests : IClassFixture<Journey>
     }
 
     [Fact]
-    public void The_memory_item_is_listed_and_its_use_goes_into_Memory_Red() =>
-        Saw("memory item: in the inventory's list", "memory item: the pop: her memory now", "entry: into her memory", "host: now in Memory_Red");
+    public void The_memory_item_is_listed_its_use_goes_into_Memory_Red_and_a_death_there_wakes_her_where_she_used_it() =>
+        Saw("memory item: in the inventory's list", "memory item: the pop: her memory now", "entry: into her memory", "host: now in Memory_Red",
+            "entry: Hornet died in her memory: she wakes at Bellhart by Bench", "host: Hornet wakes in Bellhart");
 
     [Fact]
     public void Her_room_is_staged_and_Hornet_wakes_in_it() =>

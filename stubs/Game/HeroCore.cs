@@ -144,7 +144,7 @@ public partial class HeroController : MonoBehaviour
         if (!CanTakeDamage() || damageAmount <= 0) return;
         playerData?.TakeHealth(damageAmount);
         invulnerableUntil = Time.time + INVUL_TIME;
-        cState.recoiling = true;
+        recoilRoutine = StartCoroutine(StartRecoil(damageSide, damageAmount));
         OnTakenDamage?.Invoke();
         if (playerData != null && playerData.health <= 0)
         {

@@ -119,7 +119,6 @@ public class GameManager : MonoBehaviour
         GetRespawnInfo(out string scene, out string marker);
         RespawningHero = true;
         BeginSceneTransition(new SceneLoadInfo { SceneName = scene, EntryGateName = marker });
-        RespawningHero = true;
     }
 
     /// <summary>Writes the save: runs PlayerData.OnBeforeSave, raises GameSaved, reports success.</summary>
