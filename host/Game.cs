@@ -45,12 +45,18 @@ static class Game
         var sp = hero.AddComponent<PlayMakerFSM>();
         sp.FsmName = "Silk Specials";
         sp.AddState("Idle").AddTransition("PARRY", "Parry Stance");
-        sp.AddState("Parry Stance").AddTransition("PARRIED", "Parry Clash");
+        var stance = sp.AddState("Parry Stance");
+        stance.AddAction(new Parrying());
+        stance.AddTransition("PARRIED", "Parry Clash");
+        stance.AddTransition("FINISHED", "Parry End");
         sp.AddState("Parry Clash").AddTransition("FINISHED", "Change Facing?");
         sp.AddState("Change Facing?").AddTransition("FINISHED", "Parry End");
         sp.AddState("Parry Catch").AddTransition("FINISHED", "Parry End");
-        sp.AddState("Parry End").AddTransition("FINISHED", "Idle");
+        var end = sp.AddState("Parry End");
+        end.AddAction(new ParryEnd());
+        end.AddTransition("FINISHED", "Idle");
         sp.FsmVariables.BoolVariables = new[] { new FsmBool("In Challenge Region") };
+        sp.FsmVariables.GameObjectVariables = new[] { new FsmGameObject("HeroBox") { Value = box } };
         sp.SetState("Idle");
 
         // The area title card, whose machine shows the lines its Area Event names.
@@ -132,6 +138,43 @@ static class Game
     }
 }
 
+/// <summary>
+/// Hornet's Cross Stitch stance, as the game runs it: she is parrying for a second, and a live
+/// damager of another's touching her HeroBox in that time is parried (PARRIED); else FINISHED.
+/// </summary>
+sealed class Parrying : FsmStateAction
+{
+    /// <summary>Set when a strike met the stance.</summary>
+    public static bool Met;
+    float left;
+
+    public override void OnEnter()
+    {
+        left = 1f;
+        Game.Hero.cState.parrying = true;
+    }
+
+    public override void OnUpdate()
+    {
+        var box = Game.Hero.GetComponentInChildren<HeroBox>().GetComponent<Collider2D>();
+        foreach (var hurt in UnityEngine.Object.FindObjectsByType<DamageHero>(FindObjectsSortMode.None))
+            if (hurt.isActiveAndEnabled && hurt.GetComponents<Collider2D>().Any(c => c.isActiveAndEnabled && c.IsTouching(box))) { Met = true; Fsm.Event("PARRIED"); return; }
+        if ((left -= Time.deltaTime) <= 0f) Finish();
+    }
+
+    public override void OnExit() => Game.Hero.cState.parrying = false;
+}
+
+/// <summary>The stance's end: Hornet's parry flags down.</summary>
+sealed class ParryEnd : FsmStateAction
+{
+    public override void OnEnter()
+    {
+        Game.Hero.cState.parrying = false;
+        Finish();
+    }
+}
+
 /// <summary>The scripted player.</summary>
 static class Player
 {
@@ -142,6 +185,7 @@ static class Player
         Console.WriteLine("host: -- the fight --");
         PlayerData.instance.health = PlayerData.instance.maxHealth = 1000;   // strong enough to see her through
         Needolin(13f);
+        CrossStitch(20f);
         Console.WriteLine($"host: {StrikeUntilDown(180f)} strikes; Hornet's health {PlayerData.instance.health} of {PlayerData.instance.maxHealth}");
         // Her last words: the player reads each line and moves on.
         string line = null;
@@ -198,6 +242,23 @@ static class Player
         Console.WriteLine($"host: the player challenges at {prompt.name}");
         prompt.Interact();
         return true;
+    }
+
+    /// <summary>Takes Cross Stitch's stance beside her, again and again, until one of her strikes meets it.</summary>
+    public static void CrossStitch(float seconds)
+    {
+        var sp = Game.Hero.GetComponents<PlayMakerFSM>().First(f => f.FsmName == "Silk Specials");
+        string was = null;
+        Game.RunUntil(() =>
+        {
+            if (sp.ActiveStateName != was) Console.WriteLine($"host: Silk Specials: {was = sp.ActiveStateName}");
+            if (was != "Idle") return false;
+            if (Parrying.Met) return true;
+            var body = GameObject.Find("Vespa")?.transform.Find("Body Damager")?.GetComponent<Collider2D>();
+            if (body != null) Game.Hero.transform.position = body.bounds.center + new Vector3(-0.6f, 0f, 0f);
+            sp.SendEvent("PARRY");
+            return false;
+        }, seconds);
     }
 
     /// <summary>Plays the Needolin by her for <paramref name="seconds"/>: the game's box shows what she answers, line by line.</summary>

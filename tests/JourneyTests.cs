@@ -79,8 +79,9 @@ public class JourneyTests : IClassFixture<Journey>
     }
 
     [Fact]
-    public void Her_share_of_a_hit_follows_the_tool_share_and_the_needle_curve_and_enough_hits_stagger_her() =>
-        Saw("a red tool strike of 21 took 10", "a needle strike of 21 took 20", "her Control machine: Stun Knock");
+    public void Her_share_of_a_hit_follows_the_tool_share_and_the_needle_curve_enough_hits_stagger_her_and_she_breaks_Cross_Stitch() =>
+        Saw("a red tool strike of 21 took 10", "a needle strike of 21 took 20", "her Control machine: Stun Knock",
+            "Cross Stitch struck: Bonk", "Silk Specials: Vespa Guard Broken");
 
     [Fact]
     public void The_Needolin_draws_her_lines_in_turn() =>
