@@ -26,6 +26,7 @@ static class BossBody
         var parsed = Curve(curve);
         if (parsed == null)
         {
+            curves.Remove(health);
             Kit.Log.LogWarning($"needle curve \"{curve}\" unreadable: needle hits on {health.gameObject.name} stay whole");
             return;
         }
