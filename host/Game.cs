@@ -261,6 +261,17 @@ static class Player
         }, seconds);
     }
 
+    static string herState;
+
+    /// <summary>Her, with each new state of her Control machine printed.</summary>
+    static GameObject WatchHer()
+    {
+        var her = GameObject.Find("Vespa");
+        var now = her != null ? her.GetComponents<PlayMakerFSM>().FirstOrDefault(f => f.FsmName == "Control")?.ActiveStateName : null;
+        if (now != herState) Console.WriteLine($"host: her Control machine: {herState = now}");
+        return her;
+    }
+
     /// <summary>Plays the Needolin by her for <paramref name="seconds"/>: the game's box shows what she answers, line by line.</summary>
     public static void Needolin(float seconds)
     {
@@ -281,12 +292,9 @@ static class Player
     public static int StrikeUntilDown(float seconds, bool strike = true)
     {
         int hits = 0, told = 0;
-        string was = null;
         Game.RunUntil(() =>
         {
-            var her = GameObject.Find("Vespa");
-            var now = her != null ? her.GetComponents<PlayMakerFSM>().FirstOrDefault(f => f.FsmName == "Control")?.ActiveStateName : null;
-            if (now != was) Console.WriteLine($"host: her Control machine: {was = now}");
+            var her = WatchHer();
             var health = her != null ? her.GetComponent<HealthManager>() : null;
             if (health == null || health.hp <= 0 || Game.Hero.cState.dead) return true;
             if (Time.frameCount % 30 == 0)

@@ -230,6 +230,11 @@ internal static class CrossStitchBreak
                 push *= BonkDecel;
                 left -= Time.deltaTime;
                 if (left <= 0f) sp.SendEvent(BonkEvent);
+            }, Exit = () =>
+            {
+                // The push is over: she stops where it left her.
+                var body = hero.GetComponent<Rigidbody2D>();
+                if (body != null) body.linearVelocity = new Vector2(0f, body.linearVelocity.y);
             } });
             bonk.AddTransition(BonkEvent, end.Name);
         }
