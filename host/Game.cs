@@ -121,6 +121,9 @@ static class Game
         var control = new GameObject("Memory Control");
         var timeline = new GameObject("hive_memory");
         timeline.transform.SetParent(control.transform);
+        var cutscene = timeline.AddComponent<UnityEngine.Playables.PlayableDirector>();   // the memory's own cutscene, 12 s long
+        cutscene.playOnAwake = false;
+        cutscene.playableAsset = new UnityEngine.Playables.PlayableAsset { duration = 12d };
         var lockArea = new GameObject("CameraLockArea_memory_02_hive");
         lockArea.transform.SetParent(timeline.transform);
         lockArea.AddComponent<CameraLockArea>();
