@@ -27,6 +27,14 @@ static class Game
         SceneData.instance = new SceneData();
         Manager = Keep(new GameObject("_GameManager")).AddComponent<GameManager>();
         Manager.SceneTransitionBegan += info => Travel(info.SceneName, info.EntryGateName);
+        // The game's audio: its music mixer with the Normal and Silent mixes, and the battle cue her theme borrows.
+        Manager.AudioManager = Manager.gameObject.AddComponent<AudioManager>();
+        var mixer = new UnityEngine.Audio.AudioMixer("Music");
+        new UnityEngine.Audio.AudioMixerSnapshot(mixer, "Normal");
+        new UnityEngine.Audio.AudioMixerSnapshot(mixer, "Silent");
+        typeof(AudioManager).GetField("musicMixer", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(Manager.AudioManager, mixer);
+        Manager.AudioManager.MusicCueChanged += cue => Console.WriteLine($"host: the music plays {(cue != null ? cue.name : "nothing")}");
+        new MusicCue { name = "Cloak Battle" };
         Keep(new GameObject("CollectableItemManager")).AddComponent<CollectableItemManager>();
         Keep(new GameObject("HeroChargeEffects")).AddComponent<HeroChargeEffects>();
 

@@ -84,8 +84,11 @@ public class JourneyTests : IClassFixture<Journey>
             "Cross Stitch struck: Bonk", "Silk Specials: Vespa Guard Broken");
 
     [Fact]
-    public void The_Needolin_draws_her_lines_in_turn() =>
+    public void Her_music_plays_and_the_Needolin_draws_her_lines_in_turn()
+    {
+        Saw("wiring: her music: Cloak Battle", "host: the music plays Cloak Battle");
         Assert.Matches("draws from her: Cease your weaving!\\n(.*\\n)*.*draws from her: Fight!\\n(.*\\n)*.*draws from her: Do you mock me, Child\\?", j.Log.Replace("\r", ""));
+    }
 
     [Fact]
     public void Her_defeat_is_recorded_as_the_first_clear() =>
