@@ -223,6 +223,7 @@ static class Player
         Console.WriteLine("host: -- the memory item --");
         if (UseItem()) Game.RunUntil(() => SceneManager.GetActiveScene().name == "Memory_Red", 5f);
         Console.WriteLine($"host: now in {SceneManager.GetActiveScene().name}");
+        if (SceneManager.GetActiveScene().name != "Memory_Red") return false;
         Game.RunUntil(() => GameObject.Find("door_wakeInRedMemory Hive")?.GetComponent<PlayMakerFSM>()?.ActiveStateName == "Regain Control", 10f);
         Console.WriteLine("host: Hornet is awake in her memory");
         Console.WriteLine("host: -- the challenge --");

@@ -5,7 +5,8 @@
  * carries BepInPlugin on a GameObject, as BepInEx's chainloader does, runs frames, plays the
  * game and the player's part (Game.cs), destroys it and prints what it did. Further arguments "Section/Key=value" are written into the plug-in's .cfg
  * before it loads, as a player sets them. A plug-in whose hard dependency is not installed is skipped; the
- * FsmUtil stand-in in stubs/ counts as the installed plug-in org.silksong-modding.fsmutil.
+ * FsmUtil stand-in in stubs/ counts as the installed plug-in org.silksong-modding.fsmutil, unless
+ * --without-fsmutil is given.
  */
 using System;
 using System.IO;
@@ -21,7 +22,8 @@ static class Program
 
     static int Main(string[] args)
     {
-        string folder = args.FirstOrDefault(a => !a.Contains('='));
+        bool noFsmUtil = args.Contains("--without-fsmutil");
+        string folder = args.FirstOrDefault(a => !a.Contains('=') && a != "--without-fsmutil");
         string root = folder != null ? Path.GetFullPath(folder) : Path.Combine(Path.GetTempPath(), "vespa-host-" + Guid.NewGuid().ToString("N"));
         Paths.PluginPath = Path.Combine(root, "BepInEx", "plugins");
         Paths.ConfigPath = Path.Combine(root, "BepInEx", "config");
@@ -41,7 +43,7 @@ static class Program
         Assembly assembly = Assembly.LoadFrom(dll);
         Console.WriteLine($"host: loaded {dll}");
 
-        Chainloader.PluginInfos["org.silksong-modding.fsmutil"] = new PluginInfo { Metadata = new BepInPlugin("org.silksong-modding.fsmutil", "FsmUtil", "0.3.0") };
+        if (!noFsmUtil) Chainloader.PluginInfos["org.silksong-modding.fsmutil"] = new PluginInfo { Metadata = new BepInPlugin("org.silksong-modding.fsmutil", "FsmUtil", "0.3.0") };
 
         var types = assembly.GetTypes()
             .Where(t => !t.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null)
