@@ -123,12 +123,14 @@ internal static class TPOut
 
     internal static void Reappears(Kit k, string hop)
     {
-        // With nothing stamped this returns early, so a second call does nothing.
+        // With nothing stamped this returns early, so a second call does nothing. Her teleport
+        // in ends the gone state.
         if (goneFrame < 0)
         {
             return;
         }
         goneFrame = -1;
+        CameIn();
     }
 
     internal static void SetIn(Way w)
