@@ -326,12 +326,64 @@ internal partial class SequenceLab : Move
             return passing;
         }
 
-        /// <summary>A short hop in the air: up by the first argument (default 12), along her facing by the second (default 0).</summary>
-        internal void AirHop(string[] a)
+        /// <summary>
+        /// Her hop, by its words. Unless "inonly" leads them, she launches (where she is with
+        /// "here", else off the floor; "turn" faces her the other way), rises out of sight and
+        /// vanishes (TPOut.WentOut); "out" ends there. Then she comes back in, reading her spot
+        /// (TPOut.Reappears) on the first beat in: "diag,line" along a line past Hornet, "diag" to
+        /// an air spot, else dropping onto a floor spot and landing through the first a[3] of her
+        /// landing drawings. The first beat plays now and the rest follow this beat.
+        /// </summary>
+        internal void AirHop(string[] args)
         {
-            if (k.Body != null)
-                k.Body.gravityScale = Settings.Gravity.Value;
-            k.Mover.Push(k.Facing * Num(a, 1, 0f), Num(a, 0, 12f), 1f, 1f);
+            bool inOnly = args.Length > 0 && args[0] == "inonly";
+            Hop hop = new Hop { lab = this, tr = k.Self.transform, inOnly = inOnly, a = inOnly ? args.Skip(1).ToArray() : args, dIn0 = 8.5f };
+            hop.z = hop.tr.position.z;
+            hop.stand = hop.tr.position;
+            hop.here = hop.a.Contains("here");
+            string how = hop.a.Length > 0 ? hop.a[0] : "";
+            hop.lineDiag = how == "diag" && hop.a.Length > 1 && hop.a[1] == "line";
+            string[] inFrames = { "tele_in0000", "tele_in0001", "tele_in0002" };
+            var seq = new List<Beat>();
+            if (!inOnly)
+            {
+                float side = Mathf.Sign(hop.tr.localScale.x) * (hop.a.Contains("turn") ? -1f : 1f);
+                Vector2 from = hop.here ? hop.stand : new Vector2(hop.stand.x, floorY);
+                string[] outFrames = { "tele_in0002", "tele_in0002", "tele_in0001", "tele_in0001", "tele_in0000" };
+                hop.Launch();
+                seq.Add(hop.PoseAt("jump0001", from, side, 20f * side, false, null));
+                for (int i = 0; i < outFrames.Length; i++)
+                    seq.Add(hop.PoseAt(outFrames[i], from + Vector2.up * (ArcLaunch + 14.4f * i / 5f), side, ArcAimOffAir(outFrames[i], Vector2.up, side), true, null));
+                seq.Add(new Beat { Frames = 2f, Parts = { new Part { Key = "run", Run = hop.Vanish } } });
+            }
+            if (hop.lineDiag)
+            {
+                var line = new LineIn { build = hop, standX = hop.stand.x, dxL = HopAcross(hop.a), dyL = Num(hop.a, 3, 1.9f), swapL = hop.a.Length > 4 && hop.a[4] == "swap", tL = 0.61086524f, inL = inFrames, bkL = 0.5f };
+                for (int j = 0; j < inFrames.Length; j++)
+                    seq.Add(line.ReadThen(new LineInFrame { line = line, j = j }.Make));
+                seq.Add(line.ReadThen(line.Landing));
+            }
+            else if (how != "out")
+            {
+                var strike = new StrikeIn { build = hop, standX = hop.stand.x, inD = inFrames, bkD = 0.5f, dn = Vector2.down, bkIn = Mathf.Pow(0.07058824f, 1f / 7f), landSeq = new[] { ("antic0002", 3), ("antic0001", 3), ("antic0000", 3) } };
+                strike.keep = Mathf.Clamp(Mathf.RoundToInt(Num(hop.a, 3, 3f)), 1, strike.landSeq.Length);
+                if (how == "diag")
+                {
+                    for (int j = 0; j < inFrames.Length; j++)
+                        seq.Add(strike.ReadThen(new StrikeDiagFrame { strike = strike, j = j }.Make));
+                    seq.Add(strike.ReadThen(new StrikeLastFrame { strike = strike, lastDiag = true }.Make));
+                }
+                else
+                {
+                    for (int j = 0; j < 8; j++)
+                        seq.Add(strike.ReadThen(new StrikeDropFrame { strike = strike, j = j }.Make));
+                    for (int jj = 0; jj < strike.keep; jj++)
+                        for (int ff = 0; ff < strike.landSeq[jj].Item2; ff++)
+                            seq.Add(strike.ReadThen(new StrikeLandFrame { strike = strike, jj = jj, ff = ff }.Make));
+                }
+            }
+            seq[0].Parts[0].Run();
+            beats.InsertRange(step + 1, seq.Skip(1));
         }
 
         /// <summary>Rigs the slam laid out frame by frame.</summary>
