@@ -187,7 +187,7 @@ sealed class ParryEnd : FsmStateAction
 }
 
 /// <summary>The scripted player.</summary>
-static class Player
+static partial class Player
 {
     /// <summary>The player's way through her: the item, the wake-up, the challenge, the fight, the way out.</summary>
     public static void Journey()
@@ -279,7 +279,9 @@ static class Player
     static GameObject WatchHer()
     {
         var her = GameObject.Find("Vespa");
-        var now = her != null ? her.GetComponents<PlayMakerFSM>().FirstOrDefault(f => f.FsmName == "Control")?.ActiveStateName : null;
+        var control = her != null ? her.GetComponents<PlayMakerFSM>().FirstOrDefault(f => f.FsmName == "Control") : null;
+        if (control != null) WatchList(control);
+        var now = control?.ActiveStateName;
         if (now != herState) Console.WriteLine($"host: her Control machine: {herState = now}");
         return her;
     }

@@ -366,7 +366,6 @@ internal partial class SequenceLab : Move
             else if (how != "out")
             {
                 var strike = new StrikeIn { build = hop, standX = hop.stand.x, inD = inFrames, bkD = 0.5f, dn = Vector2.down, bkIn = Mathf.Pow(0.07058824f, 1f / 7f), landSeq = new[] { ("antic0002", 3), ("antic0001", 3), ("antic0000", 3) } };
-                strike.keep = Mathf.Clamp(Mathf.RoundToInt(Num(hop.a, 3, 3f)), 1, strike.landSeq.Length);
                 if (how == "diag")
                 {
                     for (int j = 0; j < inFrames.Length; j++)
@@ -375,6 +374,7 @@ internal partial class SequenceLab : Move
                 }
                 else
                 {
+                    strike.keep = Mathf.Clamp(Mathf.RoundToInt(Num(hop.a, 3, 3f)), 1, strike.landSeq.Length);
                     for (int j = 0; j < 8; j++)
                         seq.Add(strike.ReadThen(new StrikeDropFrame { strike = strike, j = j }.Make));
                     for (int jj = 0; jj < strike.keep; jj++)
