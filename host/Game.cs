@@ -13,7 +13,7 @@ using Silksong.FsmUtil;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
-static class Game
+static partial class Game
 {
     public static GameManager Manager;
     public static HeroController Hero;
@@ -65,6 +65,7 @@ static class Game
         end.AddTransition("FINISHED", "Idle");
         sp.FsmVariables.BoolVariables = new[] { new FsmBool("In Challenge Region") };
         sp.FsmVariables.GameObjectVariables = new[] { new FsmGameObject("HeroBox") { Value = box } };
+        Skills(sp);
         sp.SetState("Idle");
 
         // The area title card, whose machine shows the lines its Area Event names.
@@ -187,7 +188,7 @@ sealed class ParryEnd : FsmStateAction
 }
 
 /// <summary>The scripted player.</summary>
-static class Player
+static partial class Player
 {
     /// <summary>The player's way through her: the item, the wake-up, the challenge, the fight, the way out.</summary>
     public static void Journey()
@@ -196,6 +197,7 @@ static class Player
         Console.WriteLine("host: -- the fight --");
         PlayerData.instance.health = PlayerData.instance.maxHealth = 1000;   // strong enough to see her through
         Needolin(13f);
+        Skill(10f);
         CrossStitch(20f);
         Console.WriteLine($"host: {StrikeUntilDown(180f)} strikes; Hornet's health {PlayerData.instance.health} of {PlayerData.instance.maxHealth}");
         // Her last words: the player reads each line and moves on.
@@ -203,6 +205,7 @@ static class Player
         Game.RunUntil(() =>
         {
             var now = DialogueBox.CurrentLine?.Text;
+            TakeTalk();
             if (now != null && now != line) Console.WriteLine($"host: she says: {line = now}");
             if (now != null && Time.frameCount % 60 == 0) DialogueBox.Advance();
             return SceneManager.GetActiveScene().name != "Memory_Red";

@@ -361,6 +361,7 @@ internal static class SkillReactions {
 
     // A step to the spot when one fits; otherwise the deflect, held for the skill's own length.
     private static void Respond(Kit k, Skill s, string late, float? spot) {
+        VespaPlugin.Log.LogInfo("skill reactions: " + s.Name + " answered " + late + ": " + (spot != null ? "Skill Leave to " + spot.Value.ToString("0.00") : riposte != null ? "Skill Deflect" : "nothing (no riposte)"));
         if (spot != null) {
             leaveTo = spot.Value;
             k.Fsm.SendEvent(LeaveEvent);
