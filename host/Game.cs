@@ -13,7 +13,7 @@ using Silksong.FsmUtil;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
-static class Game
+static partial class Game
 {
     public static GameManager Manager;
     public static HeroController Hero;
@@ -37,6 +37,7 @@ static class Game
         new MusicCue { name = "Cloak Battle" };
         Keep(new GameObject("CollectableItemManager")).AddComponent<CollectableItemManager>();
         Keep(new GameObject("HeroChargeEffects")).AddComponent<HeroChargeEffects>();
+        ClashEffects();
 
         var hero = Keep(new GameObject("Hero_Hornet"));
         hero.AddComponent<Rigidbody2D>().gravityScale = 0f;   // the floor holds her: no fall without ground
@@ -187,7 +188,7 @@ sealed class ParryEnd : FsmStateAction
 }
 
 /// <summary>The scripted player.</summary>
-static class Player
+static partial class Player
 {
     /// <summary>The player's way through her: the item, the wake-up, the challenge, the fight, the way out.</summary>
     public static void Journey()
@@ -197,6 +198,7 @@ static class Player
         PlayerData.instance.health = PlayerData.instance.maxHealth = 1000;   // strong enough to see her through
         Needolin(13f);
         CrossStitch(20f);
+        Tools(40f);
         Console.WriteLine($"host: {StrikeUntilDown(180f)} strikes; Hornet's health {PlayerData.instance.health} of {PlayerData.instance.maxHealth}");
         // Her last words: the player reads each line and moves on.
         string line = null;

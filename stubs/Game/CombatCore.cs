@@ -149,6 +149,12 @@ public partial class DamageEnemies : MonoBehaviour
 
     public bool WasParried => parried;
 
+    /// <summary>A responder's collider entering its trigger is hit, unless that collider is spared.</summary>
+    private void OnTriggerEnter2D(Collider2D other)
+    {
+        if (other != null && !IsPrevented(other)) DoDamage(other.GetComponent<IHitResponder>());
+    }
+
     /// <summary>Hits the responder unless it is spared.</summary>
     public bool DoDamage(IHitResponder responder)
     {
