@@ -77,6 +77,7 @@ static partial class Game
         // Her sheet, as the game's bundle would have it loaded.
         Library(Keep(new GameObject("Vespa Boss Anim Holder")), "Vespa Boss Anim", "Flourish", "Idle", "Idle Loop", "Taunt", "Fall Loop",
             "Stun Stagger", "Stun Land", "Stun Fall", "Sting Thunk", "Sting Fly", "Slam", "Sharp Flash");
+        DashDrawings();
     }
 
     static GameObject Keep(GameObject go)

@@ -23,6 +23,19 @@ static partial class Game
         GlobalSettings.Effects.NailClashTinkShake = new CameraShakeTarget();
     }
 
+    /// <summary>
+    /// Her dash's drawings (attack_dash0000 to 0011, blank) on her sheet, which TackSweep reads her
+    /// lunge from; only while the sheet has no drawings of its own (issue 22 gives it all of hers).
+    /// </summary>
+    static void DashDrawings()
+    {
+        var sheet = Resources.FindObjectsOfTypeAll<tk2dSpriteAnimation>().First(l => l.name == "Vespa Boss Anim");
+        if (sheet.clips.Any(c => c.frames.Any(f => f.spriteCollection != null))) return;
+        var drawings = sheet.gameObject.AddComponent<tk2dSpriteCollectionData>();
+        drawings.spriteDefinitions = Enumerable.Range(0, 12).Select(i => new tk2dSpriteDefinition { name = $"attack_dash{i:0000}" }).ToArray();
+        foreach (var frame in sheet.clips.SelectMany(c => c.frames)) frame.spriteCollection = drawings;
+    }
+
     static GameObject Prefab(string name)
     {
         var go = Keep(new GameObject(name));
