@@ -44,34 +44,6 @@ static partial class Game
     }
 }
 
-/// <summary>Ends its state after some seconds.</summary>
-sealed class Wait : FsmStateAction
-{
-    readonly float seconds;
-    float left;
-    public Wait(float seconds) => this.seconds = seconds;
-    public override void OnEnter() => left = seconds;
-    public override void OnUpdate() { if ((left -= Time.deltaTime) <= 0f) Finish(); }
-}
-
-/// <summary>Sets the object's body moving at a velocity.</summary>
-sealed class Fling : FsmStateAction
-{
-    readonly Vector2 velocity;
-    public Fling(float x, float y) => velocity = new Vector2(x, y);
-    public override void OnEnter()
-    {
-        Owner.GetComponent<Rigidbody2D>().linearVelocity = velocity;
-        Finish();
-    }
-}
-
-/// <summary>Switches the tool off: spent, broken or recycled.</summary>
-sealed class Gone : FsmStateAction
-{
-    public override void OnEnter() => Owner.SetActive(false);
-}
-
 static partial class Player
 {
     /// <summary>Throws a pin, then a bomb at her lit blade and lays tacks ahead of her dash, until each has met her or <paramref name="seconds"/> pass.</summary>
@@ -151,6 +123,34 @@ static partial class Player
             }
             return pinMet && bombMet && (given || swept && tacks.Any(Lying));
         }, seconds);
+    }
+
+    /// <summary>Ends its state after some seconds.</summary>
+    sealed class Wait : FsmStateAction
+    {
+        readonly float seconds;
+        float left;
+        public Wait(float seconds) => this.seconds = seconds;
+        public override void OnEnter() => left = seconds;
+        public override void OnUpdate() { if ((left -= Time.deltaTime) <= 0f) Finish(); }
+    }
+
+    /// <summary>Sets the object's body moving at a velocity.</summary>
+    sealed class Fling : FsmStateAction
+    {
+        readonly Vector2 velocity;
+        public Fling(float x, float y) => velocity = new Vector2(x, y);
+        public override void OnEnter()
+        {
+            Owner.GetComponent<Rigidbody2D>().linearVelocity = velocity;
+            Finish();
+        }
+    }
+
+    /// <summary>Switches the tool off: spent, broken or recycled.</summary>
+    sealed class Gone : FsmStateAction
+    {
+        public override void OnEnter() => Owner.SetActive(false);
     }
 
     /// <summary>Hornet stands ahead of the lit blade, on the side it reaches out to, to throw at it.</summary>
