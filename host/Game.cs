@@ -37,6 +37,7 @@ static partial class Game
         new MusicCue { name = "Cloak Battle" };
         Keep(new GameObject("CollectableItemManager")).AddComponent<CollectableItemManager>();
         Keep(new GameObject("HeroChargeEffects")).AddComponent<HeroChargeEffects>();
+        ClashEffects();
 
         var hero = Keep(new GameObject("Hero_Hornet"));
         hero.AddComponent<Rigidbody2D>().gravityScale = 0f;   // the floor holds her: no fall without ground
@@ -77,6 +78,7 @@ static partial class Game
         // Her sheet, as the game's bundle would have it loaded.
         Library(Keep(new GameObject("Vespa Boss Anim Holder")), "Vespa Boss Anim", "Flourish", "Idle", "Idle Loop", "Taunt", "Fall Loop",
             "Stun Stagger", "Stun Land", "Stun Fall", "Sting Thunk", "Sting Fly", "Slam", "Sharp Flash");
+        DashDrawings();
     }
 
     static GameObject Keep(GameObject go)
@@ -199,6 +201,7 @@ static partial class Player
         Needolin(13f);
         Skill(10f);
         CrossStitch(20f);
+        Tools(40f);
         Console.WriteLine($"host: {StrikeUntilDown(180f)} strikes; Hornet's health {PlayerData.instance.health} of {PlayerData.instance.maxHealth}");
         // Her last words: the player reads each line and moves on.
         string line = null;
