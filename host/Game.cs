@@ -13,7 +13,7 @@ using Silksong.FsmUtil;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
-static class Game
+static partial class Game
 {
     public static GameManager Manager;
     public static HeroController Hero;
@@ -37,6 +37,7 @@ static class Game
         new MusicCue { name = "Cloak Battle" };
         Keep(new GameObject("CollectableItemManager")).AddComponent<CollectableItemManager>();
         Keep(new GameObject("HeroChargeEffects")).AddComponent<HeroChargeEffects>();
+        MakeHud();
 
         var hero = Keep(new GameObject("Hero_Hornet"));
         hero.AddComponent<Rigidbody2D>().gravityScale = 0f;   // the floor holds her: no fall without ground
@@ -135,6 +136,7 @@ static class Game
         var lockArea = new GameObject("CameraLockArea_memory_02_hive");
         lockArea.transform.SetParent(timeline.transform);
         lockArea.AddComponent<CameraLockArea>();
+        LayTerrain();
     }
 
     /// <summary>Frames run until <paramref name="done"/> holds or <paramref name="seconds"/> of game time pass.</summary>
@@ -194,7 +196,7 @@ static class Player
     {
         if (!Visit()) return;
         Console.WriteLine("host: -- the fight --");
-        PlayerData.instance.health = PlayerData.instance.maxHealth = 1000;   // strong enough to see her through
+        PlayerData.instance.health = PlayerData.instance.maxHealth = 100;   // strong enough to see her through, one HUD orb a mask
         Needolin(13f);
         CrossStitch(20f);
         Console.WriteLine($"host: {StrikeUntilDown(180f)} strikes; Hornet's health {PlayerData.instance.health} of {PlayerData.instance.maxHealth}");

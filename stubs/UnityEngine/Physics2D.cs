@@ -1,8 +1,9 @@
 // Stand-in for UnityEngine's 2D physics: Rigidbody2D, Collider2D (box and polygon), Physics2D's
 // queries, ContactFilter2D, RaycastHit2D, Collision2D/ContactPoint2D, LayerMask, and the 3D
 // Physics.gravity. No physics engine: a body integrates its velocity and gravity on each fixed
-// step, without collisions; the queries test the outlines of the live colliders (enabled, on
-// an active object) as they stand, read from their transforms at the time of the call.
+// step, without pushing apart what meets (the meeting is only told, as trigger and collision
+// messages); the queries test the outlines of the live colliders (enabled, on an active object)
+// as they stand, read from their transforms at the time of the call.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -360,9 +361,10 @@ namespace UnityEngine
         static HashSet<(Collider2D, Collider2D)> touching = new HashSet<(Collider2D, Collider2D)>();
 
         /// <summary>
-        /// The trigger messages of this step: each pair of live colliders that touch, one of them a
-        /// trigger and one with a body, not ignored, gets OnTriggerEnter2D on its first step,
-        /// OnTriggerStay2D on the next ones and OnTriggerExit2D when they part; each side is told of the other.
+        /// The trigger and collision messages of this step: each pair of live colliders that touch,
+        /// not ignored, gets ...Enter2D on its first step, ...Stay2D on the next ones and ...Exit2D
+        /// when they part; each side is told of the other. A pair with a trigger and a body is told
+        /// OnTrigger...; two solid colliders of different bodies, one of them dynamic, OnCollision...
         /// </summary>
         static void Triggers()
         {
@@ -373,20 +375,32 @@ namespace UnityEngine
                 for (int j = i + 1; j < live.Count; j++)
                 {
                     Collider2D a = live[i], b = live[j];
-                    if (a.gameObject == b.gameObject || !(a.isTrigger || b.isTrigger) || ignored.Contains((a, b))) continue;
-                    if (a.attachedRigidbody == null && b.attachedRigidbody == null) continue;
+                    if (a.gameObject == b.gameObject || ignored.Contains((a, b))) continue;
+                    if (a.isTrigger || b.isTrigger ? a.attachedRigidbody == null && b.attachedRigidbody == null
+                        : a.attachedRigidbody == b.attachedRigidbody || !Dynamic(a) && !Dynamic(b)) continue;
                     if (a.IsTouching(b)) now.Add((a, b));
                 }
-            foreach (var (a, b) in now) Tell(a, b, touching.Contains((a, b)) ? "OnTriggerStay2D" : "OnTriggerEnter2D");
-            foreach (var (a, b) in touching) if (!now.Contains((a, b)) && a.Live && b.Live) Tell(a, b, "OnTriggerExit2D");
+            foreach (var (a, b) in now) Tell(a, b, touching.Contains((a, b)) ? "Stay2D" : "Enter2D");
+            foreach (var (a, b) in touching) if (!now.Contains((a, b)) && a.Live && b.Live) Tell(a, b, "Exit2D");
             touching = now;
         }
 
+        static bool Dynamic(Collider2D c) => c.attachedRigidbody is { simulated: true, bodyType: RigidbodyType2D.Dynamic };
+
         static void Tell(Collider2D a, Collider2D b, string message)
         {
-            a.gameObject.SendMessage(message, b);
-            if (b.Live && a.Live) b.gameObject.SendMessage(message, a);
+            bool trigger = a.isTrigger || b.isTrigger;
+            message = (trigger ? "OnTrigger" : "OnCollision") + message;
+            a.gameObject.SendMessage(message, trigger ? b : Met(a, b));
+            if (b.Live && a.Live) b.gameObject.SendMessage(message, trigger ? a : Met(b, a));
         }
+
+        /// <summary>What <paramref name="own"/> is told of meeting <paramref name="other"/>: one contact, on the other's outline nearest its middle.</summary>
+        static Collision2D Met(Collider2D own, Collider2D other) => new Collision2D
+        {
+            collider = other, otherCollider = own,
+            contacts = new[] { new ContactPoint2D { point = other.ClosestPoint(own.bounds.center), collider = other, otherCollider = own } },
+        };
 
         /// <summary>The engine copies moved transforms into the physics world here; these colliders read their transforms at each query, so there is nothing to copy.</summary>
         public static void SyncTransforms() { }
