@@ -38,6 +38,7 @@ static partial class Game
         Keep(new GameObject("CollectableItemManager")).AddComponent<CollectableItemManager>();
         Keep(new GameObject("HeroChargeEffects")).AddComponent<HeroChargeEffects>();
         ClashEffects();
+        MakeHud();
 
         var hero = Keep(new GameObject("Hero_Hornet"));
         hero.AddComponent<Rigidbody2D>().gravityScale = 0f;   // the floor holds her: no fall without ground
@@ -138,6 +139,7 @@ static partial class Game
         var lockArea = new GameObject("CameraLockArea_memory_02_hive");
         lockArea.transform.SetParent(timeline.transform);
         lockArea.AddComponent<CameraLockArea>();
+        LayTerrain();
     }
 
     /// <summary>Frames run until <paramref name="done"/> holds or <paramref name="seconds"/> of game time pass.</summary>
@@ -197,7 +199,7 @@ static partial class Player
     {
         if (!Visit()) return;
         Console.WriteLine("host: -- the fight --");
-        PlayerData.instance.health = PlayerData.instance.maxHealth = 1000;   // strong enough to see her through
+        PlayerData.instance.health = PlayerData.instance.maxHealth = 100;   // strong enough to see her through, one HUD orb a mask
         Needolin(13f);
         Skill(10f);
         CrossStitch(20f);
