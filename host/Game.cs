@@ -37,6 +37,7 @@ static class Game
         new MusicCue { name = "Cloak Battle" };
         Keep(new GameObject("CollectableItemManager")).AddComponent<CollectableItemManager>();
         Keep(new GameObject("HeroChargeEffects")).AddComponent<HeroChargeEffects>();
+        Keep(new GameObject("Verdict Watch")).AddComponent<VerdictWatch>();
 
         var hero = Keep(new GameObject("Hero_Hornet"));
         hero.AddComponent<Rigidbody2D>().gravityScale = 0f;   // the floor holds her: no fall without ground
@@ -74,8 +75,8 @@ static class Game
         card.SetActive(false);
 
         // Her sheet, as the game's bundle would have it loaded.
-        Library(Keep(new GameObject("Vespa Boss Anim Holder")), "Vespa Boss Anim", "Flourish", "Idle", "Idle Loop", "Taunt", "Fall Loop",
-            "Stun Stagger", "Stun Land", "Stun Fall", "Sting Thunk", "Sting Fly", "Slam", "Sharp Flash");
+        Sheet.Wear(Library(Keep(new GameObject("Vespa Boss Anim Holder")), "Vespa Boss Anim", "Flourish", "Idle", "Idle Loop", "Taunt", "Fall Loop",
+            "Stun Stagger", "Stun Land", "Stun Fall", "Sting Thunk", "Sting Fly", "Slam", "Sharp Flash"));
     }
 
     static GameObject Keep(GameObject go)
@@ -181,7 +182,7 @@ sealed class ParryEnd : FsmStateAction
 {
     public override void OnEnter()
     {
-        Game.Hero.cState.parrying = false;
+        Game.Hero.cState.parrying = Game.Hero.cState.parryAttack = false;
         Finish();
     }
 }
