@@ -39,6 +39,7 @@ static partial class Game
         Keep(new GameObject("HeroChargeEffects")).AddComponent<HeroChargeEffects>();
         ClashEffects();
         MakeHud();
+        Keep(new GameObject("Verdict Watch")).AddComponent<VerdictWatch>();
 
         var hero = Keep(new GameObject("Hero_Hornet"));
         hero.AddComponent<Rigidbody2D>().gravityScale = 0f;   // the floor holds her: no fall without ground
@@ -77,9 +78,8 @@ static partial class Game
         card.SetActive(false);
 
         // Her sheet, as the game's bundle would have it loaded.
-        Library(Keep(new GameObject("Vespa Boss Anim Holder")), "Vespa Boss Anim", "Flourish", "Idle", "Idle Loop", "Taunt", "Fall Loop",
-            "Stun Stagger", "Stun Land", "Stun Fall", "Sting Thunk", "Sting Fly", "Slam", "Sharp Flash");
-        DashDrawings();
+        Sheet.Wear(Library(Keep(new GameObject("Vespa Boss Anim Holder")), "Vespa Boss Anim", "Flourish", "Idle", "Idle Loop", "Taunt", "Fall Loop",
+            "Stun Stagger", "Stun Land", "Stun Fall", "Sting Thunk", "Sting Fly", "Slam", "Sharp Flash"));
     }
 
     static GameObject Keep(GameObject go)
@@ -186,7 +186,7 @@ sealed class ParryEnd : FsmStateAction
 {
     public override void OnEnter()
     {
-        Game.Hero.cState.parrying = false;
+        Game.Hero.cState.parrying = Game.Hero.cState.parryAttack = false;
         Finish();
     }
 }
