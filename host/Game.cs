@@ -321,9 +321,11 @@ static partial class Player
             if (health == null || health.hp <= 0 || Game.Hero.cState.dead) return true;
             if (Time.frameCount % 30 == 0)
             {
-                // She is struck from beside her body, close enough for her to strike back.
+                // She is struck from just before her body, at its height, close enough for her to strike back;
+                // one who only stands there stands in her body.
                 var body = her.transform.Find("Body Damager")?.GetComponent<Collider2D>();
-                Game.Hero.transform.position = (body != null ? body.bounds.center : her.transform.position) + new Vector3(-0.6f, 0f, 0f);
+                var at = body != null ? body.bounds.center : her.transform.position;
+                Game.Hero.transform.position = strike && body != null ? new Vector3(body.bounds.min.x - 0.5f, at.y, 0f) : at + new Vector3(-0.6f, 0f, 0f);
                 if (!strike) return false;
                 // Red tool strikes until one lands; the rest are her needle's, at its last level.
                 var tool = told < 1 ? ScriptableObject.CreateInstance<ToolItem>() : null;

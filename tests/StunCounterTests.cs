@@ -11,7 +11,7 @@ namespace Vespa.Tests;
 public class StunCounterTests
 {
     [Fact]
-    public void Stuns_at_the_limit_start_again_and_any_hit_stuns_while_asked()
+    public void Stuns_at_the_limit_start_again_any_hit_stuns_while_asked_and_a_killing_hit_never()
     {
         new Harmony("tests.stun").PatchAll(typeof(StunCounter));
         var body = new GameObject("Stun Dummy");
@@ -38,7 +38,14 @@ public class StunCounterTests
         Assert.Equal("Idle", fsm.ActiveStateName);
 
         StunCounter.AnyHitStuns = () => true;
-        try { Hit(); } finally { StunCounter.AnyHitStuns = () => false; }
-        Assert.Equal("Stunned", fsm.ActiveStateName);
+        try
+        {
+            Hit();
+            Assert.Equal("Stunned", fsm.ActiveStateName);
+            fsm.SendEvent("GO");
+            health.hp = 1; Hit();                   // the killing hit: her death, no stun
+            Assert.Equal("Idle", fsm.ActiveStateName);
+        }
+        finally { StunCounter.AnyHitStuns = () => false; }
     }
 }

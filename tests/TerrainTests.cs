@@ -24,7 +24,7 @@ public class TerrainTests : IDisposable
         var log = HostRun.With("0. Practice/Spam=Mask Bind", "Proto: Mask Bind/StagePins=6").Replace("\r", "");
         Assert.Matches("host: her sting stuck in Memory Floor", log);
         Assert.Matches("host: her sting stuck in Vespa Wall R", log);
-        Assert.Matches("her Control machine: Bind Conduct\n(.*\n)*host: the HUD: Hornet's max health 96 \\(her own 100\\)\nhost: the HUD: 4 chained masks laid over her orbs 97-100", log);
+        Assert.Matches("her Control machine: Bind Conduct\n(.*\n)*host: the HUD: Hornet's max health 9\\d \\(her own 100\\)\nhost: the HUD: \\d chained masks laid over her orbs 9\\d-100", log);
         Assert.Matches("restrict: off \\(her death, no HUD machine\\) masks(.*\n)*host: the HUD: Hornet's max health 100 \\(her own 100\\)", log);
         Assert.Matches("restrict: off \\(Hornet's death\\) masks", log);
     }

@@ -79,8 +79,9 @@ namespace Vespa.Boss.Moves
                 waitNear = -1;
                 woundBox = null;
                 // A beat carrying its own lunge part clears lungeOn first; the lunge part then
-                // sets it again along with a fresh push.
-                if (lungeOn && b.Parts.Any(x => x.Key == "lunge")) lungeOn = false;
+                // sets it again along with a fresh push. A beat that takes over her motion (push,
+                // brake, carry, flip ...) ends the lunge, so its wall cut cannot fire again.
+                if (lungeOn && b.Parts.Any(x => x.Key == "lunge" || EndsLunge(x))) lungeOn = false;
                 // asked stays NaN unless a rot part sets it. turned records that a turn or aim
                 // part already set her angle, and in that case the rot value is dropped after the
                 // loop.

@@ -2,7 +2,7 @@
  * Counts the hits an object takes and staggers it at a limit: Track names the object, the limit
  * and whether stuns are on (both read at each hit), and the machine and event to send. When the
  * count reaches the limit the event goes to that machine and the count starts again. AnyHitStuns,
- * while it returns true, makes every hit a stun. Patched by PatchAll(typeof(StunCounter)).
+ * while it returns true, makes every hit a stun. A killing hit stuns nothing. Patched by PatchAll(typeof(StunCounter)).
  */
 using System;
 using System.Collections.Generic;
@@ -35,7 +35,8 @@ static class StunCounter
     [HarmonyPatch(typeof(HealthManager), "Hit")]
     static void Struck(HealthManager __instance, HitInstance __0)
     {
-        if (__instance == null || !Kit.Enabled() || __0.DamageDealt <= 0) return;
+        // A hit that left it without health is its death, not a stagger.
+        if (__instance == null || !Kit.Enabled() || __0.DamageDealt <= 0 || __instance.hp <= 0) return;
         if (!tracked.TryGetValue(__instance.gameObject.name, out var t)) return;
         if (t.On != null && !t.On())
         {
