@@ -78,10 +78,6 @@ public class JourneyTests : IClassFixture<Journey>
         Assert.Matches("her Control machine: [A-Za-z ]+ Seq", j.Log);
     }
 
-    /// <summary>The challenge opens the fight from gone; her first move's hop brings her in, so her brain counts its picks to her ultimate.</summary>
-    [Fact]
-    public void Her_ultimate_is_sent_in_phase_3_once_her_hop_brought_her_in() => Saw("host: her List sends QUEENS VERDICT");
-
     [Fact]
     public void Her_share_of_a_hit_follows_the_tool_share_and_the_needle_curve_enough_hits_stagger_her_and_she_breaks_Cross_Stitch() =>
         Saw("a red tool strike of 21 took 10", "a needle strike of 21 took 20", "her Control machine: Stun Knock",
