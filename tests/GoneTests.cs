@@ -10,4 +10,11 @@ public class GoneTests
     {
         Assert.Contains("host: her List sends QUEENS VERDICT", HostRun.With());
     }
+
+    /// <summary>Her ultimate open from phase 1, the phase she starts in: due with no phase to cross into.</summary>
+    [Fact]
+    public void Her_ultimate_from_phase_1_is_sent_with_no_phase_to_cross()
+    {
+        Assert.Contains("host: her List sends QUEENS VERDICT", HostRun.With("6. Phase marks/UltimateFrom=1"));
+    }
 }

@@ -429,7 +429,7 @@ static class BrainList
         rests = 0;
         dropped.Clear();
         phase = 1;
-        ultAt = 0;
+        ultAt = phasesOn.Value && ultFrom.Value <= 1 ? (ultOpens.Value ? 1 : UltGap()) : 0;
         willParry = evadeTurn = rested = restAnswer = false;
         openingIn = runsWaived = noneLast = goOn = false;
         ended = "";
@@ -616,7 +616,7 @@ static class BrainList
                 }
                 // No room to evade: with enough room behind, or no teleport, she cuts to a
                 // decision instead.
-                if (room >= corneredPickFrom.Value || tele == null)
+                if (room >= corneredPickFrom.Value || !Usable(tele))
                 {
                     k.Fsm.SendEvent(Cut);
                     return;
@@ -1353,9 +1353,9 @@ static class BrainList
             runsWaived = true;
         }
         // A planned way from AfterIn comes first, then the row routed for while gone, if not
-        // dropped; otherwise the roll.
+        // dropped or switched off; otherwise the roll.
         PickRow set = inWay != null ? inWay.Row
-            : TPOut.Gone && TPOut.Next != null ? Picks.FirstOrDefault(r => r.Move == TPOut.Next && !dropped.Contains(r.Move))
+            : TPOut.Gone && TPOut.Next != null ? Picks.FirstOrDefault(r => r.Move == TPOut.Next && !dropped.Contains(r.Move) && Usable(Find(r.Move)))
             : null;
         PickRow chosen = set ?? Roll(k, out _);
         if (chosen == null)
@@ -1435,7 +1435,7 @@ static class BrainList
                 ways.Add((f, step, "one step in first (to about " + (stepNear == stepFar ? string.Format("{0:0.0}", stepNear) : string.Format("{0:0.0}-{1:0.0}", stepNear, stepFar)) + " u)"));
             }
             // The hop is tried only for a form nothing else reached.
-            if (ways.Count != before || f.HopSpot == null || tele == null) continue;
+            if (ways.Count != before || f.HopSpot == null || !Usable(tele)) continue;
             float? spot = f.HopSpot(k, x, hx);
             if (!spot.HasValue) continue;
             float hop = spot.Value;
