@@ -408,9 +408,9 @@ internal static class CrossStitchBreak
         // scale below. Example: along (1, 0) with Vespa straight above gives a cross of 1, so it
         // is not reversed and degrees is -65.5, wrapped to 294.5 below.
         var degrees = Mathf.Atan2(along.y, along.x) * Mathf.Rad2Deg - (reversed ? 114.5f : SliverAngle);
-        // Example continued: cross is (0, 1), so the spark sits 0.055 below the hit point; when
+        // Example continued: cross is (0, 1), so the spark sits 0.055 above the hit point; when
         // reversed, the shift goes the other way along cross.
-        var a = spot - cross * (reversed ? -SliverLeft : SliverLeft);                                 // nudged off the blade's face, the sign picked above
+        var a = spot + cross * (reversed ? -SliverLeft : SliverLeft);                                 // nudged off the blade's face, the sign picked above
         var go = Object.Instantiate(prefab, new Vector3(a.x, a.y, h.z), Quaternion.identity);
         var spin = go.GetComponent<RandomRotation>();
         // RandomRotation is switched off so it does not replace the chosen turn.
