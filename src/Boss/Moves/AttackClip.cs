@@ -206,7 +206,7 @@ internal sealed class AttackClip
             if (f < 0 || f >= c.Frames) continue;
             // A null id is tested as "" here.
             if (c.PreviewIds.Contains((string)o[1] ?? "")) continue;
-            FxRow row = new FxRow { Id = (string)o[1], Drawing = (string)o[2] ?? "",
+            FxRow row = new FxRow { Id = (string)o[1] ?? "", Drawing = (string)o[2] ?? "",
                 X = (float)o[3], Y = (float)o[4], Rot = (float)o[5],
                 Sx = (float)o[6], Sy = (float)o[7], Alpha = (float)o[8] };
             c.Fx[f].Add(row);
