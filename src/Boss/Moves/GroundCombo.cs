@@ -435,7 +435,7 @@ internal sealed class GroundCombo : Move
                 // t = 0.05, 3.001 floors to 3, giving first + 3.
                 int to = first + Mathf.FloorToInt(t * 60f + 0.001f);
                 // last may already belong to the clip chosen at the fork.
-                if (to > last)
+                if (f >= last)
                 {
                     End();
                     k.Fsm.SendEvent("FINISHED");
