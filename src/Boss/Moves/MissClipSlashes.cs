@@ -478,7 +478,7 @@ internal sealed class MissClipSlashes
                           x = herB + s * (c.CrossStitchX - clipB) + ExtraSpots[i].side * (face >= 0 ? 1f : -1f);
                     float v = CrossStitchCopy.Slide(x, face, k.Left, k.Right);
                     var extra = CrossStitchCopy.Spawn(k,
-                        new Vector2(x + v, c.CrossStitchY + ExtraSpots[i].up),
+                        new Vector2(x + v, UserY(false) + ExtraSpots[i].up),
                         face, stitchZ, string.Format("miss clip, copy {0}", i + 2), f);
                     if (extra != null) { extra.Quieter(0.5f); Extras.Add(extra); }
                 }
