@@ -1450,7 +1450,9 @@ namespace Vespa.Boss.Moves
                 tex.wrapMode = TextureWrapMode.Clamp;
                 tex.SetPixels32(data);
                 tex.Apply();
-                return Sprite.Create(tex, new Rect(0, 0, tr.width, tr.height), pivot, cell.pixelsPerUnit);
+                var sprite = Sprite.Create(tex, new Rect(0, 0, tr.width, tr.height), pivot, cell.pixelsPerUnit);
+                sprite.name = name;
+                return sprite;
             }
         }
 
