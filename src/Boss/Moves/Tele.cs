@@ -369,6 +369,7 @@ internal sealed class Tele : Move
             // she stays where she stood.
             if (!clipRun)
             {
+                cutPlanned = false;
                 if (hopSkipped)
                 {
                     b = a;
