@@ -308,7 +308,8 @@ internal static class Pin
             { hero.AddLockStates((HeroLockStates)(-1)); Leak("lock"); }
             if (anim != null && clip.Length > 0)
             {
-                if (anim.CurrentClip == null || anim.CurrentClip.name != clip) Show();  // re-assert (skip if already the pose)
+                string want = (hero.AnimCtrl != null && hero.AnimCtrl.GetClip(clip) != null) ? clip : "Prostrate";
+                if (anim.CurrentClip == null || anim.CurrentClip.name != want) Show();  // re-assert (skip if already the pose)
             }
             // Re-assert the point in update (after other transform writes this frame),
             // so the hero genuinely rides on the point.
