@@ -172,6 +172,7 @@ internal static class Restrict
         // The cap is cleared before anything else, so the HUD events and the CurrentMaxHealth
         // value in the log see the true maximum.
         cap = 0;
+        HudAppearing = false;
         PlayerData pd = PlayerData.instance;
         HeroController hero = HeroController.instance;
         if (hero != null)
