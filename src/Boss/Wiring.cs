@@ -272,7 +272,7 @@ namespace Vespa.Boss
                 if (boxFirstAsk) nextLine = 0;
                 int i = nextLine;
                 __result = new TeamCherry.Localization.LocalisedString(Sheet, NeedolinLines[i].Key);
-                if (!boxFirstAsk) nextLine = i + 1 < NeedolinLines.Length ? i + 1 : 0;
+                nextLine = i + 1 < NeedolinLines.Length ? i + 1 : 0;
                 return false;
             }
         }
