@@ -723,7 +723,7 @@ internal sealed class Spray : MonoBehaviour
         var t1 = age - gatherAt;
         for (var i = 0; i < n; i++)
         {
-            var pos = held[i].position;
+            var pos = local ? system.transform.TransformPoint(held[i].position) : held[i].position;
             var k = 0; var best = float.MaxValue;
             // Nearest waypoint by squared distance in x and y; on a tie the earlier one wins.
             for (var j = 0; j < knots.Length; j++)
@@ -741,7 +741,8 @@ internal sealed class Spray : MonoBehaviour
                 var goal = (Vector2)knots[k] + off / mag * knotRadius;
                 // The goal is the point on the waypoint's circle in line with the particle; a
                 // particle already inside the circle is not moved.
-                held[i].position = Vector3.Lerp(pos, new Vector3(goal.x, goal.y, pos.z), strength);
+                var moved = Vector3.Lerp(pos, new Vector3(goal.x, goal.y, pos.z), strength);
+                held[i].position = local ? system.transform.InverseTransformPoint(moved) : moved;
             }
             // Velocity is cut by 15 percent a tick, so particles stop drifting away from their
             // waypoint.
