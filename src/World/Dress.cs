@@ -313,7 +313,7 @@ internal static class Dress
         // added as if measured on the fighters' plane, multiplied up to the new depth, and scale
         // enlarges on top of k.
         float k = (z + CameraDepth) / (p.Z + CameraDepth);
-        return new P(p.Sprite, SeenFromX + (p.X - SeenFromX) * k, SeenFromY + (p.Y - SeenFromY) * k + raise * (z + CameraDepth) / CameraDepth,
+        return new P(p.Sprite, SeenFromX + (p.X - SeenFromX) * k, Settings.CameraY.Value + (p.Y - Settings.CameraY.Value) * k + raise * (z + CameraDepth) / CameraDepth,
             z, p.Sx * k * scale, p.Sy * k * scale, p.Rot, grey, alpha);
     }
 
