@@ -328,22 +328,22 @@ internal partial class SequenceLab : Move
 
     private sealed class HoldPhysics
     {
-        public float hg;
-        public float hbx;
-        public float hby;
+        public float gravity;
+        public float brakeX;
+        public float brakeY;
         public Runner lab;
 
         /// <summary>
-        /// When hg is positive, gravity is that multiple of the configured gravity. Otherwise
+        /// When gravity is positive, her gravity is that multiple of the configured gravity. Otherwise
         /// gravity is zero. The brake is applied in both cases.
         /// </summary>
         internal void Run()
         {
             if (lab.k.Body != null)
             {
-                lab.k.Body.gravityScale = hg > 0f ? Settings.Gravity.Value * hg : 0f;
+                lab.k.Body.gravityScale = gravity > 0f ? Settings.Gravity.Value * gravity : 0f;
             }
-            lab.k.Mover.Brake(hbx, hby);
+            lab.k.Mover.Brake(brakeX, brakeY);
         }
     }
 
@@ -373,8 +373,8 @@ internal partial class SequenceLab : Move
     }
 
     /// <summary>
-    /// Stores one lay's drawing and actions. Run lays the drawing, calls bmx, and only then plays
-    /// the whoosh.
+    /// Stores one lay's drawing and actions. Run lays the drawing, stops her motion, and only
+    /// then plays the whoosh.
     /// </summary>
     private sealed class LayStep
     {
@@ -383,47 +383,47 @@ internal partial class SequenceLab : Move
         public System.Action hold;
         public System.Action lay;
         public System.Action whoosh;
-        public lz scope;
+        public LayScope scope;
 
         internal void ShowDrawing()
         {
             // The index is looked up in the drawings list at the moment the drawing is shown.
-            scope.bpr.k.Hold("Seq Frames", System.Array.IndexOf(scope.bpr.drawings, drawing));
+            scope.runner.k.Hold("Seq Frames", System.Array.IndexOf(scope.runner.drawings, drawing));
         }
 
         internal void Run()
         {
             lay();
-            scope.bpr.KillMotion();
+            scope.runner.KillMotion();
             whoosh();
         }
     }
 
     private sealed class LayFrom
     {
-        public Vector2 laFrom;
+        public Vector2 point;
         public LayStep step;
     }
 
     private sealed class SubLay
     {
-        public string sd;
-        public System.Action shold;
-        public Vector2 sat;
+        public string drawing;
+        public System.Action hold;
+        public Vector2 at;
         public bool first;
         public LayFrom from;
 
         internal void ShowDrawing()
         {
-            from.step.scope.bpr.k.Hold("Seq Frames", System.Array.IndexOf(from.step.scope.bpr.drawings, sd));
+            from.step.scope.runner.k.Hold("Seq Frames", System.Array.IndexOf(from.step.scope.runner.drawings, drawing));
         }
 
         internal void Run()
         {
-            lz scope = from.step.scope;
-            // Lays sd from laFrom toward the scope's B.
-            TeleportLab.Lay(scope.bpr.k, scope.bpr.baseScale, sd, false, shold, sat, from.laFrom, scope.B, false, false, true);
-            scope.bpr.KillMotion();
+            LayScope scope = from.step.scope;
+            // Lays drawing from point toward the scope's B.
+            TeleportLab.Lay(scope.runner.k, scope.runner.baseScale, drawing, false, hold, at, from.point, scope.B, false, false, true);
+            scope.runner.KillMotion();
             // Only the first sub-lay plays the whoosh, so a chain of sub-lays sounds once, at B.
             if (!first)
             {
@@ -446,19 +446,19 @@ internal partial class SequenceLab : Move
         internal void Run()
         {
             // Centres the lay halfway between tail and cb and stretches it from tail to cb.
-            TeleportLab.Lay(step.scope.bpr.k, step.scope.bpr.baseScale, step.drawing, step.ink, step.hold, (tail + cb) * 0.5f, tail, cb, true, false, false);
+            TeleportLab.Lay(step.scope.runner.k, step.scope.runner.baseScale, step.drawing, step.ink, step.hold, (tail + cb) * 0.5f, tail, cb, true, false, false);
         }
     }
 
     private sealed class AtLay
     {
         public Vector2 at;
-        public Vector2 laA;
+        public Vector2 from;
         public LayStep step;
 
         internal void Run()
         {
-            TeleportLab.Lay(step.scope.bpr.k, step.scope.bpr.baseScale, step.drawing, step.ink, step.hold, at, laA, step.scope.B, false, false, true);
+            TeleportLab.Lay(step.scope.runner.k, step.scope.runner.baseScale, step.drawing, step.ink, step.hold, at, from, step.scope.B, false, false, true);
         }
     }
 

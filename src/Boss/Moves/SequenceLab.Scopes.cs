@@ -14,10 +14,10 @@ internal partial class SequenceLab : Move
     /// Values one lay fixes when it is built and its callbacks read later: the runner, the point
     /// the lay stretches toward, and the depth its sound is played at.
     /// </summary>
-    private sealed class lz
+    private sealed class LayScope
     {
         /// <summary>The runner whose Kit shows the drawings and whose motion each lay stops.</summary>
-        public Runner bpr;
+        public Runner runner;
 
         /// <summary>Where the lay ends: every lay stretches toward it and the whoosh sounds there.</summary>
         public Vector2 B;
