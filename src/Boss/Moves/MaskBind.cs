@@ -20,7 +20,7 @@ namespace Vespa.Boss.Moves
     {
         /// <summary>
         /// These are bound once in BindMore and read again on every start of the bind, when they
-        /// are copied into a Bind45, so edits apply from the next use.
+        /// are copied into a BindSettings, so edits apply from the next use.
         /// </summary>
         private ConfigEntry<float> scale, exit, up, upAir, shapeHold, faceBehind, flashScale,
             glowSeconds, glowEnd, thunkAt, curseAfter, thunkVolume, curseVolume,
@@ -168,7 +168,7 @@ namespace Vespa.Boss.Moves
                         NeedleConduction c = Conductor();
                         // Built per run from the current config values, so one run's settings
                         // never change partway.
-                        var args = new Bind45
+                        var args = new BindSettings
                         {
                             Scale = scale.Value,
                             Exit = exit.Value,

@@ -263,7 +263,7 @@ namespace Vespa.Boss.Moves
         /// Returns null when fewer than six stings are stuck, so the caller must handle a move that
         /// never starts. The frames cached in Build are handed over as they stand.
         /// </summary>
-        internal BindRun StartBind(Kit k, Bind45 b)
+        internal BindRun StartBind(Kit k, BindSettings b)
         {
             var found = Counters(k);
             if (found.Count < MaxCounters) return null; // never six in reach: no bind at all
@@ -477,7 +477,7 @@ namespace Vespa.Boss.Moves
             readonly tk2dSpriteAnimationFrame flyFrame;
             readonly float stuckAhead;
             readonly List<N41> pins = new List<N41>();
-            readonly Bind45 bind;
+            readonly BindSettings bind;
 
             /// <summary>
             /// -1 so that the first Body call always sets a frame.
@@ -526,7 +526,7 @@ namespace Vespa.Boss.Moves
             void Hear50(string clip, Vector3 at, float volume, string what) => Hear(clip, at, 1f, volume);
 
             public Run41(NeedleConduction m, Kit k, List<Shot> found, tk2dSpriteAnimationFrame settled,
-                tk2dSpriteAnimationFrame flyFrame, float stuckAhead, Bind45 bind)
+                tk2dSpriteAnimationFrame flyFrame, float stuckAhead, BindSettings bind)
             {
                 this.m = m;
                 this.k = k;
@@ -1472,7 +1472,7 @@ namespace Vespa.Boss.Moves
             int herLayer;
             int herOrder;
             public Func<Vector2> Follow;
-            Bind45 b50;
+            BindSettings b50;
             Sprite face50;
             SpriteRenderer face50Front;
             SpriteRenderer face50Back;
@@ -1601,7 +1601,7 @@ namespace Vespa.Boss.Moves
             /// Picks the art: the plinth's whole, face and rim when it can be read, else the cell
             /// and its alpha split. It then builds the three layers and the blurs.
             /// </summary>
-            public void Seal50(Bind45 b)
+            public void Seal50(BindSettings b)
             {
                 if (root == null || cellSprite == null) return;
                 var (face, rim) = GlassSplit.Get(cellSprite);
@@ -2159,7 +2159,7 @@ namespace Vespa.Boss.Moves
         {
             static readonly Color Honey = new Color(1f, 0.85f, 0.5f, 1f);
 
-            public Bind45 B;
+            public BindSettings B;
             public SpriteRenderer Stamp;
             public SpriteRenderer Bloom;
             public SpriteRenderer Soft;

@@ -14,7 +14,7 @@ using UnityEngine;
 
 namespace Vespa.Boss.Moves
 {
-    internal sealed class Bind45
+    internal sealed class BindSettings
     {
         public float Scale = 1.3f;
         public float Exit = 0.2f;
