@@ -1029,7 +1029,7 @@ namespace Vespa.Boss.Moves
                         missing = PlayerData.instance.CurrentMaxHealth - PlayerData.instance.health;
                     if (missing > 0) Restrict.Masks(k, missing);
                     glass42?.Glow50();
-                    Vignette50.HitEffects(k);
+                    Vignette.HitEffects(k);
                 }
                 if (activated)
                 {

@@ -8,7 +8,7 @@ using UnityEngine;
 namespace Vespa.Boss.Moves
 {
     // The hit Hornet takes: the DAMAGE event sent to her vignette's darkness FSM.
-    internal static class Vignette50
+    internal static class Vignette
     {
         internal static void HitEffects(Kit k)
         {
