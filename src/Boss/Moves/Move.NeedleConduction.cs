@@ -3,7 +3,7 @@
  * edges of a glass hexagon that sits on the hero. The hexagon then seals, flashes, passes the
  * hero's missing health to Restrict.Masks, and is removed. Bind registers the config, and Build
  * caches the sting frames and asks for sounds; both must run before StartBind. StartBind wraps a
- * Run41 in a BindRun, which the caller ticks each frame until Done or cancels with Drop. Run41
+ * Run in a BindRun, which the caller ticks each frame until Done or cancels with Drop. Run
  * moves each needle through Wait, Tear, Sweep, Hold and Gone, picks the boss's body frame, and
  * times the Glass42 cell. Art50 and GlassSplit build the cell's sprites from texture read-backs
  * and cache them in static fields.
@@ -30,7 +30,7 @@ namespace Vespa.Boss.Moves
         const string Section = "Proto: Needle Conduction";
         const string StingName = "Vespa Sting";
         /// <summary>
-        /// The move needs exactly this many stings: StartBind refuses with fewer, and Run41 makes
+        /// The move needs exactly this many stings: StartBind refuses with fewer, and Run makes
         /// one pin per hexagon edge.
         /// </summary>
         const int MaxCounters = 6;
@@ -47,12 +47,12 @@ namespace Vespa.Boss.Moves
         ConfigEntry<float> snapTearSeconds;
         ConfigEntry<float> snapSweepSeconds;
 
-        (tk2dSpriteAnimationFrame keep, tk2dSpriteAnimationFrame fall, float drawnLength) frames45;
+        (tk2dSpriteAnimationFrame keep, tk2dSpriteAnimationFrame fall, float drawnLength) stingFrames;
         /// <summary>
         /// Set in Build so that it captures the Kit; until then it is null and StageBind does
         /// nothing.
         /// </summary>
-        Action<int> stage45;
+        Action<int> stage;
 
         public override string Name => "Needle Conduction";
 
@@ -62,13 +62,13 @@ namespace Vespa.Boss.Moves
         ConfigEntry<float> F(ConfigFile c, string key, float v, string what) => c.Bind(Section, key, v, "");
 
         /// <summary>
-        /// Both groups must be bound before a Run41 reads any .Value, or the entry fields are still
+        /// Both groups must be bound before a Run reads any .Value, or the entry fields are still
         /// null.
         /// </summary>
         public override void Bind(ConfigFile c)
         {
-            Bind41(c);
-            Bind42(c);
+            BindSettle(c);
+            BindSnap(c);
         }
 
         /// <summary>
@@ -122,7 +122,7 @@ namespace Vespa.Boss.Moves
         public override void Build(Kit k)
         {
             // Indices 0–8 are conduct_bees, 9–11 are antic in reverse, 12–17 are jump and 18–26
-            // are flourish_idle. Run41.BodyAt returns indices into this list and uses 0–8, 11 and
+            // are flourish_idle. Run.BodyAt returns indices into this list and uses 0–8, 11 and
             // 24–26.
             string[] drawings =
             {
@@ -148,12 +148,12 @@ namespace Vespa.Boss.Moves
             // TipOf returns NaN when the frame has no usable bounds, so the fixed estimate stands
             // in.
             if (float.IsNaN(ahead)) ahead = StuckTip;
-            frames45 = (settled, fly != null && fly.frames.Length != 0 ? fly.frames[0] : null, ahead);
+            stingFrames = (settled, fly != null && fly.frames.Length != 0 ? fly.frames[0] : null, ahead);
             // The lambda keeps this Kit, so a later StageBind(n) needs only the count.
-            stage45 = n => StageNeedles(k, n);
+            stage = n => StageNeedles(k, n);
 
             // Asks for the five needle sounds ahead of time so that Hear can later find them with
-            // Borrow.Get. These names must match the ones Run41 plays.
+            // Borrow.Get. These names must match the ones Run plays.
             Borrow.Ask<AudioClip>("silk_boss_needle_throw_1", "sfxstatic_assets_areacradle");
             Borrow.Ask<AudioClip>("silk_boss_needle_throw_2", "sfxstatic_assets_areacradle");
             Borrow.Ask<AudioClip>("silk_boss_needle_impact_1", "sfxstatic_assets_areacradle");
@@ -205,7 +205,7 @@ namespace Vespa.Boss.Moves
             }
         }
 
-        void Bind41(ConfigFile c)
+        void BindSettle(ConfigFile c)
         {
             // Read when a needle reaches its post: it caps the settle swing in degrees, which is
             // otherwise 4% of the needle's turn.
@@ -235,7 +235,7 @@ namespace Vespa.Boss.Moves
 
         internal static bool ConductFacesRight => true;
 
-        void Bind42(ConfigFile c)
+        void BindSnap(ConfigFile c)
         {
             // At the defaults the tear moves 22 × 0.02 = 0.44 in its first 0.02 s step, and each
             // later step is braked by 0.7.
@@ -255,9 +255,9 @@ namespace Vespa.Boss.Moves
         internal static int CountersNow(Kit k) => Counters(k).Count;
 
         /// <summary>
-        /// Does nothing before Build has set stage45.
+        /// Does nothing before Build has set stage.
         /// </summary>
-        internal void StageBind(int n) => stage45?.Invoke(n);
+        internal void StageBind(int n) => stage?.Invoke(n);
 
         /// <summary>
         /// Returns null when fewer than six stings are stuck, so the caller must handle a move that
@@ -267,7 +267,7 @@ namespace Vespa.Boss.Moves
         {
             var found = Counters(k);
             if (found.Count < MaxCounters) return null; // never six in reach: no bind at all
-            return new BindRun(new Run41(this, k, found, frames45.keep, frames45.fall, frames45.drawnLength, b));
+            return new BindRun(new Run(this, k, found, stingFrames.keep, stingFrames.fall, stingFrames.drawnLength, b));
         }
 
         /// <summary>
@@ -394,10 +394,10 @@ namespace Vespa.Boss.Moves
         }
 
         /// <summary>
-        /// Per-needle state for one Run41. Index is its creation order and Hex the edge it lands
-        /// on; the angle fields are in degrees and the times are in Run41.T seconds.
+        /// Per-needle state for one Run. Index is its creation order and Hex the edge it lands
+        /// on; the angle fields are in degrees and the times are in Run.T seconds.
         /// </summary>
-        private sealed class N41
+        private sealed class PinState
         {
             public int Index;
             /// <summary>
@@ -405,9 +405,9 @@ namespace Vespa.Boss.Moves
             /// corner Hex + 1.
             /// </summary>
             public int Hex;
-            public Phase41 Phase;
+            public Phase Phase;
             public Shot Stuck;
-            public Needle41 Look;
+            public NeedleLook Look;
             public float StartAt;
             public float PhaseAt;
             public float TearV;
@@ -430,7 +430,7 @@ namespace Vespa.Boss.Moves
             public Vector2 Dir;
             public float Angle;
             /// <summary>
-            /// Stays -1 until the sweep ends. Run41.Tick waits for every pin to set it.
+            /// Stays -1 until the sweep ends. Run.Tick waits for every pin to set it.
             /// </summary>
             public float Arrived = -1f;
             /// <summary>
@@ -445,7 +445,7 @@ namespace Vespa.Boss.Moves
         /// and steps the glass. Fire and End stay at 99 until every needle has arrived, and code
         /// checks Fire &lt; 90 to tell whether it has been set.
         /// </summary>
-        internal sealed class Run41
+        internal sealed class Run
         {
             /// <summary>
             /// 10 frames at 60 fps; BodyAt's third pose starts here.
@@ -460,13 +460,13 @@ namespace Vespa.Boss.Moves
             /// Time from the last needle's arrival to the cell counting as whole. It also pushes
             /// Fire later.
             /// </summary>
-            const float Form50 = 0.25f;
+            const float Form = 0.25f;
             /// <summary>
             /// The curse sound starts this much earlier than its nominal time.
             /// </summary>
             const float CurseOnset = 0.038f;
             /// <summary>
-            /// Settle offset for the four frames after arrival, as fractions of N41.Settle: up to
+            /// Settle offset for the four frames after arrival, as fractions of PinState.Settle: up to
             /// the full swing and back.
             /// </summary>
             static readonly float[] SettleShape = { 0.6f, 1f, 0.55f, 0.2f };
@@ -476,7 +476,7 @@ namespace Vespa.Boss.Moves
             readonly tk2dSpriteAnimationFrame settled;
             readonly tk2dSpriteAnimationFrame flyFrame;
             readonly float stuckAhead;
-            readonly List<N41> pins = new List<N41>();
+            readonly List<PinState> pins = new List<PinState>();
             readonly BindSettings bind;
 
             /// <summary>
@@ -491,7 +491,7 @@ namespace Vespa.Boss.Moves
             /// The time the last needle arrived, or -1 until all have.
             /// </summary>
             float allIn = -1f;
-            Glass42 glass42;
+            Glass42 glass;
 
             public float T;
             public float Fire = 99f;
@@ -504,10 +504,10 @@ namespace Vespa.Boss.Moves
             bool needlesGone;
             bool needlesSunk;
             bool needlesCarried;
-            int sweeps50;
-            int lands50;
-            bool thunk50;
-            bool curse50;
+            int sweeps;
+            int lands;
+            bool thunkPlayed;
+            bool cursePlayed;
             /// <summary>
             /// The hero-height lift applied to the cell's centre, or -1 before StepLift first runs.
             /// HeroMiddle falls back to bind.Up while it is -1.
@@ -521,11 +521,11 @@ namespace Vespa.Boss.Moves
             /// <summary>
             /// True only once every needle is Gone and the glass has been removed after activation.
             /// </summary>
-            public bool Done => pins.All(p => p.Phase == Phase41.Gone) && shattered;
+            public bool Done => pins.All(p => p.Phase == Phase.Gone) && shattered;
 
-            void Hear50(string clip, Vector3 at, float volume, string what) => Hear(clip, at, 1f, volume);
+            void PlayCue(string clip, Vector3 at, float volume, string what) => Hear(clip, at, 1f, volume);
 
-            public Run41(NeedleConduction m, Kit k, List<Shot> found, tk2dSpriteAnimationFrame settled,
+            public Run(NeedleConduction m, Kit k, List<Shot> found, tk2dSpriteAnimationFrame settled,
                 tk2dSpriteAnimationFrame flyFrame, float stuckAhead, BindSettings bind)
             {
                 this.m = m;
@@ -538,15 +538,15 @@ namespace Vespa.Boss.Moves
                 // The glass has to exist before needles are matched, because Post reads the
                 // glass's Rim corners.
                 using (Clock.Time(""))
-                    glass42 = new Glass42(k, HeroMiddle(), bind.Scale,
+                    glass = new Glass42(k, HeroMiddle(), bind.Scale,
                         HeroController.instance != null ? HeroController.instance.GetComponent<MeshRenderer>() : null);
                 using (Clock.Time(""))
-                    glass42.Seal50(bind);
+                    glass.Seal50(bind);
 
                 // One pin per edge, with Hex equal to Index, so pin i lands on the edge from
                 // corner i to corner i + 1.
                 for (int i = 0; i < MaxCounters; i++)
-                    pins.Add(new N41 { Index = i, Hex = i });
+                    pins.Add(new PinState { Index = i, Hex = i });
 
                 // Greedy matching: each pin in turn takes the remaining sting nearest its post,
                 // and no sting is used twice. Pin 0 gets its nearest sting; later pins choose from
@@ -614,9 +614,9 @@ namespace Vespa.Boss.Moves
             float HexStretch(int edge = 0)
             {
                 if (settled == null) return 1f;
-                if (glass42 != null)
+                if (glass != null)
                 {
-                    float side = Vector2.Distance(glass42.Rim[edge % 6], glass42.Rim[(edge + 1) % 6]);
+                    float side = Vector2.Distance(glass.Rim[edge % 6], glass.Rim[(edge + 1) % 6]);
                     return Mathf.Clamp(0.9f * side / Mathf.Max(0.1f, DrawingLength(settled)), 0.6f, 1.6f);
                 }
                 return Mathf.Clamp(3.6f / Mathf.Max(0.1f, DrawingLength(settled)), 1f, 1.4f);
@@ -650,24 +650,24 @@ namespace Vespa.Boss.Moves
             Vector2 HexCentre()
             {
                 // With no glass, the centre is 4.3 above the floor at the boss's x.
-                if (glass42 == null) return new Vector2(k.Self.transform.position.x, k.Floor + 0.3f + 4f);
-                return glass42.Centre;
+                if (glass == null) return new Vector2(k.Self.transform.position.x, k.Floor + 0.3f + 4f);
+                return glass.Centre;
             }
 
             Vector2 Corner(int i)
             {
                 // With no glass, a regular hexagon of radius 4 starts at the top and steps 60°
                 // clockwise: corner 1 lies at 30°.
-                if (glass42 == null) return HexCentre() + NeedleConduction.Dir(90f - 60f * i) * 4f;
+                if (glass == null) return HexCentre() + NeedleConduction.Dir(90f - 60f * i) * 4f;
                 // The wrap lets callers pass Hex + 1 = 6 (back to 0) or a negative index.
-                return glass42.Rim[(i % 6 + 6) % 6];
+                return glass.Rim[(i % 6 + 6) % 6];
             }
 
             /// <summary>
             /// Where a needle's origin goes so that its drawing centre sits on the edge's midpoint.
             /// For an edge from (0,0) to (4,0) with MidAhead 1, the post is (2,0) - (1,0) = (1,0).
             /// </summary>
-            Vector2 Post(N41 p)
+            Vector2 Post(PinState p)
             {
                 var a = Corner(p.Hex);
                 var b = Corner(p.Hex + 1);
@@ -679,12 +679,12 @@ namespace Vespa.Boss.Moves
             /// The needle points along its edge from corner Hex toward Hex + 1, clockwise around
             /// the shape.
             /// </summary>
-            float AimOf(N41 p) => AngleOf(Corner(p.Hex + 1) - Corner(p.Hex));
+            float AimOf(PinState p) => AngleOf(Corner(p.Hex + 1) - Corner(p.Hex));
 
-            void Make(N41 p)
+            void Make(PinState p)
             {
                 var go = new GameObject($"Vespa Sig41 Needle {p.Index}");
-                var look = go.AddComponent<Needle41>();
+                var look = go.AddComponent<NeedleLook>();
                 look.Build(settled, flyFrame, k.Self.GetComponent<MeshRenderer>());
                 p.Look = look;
             }
@@ -694,7 +694,7 @@ namespace Vespa.Boss.Moves
             /// its surface, and it is destroyed once its thunk effect has been placed at its tip. A
             /// pin with no sting appears 1.5 below its post, already aimed, and moves down.
             /// </summary>
-            void Tear(N41 p)
+            void Tear(PinState p)
             {
                 Make(p);
                 if (p.Stuck != null)
@@ -725,7 +725,7 @@ namespace Vespa.Boss.Moves
                 // The starting tear speed, braked in StepNeedle.
                 p.TearV = m.snapTearSpeed.Value;
                 p.StepAcc = 0f;
-                p.Phase = Phase41.Tear;
+                p.Phase = Phase.Tear;
                 p.PhaseAt = T;
                 p.Look?.Drawing(true);
                 p.Look?.Place(p.Pos, p.Angle);
@@ -746,7 +746,7 @@ namespace Vespa.Boss.Moves
                     // 0.2667) / 0.0833 = 3.4 rounds up to 4, and formed becomes 0.6. The -0.001
                     // keeps a time already on a beat from moving a beat later.
                     allIn = pins.Max(p => p.Arrived);
-                    float formed = allIn + Form50;
+                    float formed = allIn + Form;
                     const float firstBeat = 0.26666668f;
                     const float beat = 0.083333336f;
                     if (formed > firstBeat)
@@ -756,26 +756,26 @@ namespace Vespa.Boss.Moves
                     End = Fire + 0.8333333f;
                 }
                 Body();
-                if (glass42 != null) BindTick();
+                if (glass != null) BindTick();
             }
 
-            void StepNeedle(N41 p, float dt)
+            void StepNeedle(PinState p, float dt)
             {
                 // A held needle whose look has been destroyed (by Sink or Fall) counts as
                 // finished.
-                if (p.Phase == Phase41.Hold && p.Look == null)
+                if (p.Phase == Phase.Hold && p.Look == null)
                 {
-                    p.Phase = Phase41.Gone;
+                    p.Phase = Phase.Gone;
                     return;
                 }
                 switch (p.Phase)
                 {
-                    case Phase41.Wait:
+                    case Phase.Wait:
                         // Waits for its staggered start, then tears.
                         if (T >= 0.03333333f + p.StartAt) Tear(p);
                         return;
 
-                    case Phase41.Tear:
+                    case Phase.Tear:
                     {
                         float brake = m.snapTearBrake.Value;
                         float length = Mathf.Max(0.016666668f, m.snapTearSeconds.Value);
@@ -794,7 +794,7 @@ namespace Vespa.Boss.Moves
                         if (u < 1f) return;
 
                         // The sweep always lasts SweepT, at least 1/30 s, whatever its distance.
-                        p.Phase = Phase41.Sweep;
+                        p.Phase = Phase.Sweep;
                         p.PhaseAt = T;
                         p.P0 = p.Pos;
                         p.SweepT = Mathf.Max(0.033333335f, m.snapSweepSeconds.Value);
@@ -803,16 +803,16 @@ namespace Vespa.Boss.Moves
                         // Not wrapped to ±180, so a needle may turn the long way round: A0 350
                         // with aim 10 gives 10 - 350 = -340.
                         p.AimRaw0 = Norm360(p.Aim0) - Norm360(p.A0);
-                        sweeps50++;
+                        sweeps++;
                         // Sounds mark the first and the last needle to set off.
-                        if (sweeps50 == 1)
-                            Hear50("silk_boss_needle_throw_1", p.Pos, 0.29f * bind.NeedleVolume, $"set off 1 of {pins.Count}");
-                        else if (sweeps50 == pins.Count)
-                            Hear50("silk_boss_needle_throw_2", p.Pos, 0.25f * bind.NeedleVolume, $"set off {pins.Count} of {pins.Count}");
+                        if (sweeps == 1)
+                            PlayCue("silk_boss_needle_throw_1", p.Pos, 0.29f * bind.NeedleVolume, $"set off 1 of {pins.Count}");
+                        else if (sweeps == pins.Count)
+                            PlayCue("silk_boss_needle_throw_2", p.Pos, 0.25f * bind.NeedleVolume, $"set off {pins.Count} of {pins.Count}");
                         return;
                     }
 
-                    case Phase41.Sweep:
+                    case Phase.Sweep:
                     {
                         // The post is recomputed every frame because the glass follows the hero.
                         var post = Post(p);
@@ -826,7 +826,7 @@ namespace Vespa.Boss.Moves
                         p.Angle = p.A0 + turn * eased;
                         if (u >= 1f)
                         {
-                            p.Phase = Phase41.Hold;
+                            p.Phase = Phase.Hold;
                             p.Arrived = T;
                             p.Angle = aim;
                             // Swings past the aim in the direction of the turn, by 4% of the turn
@@ -843,7 +843,7 @@ namespace Vespa.Boss.Moves
 
                     // Pinned to its moving post, and turning toward the current aim at up to 360°
                     // per second.
-                    case Phase41.Hold:
+                    case Phase.Hold:
                     {
                         p.Pos = Post(p);
                         p.Angle = Mathf.MoveTowardsAngle(p.Angle, AimOf(p), 360f * dt);
@@ -867,15 +867,15 @@ namespace Vespa.Boss.Moves
             /// <summary>
             /// Impact sounds on the first, third and last landing; pins.Count is six.
             /// </summary>
-            void Arrive(N41 p)
+            void Arrive(PinState p)
             {
-                lands50++;
-                if (lands50 == 1)
-                    Hear50("silk_boss_needle_impact_1", p.Pos, 0.3f * bind.NeedleVolume, $"landed 1 of {pins.Count}");
-                else if (lands50 == 3)
-                    Hear50("silk_boss_needle_impact_2", p.Pos, 0.31f * bind.NeedleVolume, $"landed 3 of {pins.Count}");
-                else if (lands50 == pins.Count)
-                    Hear50("silk_boss_needle_impact_3", p.Pos, 0.34f * bind.NeedleVolume, $"landed {pins.Count} of {pins.Count}");
+                lands++;
+                if (lands == 1)
+                    PlayCue("silk_boss_needle_impact_1", p.Pos, 0.3f * bind.NeedleVolume, $"landed 1 of {pins.Count}");
+                else if (lands == 3)
+                    PlayCue("silk_boss_needle_impact_2", p.Pos, 0.31f * bind.NeedleVolume, $"landed 3 of {pins.Count}");
+                else if (lands == pins.Count)
+                    PlayCue("silk_boss_needle_impact_3", p.Pos, 0.34f * bind.NeedleVolume, $"landed {pins.Count} of {pins.Count}");
             }
 
             /// <summary>
@@ -982,15 +982,15 @@ namespace Vespa.Boss.Moves
             {
                 StepLift();
                 var middle = HeroMiddle();
-                if (glass42 != null)
+                if (glass != null)
                 {
-                    glass42.Glue(middle);
+                    glass.Glue(middle);
                     // Registers the late follow once, so the cell is also placed after every
                     // Update has moved the hero.
-                    if (glass42.Follow == null) glass42.FollowOn(HeroMiddle);
+                    if (glass.Follow == null) glass.FollowOn(HeroMiddle);
                 }
                 float sinceIn = allIn >= 0f ? T - allIn : -1f;
-                Vector3 at = glass42 != null ? (Vector3)glass42.Centre : (Vector3)middle;
+                Vector3 at = glass != null ? (Vector3)glass.Centre : (Vector3)middle;
 
                 // On the first tick after all needles are in, they move above the hero and flash
                 // white.
@@ -1002,11 +1002,11 @@ namespace Vespa.Boss.Moves
                 }
                 const float sinkAfter = 0.05f;
                 // 0.05 s after all are in, the rim starts following the cell's scale and the
-                // needles start sinking (Needle41 destroys them 0.15 s later).
+                // needles start sinking (NeedleLook destroys them 0.15 s later).
                 if (shapeSet && !needlesSunk && sinceIn >= sinkAfter)
                 {
                     needlesSunk = true;
-                    if (glass42 != null) glass42.RimFollows = true;
+                    if (glass != null) glass.RimFollows = true;
                     foreach (var p in pins) p.Look?.Sink();
                 }
                 // 0.22 s after all are in, every pin is marked Gone, whether or not its look is
@@ -1014,9 +1014,9 @@ namespace Vespa.Boss.Moves
                 if (needlesSunk && !needlesGone && sinceIn >= sinkAfter + 0.17f)
                 {
                     needlesGone = true;
-                    foreach (var p in pins) p.Phase = Phase41.Gone;
+                    foreach (var p in pins) p.Phase = Phase.Gone;
                 }
-                if (shapeSet && !cellWhole && sinceIn >= Form50) cellWhole = true;
+                if (shapeSet && !cellWhole && sinceIn >= Form) cellWhole = true;
 
                 // Fires once at Fire. Missing health is max minus current, and the mask
                 // restriction is skipped when the hero is at full health.
@@ -1028,7 +1028,7 @@ namespace Vespa.Boss.Moves
                     if (PlayerData.instance != null)
                         missing = PlayerData.instance.CurrentMaxHealth - PlayerData.instance.health;
                     if (missing > 0) Restrict.Masks(k, missing);
-                    glass42?.Glow50();
+                    glass?.Glow50();
                     Vignette.HitEffects(k);
                 }
                 if (activated)
@@ -1036,25 +1036,25 @@ namespace Vespa.Boss.Moves
                     float since = T - activatedAt;
                     // The thunk plays ThunkAt after activation, and the curse plays CurseAfter
                     // after that, minus CurseOnset.
-                    if (!thunk50 && since >= bind.ThunkAt)
+                    if (!thunkPlayed && since >= bind.ThunkAt)
                     {
-                        thunk50 = true;
-                        Hear50("understore_big_plate_gate_lock_hit_ground", at, bind.ThunkVolume, "thunk on the full close");
+                        thunkPlayed = true;
+                        PlayCue("understore_big_plate_gate_lock_hit_ground", at, bind.ThunkVolume, "thunk on the full close");
                     }
-                    if (!curse50 && since >= bind.ThunkAt + bind.CurseAfter - CurseOnset)
+                    if (!cursePlayed && since >= bind.ThunkAt + bind.CurseAfter - CurseOnset)
                     {
-                        curse50 = true;
-                        Hear50("ui_hud_change_cursed_spool", at, bind.CurseVolume, "curse after the thunk");
+                        cursePlayed = true;
+                        PlayCue("ui_hud_change_cursed_spool", at, bind.CurseVolume, "curse after the thunk");
                     }
                 }
                 // Both clocks are -1 until their stage has begun.
-                glass42?.SealTick50(sinceIn, activated ? T - activatedAt : -1f);
+                glass?.SealTick50(sinceIn, activated ? T - activatedAt : -1f);
 
                 // Reparents the needle looks under the glass root, keeping their world pose, so
                 // they move and scale with the cell. Destroying the root later takes them too.
                 if (needlesSunk && !needlesCarried)
                 {
-                    var root = glass42?.RootT;
+                    var root = glass?.RootT;
                     if (root != null)
                     {
                         needlesCarried = true;
@@ -1066,8 +1066,8 @@ namespace Vespa.Boss.Moves
                 // Done.
                 if (activated && T - activatedAt >= 0.067f + bind.Exit + 0.033333335f)
                 {
-                    glass42?.Gone();
-                    glass42 = null;
+                    glass?.Gone();
+                    glass = null;
                     shattered = true;
                 }
             }
@@ -1081,22 +1081,22 @@ namespace Vespa.Boss.Moves
                 foreach (var p in pins)
                 {
                     if (p.Stuck != null) p.Stuck.CanBreak = true;
-                    if (p.Phase != Phase41.Gone)
+                    if (p.Phase != Phase.Gone)
                     {
                         p.Look?.Fall();
-                        p.Phase = Phase41.Gone;
+                        p.Phase = Phase.Gone;
                     }
                 }
-                glass42?.Gone();
-                glass42 = null;
+                glass?.Gone();
+                glass = null;
             }
         }
 
         /// <summary>
-        /// A needle's look: a child tk2d sprite that Run41 places each tick. Its own LateUpdate
+        /// A needle's look: a child tk2d sprite that Run places each tick. Its own LateUpdate
         /// draws the trail and runs the flash, sink and fall timers.
         /// </summary>
-        internal sealed class Needle41 : MonoBehaviour
+        internal sealed class NeedleLook : MonoBehaviour
         {
             /// <summary>
             /// Trail ghosts are made at 90 per second, each lasting 0.3 s.
@@ -1250,7 +1250,7 @@ namespace Vespa.Boss.Moves
                     // Ghosts nearer the old pose start older: with 2 ghosts, u = 0.5 starts aged
                     // dt/2 and u = 1 starts at 0.
                     float u = (i + 1f) / count;
-                    Ghost41.Make(coll, fill.spriteId,
+                    Ghost.Make(coll, fill.spriteId,
                         Vector3.Lerp(trailLastPos, pos, u) + new Vector3(0f, 0f, 0.001f),
                         Quaternion.Slerp(trailLastRot, rot, u),
                         Vector3.Lerp(trailLastScale, scale, u),
@@ -1306,7 +1306,7 @@ namespace Vespa.Boss.Moves
             /// <summary>
             /// One fading copy of the needle's sprite, tinted fully with the trail colour.
             /// </summary>
-            internal sealed class Ghost41 : MonoBehaviour
+            internal sealed class Ghost : MonoBehaviour
             {
                 tk2dSprite s;
                 float age;
@@ -1317,7 +1317,7 @@ namespace Vespa.Boss.Moves
                     var go = new GameObject("Vespa Sig41 Trail");
                     go.transform.SetPositionAndRotation(pos, rot);
                     go.transform.localScale = scale;
-                    var ghost = go.AddComponent<Ghost41>();
+                    var ghost = go.AddComponent<Ghost>();
                     ghost.s = tk2dBaseSprite.AddComponent<tk2dSprite>(go, coll, id);
                     ghost.age = age;
                     var mr = go.GetComponent<MeshRenderer>();
@@ -1784,9 +1784,9 @@ namespace Vespa.Boss.Moves
         /// </summary>
         internal sealed class BindRun
         {
-            readonly Run41 r;
+            readonly Run r;
 
-            public BindRun(Run41 r) => this.r = r;
+            public BindRun(Run r) => this.r = r;
 
             public void Tick(float dt) => r.Tick(dt);
             public float T => r.T;
@@ -2268,7 +2268,7 @@ namespace Vespa.Boss.Moves
         /// A needle moves through these in order. Drop and the end of the bind jump any needle
         /// straight to Gone.
         /// </summary>
-        private enum Phase41 { Wait, Tear, Sweep, Hold, Gone }
+        private enum Phase { Wait, Tear, Sweep, Hold, Gone }
 
         /// <summary>
         /// Where a staged sting is thrown: the right wall, the floor measured from the right edge,
