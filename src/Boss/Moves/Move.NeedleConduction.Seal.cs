@@ -11,47 +11,47 @@ namespace Vespa.Boss.Moves
 {
     internal sealed partial class NeedleConduction
     {
-        private sealed partial class Glass42
+        private sealed partial class Glass
         {
             /// <summary>
             /// Called every frame of the run with the seconds since all needles came in and since
             /// the activation (-1 until each has happened).
             /// </summary>
-            public void SealTick50(float sinceIn, float sinceActive)
+            public void SealTick(float sinceIn, float sinceActive)
             {
-                if (b50 == null || face50 == null) return;
+                if (bind == null || faceCrisp == null) return;
                 if (sinceIn < 0f)
                 {
-                    Shade50(face50Front, null, 0f);
-                    Shade50(face50Back, null, 0f);
-                    Shade50(rim50, null, 0f);
+                    Shade(faceFront, null, 0f);
+                    Shade(faceBack, null, 0f);
+                    Shade(rimOver, null, 0f);
                     return;
                 }
                 // After the activation the seal stays crisp.
-                float step = Mathf.Max(0.0001f, b50.ShapeHold / 3f);
-                Sprite face = face50, rim = rim50Crisp;
+                float step = Mathf.Max(0.0001f, bind.ShapeHold / 3f);
+                Sprite face = faceCrisp, rim = rimCrisp;
                 float alpha = 1f;
                 if (sinceActive < 0f && sinceIn < step)
                 {
-                    face = faceSoftSmall ?? faceSoftMid ?? face50;
-                    rim = rimSoftSmall ?? rimSoftMid ?? rim50Crisp;
-                    alpha = b50.CloseAlphaSmall;
+                    face = faceSoftSmall ?? faceSoftMid ?? faceCrisp;
+                    rim = rimSoftSmall ?? rimSoftMid ?? rimCrisp;
+                    alpha = bind.CloseAlphaSmall;
                 }
                 else if (sinceActive < 0f && sinceIn < 2f * step)
                 {
-                    face = faceSoftMid ?? face50;
-                    rim = rimSoftMid ?? rim50Crisp;
-                    alpha = b50.CloseAlphaMid;
+                    face = faceSoftMid ?? faceCrisp;
+                    rim = rimSoftMid ?? rimCrisp;
+                    alpha = bind.CloseAlphaMid;
                 }
-                float faceA = plinth50 ? b50.PlinthFace : 1f;
-                float rimA = plinth50 ? b50.PlinthRim : 1f;
-                Shade50(face50Front, face, alpha * faceA);
-                Shade50(face50Back, face, alpha * faceA * b50.FaceBehind);
-                Shade50(rim50, rim, alpha * rimA);
+                float faceA = plinth ? bind.PlinthFace : 1f;
+                float rimA = plinth ? bind.PlinthRim : 1f;
+                Shade(faceFront, face, alpha * faceA);
+                Shade(faceBack, face, alpha * faceA * bind.FaceBehind);
+                Shade(rimOver, rim, alpha * rimA);
             }
 
             /// <summary>Sets a layer's sprite (when one is given) and its alpha.</summary>
-            static void Shade50(SpriteRenderer r, Sprite s, float alpha)
+            static void Shade(SpriteRenderer r, Sprite s, float alpha)
             {
                 if (r == null) return;
                 if (s != null) r.sprite = s;

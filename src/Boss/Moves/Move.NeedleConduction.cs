@@ -5,7 +5,7 @@
  * caches the sting frames and asks for sounds; both must run before StartBind. StartBind wraps a
  * Run in a BindRun, which the caller ticks each frame until Done or cancels with Drop. Run
  * moves each needle through Wait, Tear, Sweep, Hold and Gone, picks the boss's body frame, and
- * times the Glass42 cell. Art50 and GlassSplit build the cell's sprites from texture read-backs
+ * times the Glass cell. Art50 and GlassSplit build the cell's sprites from texture read-backs
  * and cache them in static fields.
  */
 using System;
@@ -271,7 +271,7 @@ namespace Vespa.Boss.Moves
         }
 
         /// <summary>
-        /// Builds the same blurred sprites that Glass42.Seal50 will ask for, with the same sprites
+        /// Builds the same blurred sprites that Glass.Seal will ask for, with the same sprites
         /// and radii, so that Art50.Blur's cache (keyed by sprite name and radius) already holds
         /// them when the cell seals.
         /// </summary>
@@ -285,7 +285,7 @@ namespace Vespa.Boss.Moves
             var soft = cell;
             float res = 1f;
             // PlinthParts returns (whole, face, rim), so pface receives the whole plinth, prim its
-            // face and pwhole its rim. That matches Seal50, which blurs the whole sprite softly
+            // face and pwhole its rim. That matches Seal, which blurs the whole sprite softly
             // and the face and rim at the close radii.
             var (pface, prim, pwhole) = Art50.PlinthParts(cell, plinthBand);
             if (pface != null && prim != null && pwhole != null && Art50.PlinthCorners != null)
@@ -304,7 +304,7 @@ namespace Vespa.Boss.Moves
             Art50.Blur(soft, Mathf.RoundToInt(4f * res));
             var mid = Mathf.RoundToInt(closeBlurMid * res);
             var small = Mathf.RoundToInt(closeBlurSmall * res);
-            // A radius that rounds to zero is skipped, just as Seal50 skips it.
+            // A radius that rounds to zero is skipped, just as Seal skips it.
             if (mid > 0)
             {
                 Art50.Blur(split, mid);
@@ -491,7 +491,7 @@ namespace Vespa.Boss.Moves
             /// The time the last needle arrived, or -1 until all have.
             /// </summary>
             float allIn = -1f;
-            Glass42 glass;
+            Glass glass;
 
             public float T;
             public float Fire = 99f;
@@ -538,10 +538,10 @@ namespace Vespa.Boss.Moves
                 // The glass has to exist before needles are matched, because Post reads the
                 // glass's Rim corners.
                 using (Clock.Time(""))
-                    glass = new Glass42(k, HeroMiddle(), bind.Scale,
+                    glass = new Glass(k, HeroMiddle(), bind.Scale,
                         HeroController.instance != null ? HeroController.instance.GetComponent<MeshRenderer>() : null);
                 using (Clock.Time(""))
-                    glass.Seal50(bind);
+                    glass.Seal(bind);
 
                 // One pin per edge, with Hex equal to Index, so pin i lands on the edge from
                 // corner i to corner i + 1.
@@ -1028,7 +1028,7 @@ namespace Vespa.Boss.Moves
                     if (PlayerData.instance != null)
                         missing = PlayerData.instance.CurrentMaxHealth - PlayerData.instance.health;
                     if (missing > 0) Restrict.Masks(k, missing);
-                    glass?.Glow50();
+                    glass?.Glow();
                     Vignette.HitEffects(k);
                 }
                 if (activated)
@@ -1048,7 +1048,7 @@ namespace Vespa.Boss.Moves
                     }
                 }
                 // Both clocks are -1 until their stage has begun.
-                glass?.SealTick50(sinceIn, activated ? T - activatedAt : -1f);
+                glass?.SealTick(sinceIn, activated ? T - activatedAt : -1f);
 
                 // Reparents the needle looks under the glass root, keeping their world pose, so
                 // they move and scale with the cell. Destroying the root later takes them too.
@@ -1456,7 +1456,7 @@ namespace Vespa.Boss.Moves
             }
         }
 
-        private sealed partial class Glass42
+        private sealed partial class Glass
         {
             /// <summary>
             /// The cell around the hero: root carries the sprite layers, and Rim holds the six
@@ -1472,19 +1472,19 @@ namespace Vespa.Boss.Moves
             int herLayer;
             int herOrder;
             public Func<Vector2> Follow;
-            BindSettings b50;
-            Sprite face50;
-            SpriteRenderer face50Front;
-            SpriteRenderer face50Back;
-            SpriteRenderer rim50;
-            Sprite flash50;
-            Sprite soft50;
-            Sprite rim50Crisp;
+            BindSettings bind;
+            Sprite faceCrisp;
+            SpriteRenderer faceFront;
+            SpriteRenderer faceBack;
+            SpriteRenderer rimOver;
+            Sprite flash;
+            Sprite soft;
+            Sprite rimCrisp;
             Sprite faceSoftMid;
             Sprite faceSoftSmall;
             Sprite rimSoftMid;
             Sprite rimSoftSmall;
-            bool plinth50;
+            bool plinth;
             /// <summary>
             /// Each rim point's offset from Centre, kept so Place can move and scale the rim.
             /// </summary>
@@ -1497,7 +1497,7 @@ namespace Vespa.Boss.Moves
             public Vector2 Size { get; private set; }
             public Transform RootT => root != null ? root.transform : null;
 
-            public Glass42(Kit k, Vector2 centre, float scale, Renderer around)
+            public Glass(Kit k, Vector2 centre, float scale, Renderer around)
             {
                 this.k = k;
                 Centre = centre;
@@ -1593,7 +1593,7 @@ namespace Vespa.Boss.Moves
             /// Texel density of the plinth relative to the cell, used to scale blur radii. It is 1
             /// when the cell art is used.
             /// </summary>
-            float Res50 => plinth50 && cellSprite != null && Art50.PlinthHeight > 0
+            float Res => plinth && cellSprite != null && Art50.PlinthHeight > 0
                 ? Art50.PlinthHeight / Mathf.Max(1f, cellSprite.rect.height)
                 : 1f;
 
@@ -1601,20 +1601,20 @@ namespace Vespa.Boss.Moves
             /// Picks the art: the plinth's whole, face and rim when it can be read, else the cell
             /// and its alpha split. It then builds the three layers and the blurs.
             /// </summary>
-            public void Seal50(BindSettings b)
+            public void Seal(BindSettings b)
             {
                 if (root == null || cellSprite == null) return;
                 var (face, rim) = GlassSplit.Get(cellSprite);
-                flash50 = cellSprite;
-                plinth50 = false;
+                flash = cellSprite;
+                plinth = false;
                 var (whole, pface, prim) = Art50.PlinthParts(cellSprite, b.PlinthBand);
                 var corners = Art50.PlinthCorners;
                 if (whole != null && pface != null && prim != null && corners != null)
                 {
-                    flash50 = whole;
+                    flash = whole;
                     face = pface;
                     rim = prim;
-                    plinth50 = true;
+                    plinth = true;
                     // Keeps the height and takes the width from the plinth rim's aspect: a 100 ×
                     // 150 rim gives a width of two thirds of the height.
                     Size = new Vector2(Size.y * prim.rect.width / prim.rect.height, Size.y);
@@ -1623,21 +1623,21 @@ namespace Vespa.Boss.Moves
                     SetRim(corners, inset);
                 }
                 if (face == null || rim == null) return;
-                b50 = b;
-                face50 = face;
+                bind = b;
+                faceCrisp = face;
                 int over = SortingLayer.NameToID("Over");
                 bool onOver = SortingLayer.IsValid(over);
                 // The face is drawn twice: behind the hero on her own layer, and in front on
                 // "Over" when that layer exists. The rim goes above both.
-                face50Back = Layer50("Face Behind", face, herLayer, herOrder, 0.044f);
-                face50Front = Layer50("Face Over", face, onOver ? over : herLayer, onOver ? 0 : herOrder + 1, -0.004f);
-                rim50 = Layer50("Rim Over", rim, onOver ? over : herLayer, onOver ? 1 : herOrder + 2, -0.007f);
-                rim50Crisp = rim;
+                faceBack = Layer("Face Behind", face, herLayer, herOrder, 0.044f);
+                faceFront = Layer("Face Over", face, onOver ? over : herLayer, onOver ? 0 : herOrder + 1, -0.004f);
+                rimOver = Layer("Rim Over", rim, onOver ? over : herLayer, onOver ? 1 : herOrder + 2, -0.007f);
+                rimCrisp = rim;
                 // The soft blur comes from the flash sprite, which is the whole plinth when one is
                 // used.
-                soft50 = Art50.Blur(flash50 ?? cellSprite, Mathf.RoundToInt(4f * Res50));
-                int mid = Mathf.RoundToInt(b.CloseBlurMid * Res50);
-                int small = Mathf.RoundToInt(b.CloseBlurSmall * Res50);
+                soft = Art50.Blur(flash ?? cellSprite, Mathf.RoundToInt(4f * Res));
+                int mid = Mathf.RoundToInt(b.CloseBlurMid * Res);
+                int small = Mathf.RoundToInt(b.CloseBlurSmall * Res);
                 if (mid > 0)
                 {
                     faceSoftMid = Art50.Blur(face, mid);
@@ -1654,9 +1654,9 @@ namespace Vespa.Boss.Moves
             /// Starts the activation flash as its own object at the cell's centre. Glow50Fx keeps
             /// it on the hero with a fixed offset and destroys it when done.
             /// </summary>
-            public void Glow50()
+            public void Glow()
             {
-                if (cellSprite == null || b50 == null) return;
+                if (cellSprite == null || bind == null) return;
                 var go = new GameObject("Vespa Bind Glow 50");
                 go.transform.position = new Vector3(Centre.x, Centre.y, 0f);
                 int over = SortingLayer.NameToID("Over");
@@ -1690,24 +1690,24 @@ namespace Vespa.Boss.Moves
                 }
 
                 var fx = go.AddComponent<Glow50Fx>();
-                fx.B = b50;
+                fx.B = bind;
                 fx.Base = rimScale;
-                fx.Stamp = GlowPart("Flash", flash50 ?? cellSprite, 4);
+                fx.Stamp = GlowPart("Flash", flash ?? cellSprite, 4);
                 // The bloom and glow parts exist only if the soft blur could be made.
-                if (soft50 != null)
+                if (soft != null)
                 {
-                    fx.Bloom = GlowPart("Bloom", soft50, 5);
-                    fx.Soft = GlowPart("Glow", soft50, 3);
+                    fx.Bloom = GlowPart("Bloom", soft, 5);
+                    fx.Soft = GlowPart("Glow", soft, 3);
                 }
                 fx.Begin();
                 Shake.Do("SmallShake", k.Self);
-                Embers50(onOver ? over : herLayer, onOver ? 6 : herOrder + 6);
+                Embers(onOver ? over : herLayer, onOver ? 6 : herOrder + 6);
             }
 
-            void Embers50(int layer, int order)
+            void Embers(int layer, int order)
             {
                 // Does nothing when no embers are configured.
-                if (b50 == null || b50.Embers <= 0) return;
+                if (bind == null || bind.Embers <= 0) return;
                 var spec = new JObject
                 {
                     ["material"] = "Particle_torch_ember_round",
@@ -1716,14 +1716,14 @@ namespace Vespa.Boss.Moves
                     ["jump"] = 0,
                     ["burst"] = 0,
                     ["shape"] = "circle",
-                    ["radius"] = Mathf.Max(0.05f, b50.EmberBorn),
+                    ["radius"] = Mathf.Max(0.05f, bind.EmberBorn),
                     ["fill"] = true,
                     ["radial"] = "out",
-                    ["speed"] = new JArray(Mathf.Max(0f, b50.EmberSpeedMin), Mathf.Max(b50.EmberSpeedMin, b50.EmberSpeedMax)),
-                    ["life"] = new JArray(Mathf.Max(0.1f, b50.EmberLifeMin), Mathf.Max(b50.EmberLifeMin, b50.EmberLifeMax)),
-                    ["grain"] = new JArray(Mathf.Max(0.05f, b50.EmberSizeMin), Mathf.Max(b50.EmberSizeMin, b50.EmberSizeMax)),
-                    ["gravity"] = -b50.EmberRise,
-                    ["drag"] = Mathf.Max(0f, b50.EmberDrag),
+                    ["speed"] = new JArray(Mathf.Max(0f, bind.EmberSpeedMin), Mathf.Max(bind.EmberSpeedMin, bind.EmberSpeedMax)),
+                    ["life"] = new JArray(Mathf.Max(0.1f, bind.EmberLifeMin), Mathf.Max(bind.EmberLifeMin, bind.EmberLifeMax)),
+                    ["grain"] = new JArray(Mathf.Max(0.05f, bind.EmberSizeMin), Mathf.Max(bind.EmberSizeMin, bind.EmberSizeMax)),
+                    ["gravity"] = -bind.EmberRise,
+                    ["drag"] = Mathf.Max(0f, bind.EmberDrag),
                     ["fade"] = true,
                 };
                 var go = new GameObject("Vespa Bind Embers 50");
@@ -1735,22 +1735,22 @@ namespace Vespa.Boss.Moves
                     UnityEngine.Object.Destroy(go);
                     return;
                 }
-                spray.Colour = new Color(1f, 0.82f, 0.45f, Mathf.Clamp01(b50.EmberAlpha));
+                spray.Colour = new Color(1f, 0.82f, 0.45f, Mathf.Clamp01(bind.EmberAlpha));
                 // The embers come out in a single burst. The object is destroyed after the longest
                 // life plus 0.3 s.
-                spray.Emit(b50.Embers, null);
+                spray.Emit(bind.Embers, null);
                 var fx = go.AddComponent<Embers50Fx>();
                 fx.Sp = spray;
                 fx.K = k;
                 fx.Base = Centre.y;
-                UnityEngine.Object.Destroy(go, Mathf.Max(b50.EmberLifeMin, b50.EmberLifeMax) + 0.3f);
+                UnityEngine.Object.Destroy(go, Mathf.Max(bind.EmberLifeMin, bind.EmberLifeMax) + 0.3f);
             }
 
             /// <summary>
             /// A child of root at depth z, scaled like the rim. It uses the plain material, or the
             /// cell's own material when no plain one exists, and starts fully transparent.
             /// </summary>
-            SpriteRenderer Layer50(string name, Sprite s, int layer, int ord, float z)
+            SpriteRenderer Layer(string name, Sprite s, int layer, int ord, float z)
             {
                 var go = new GameObject(name);
                 go.transform.SetParent(root.transform, false);
@@ -1772,7 +1772,7 @@ namespace Vespa.Boss.Moves
                 /// <summary>
                 /// Lets the cell follow the hero in LateUpdate.
                 /// </summary>
-                public Glass42 G;
+                public Glass G;
 
                 void LateUpdate() => G?.LateFollow();
             }
@@ -2048,7 +2048,7 @@ namespace Vespa.Boss.Moves
                     new Vector2((float)left / w, Sy(sideLow)),
                     new Vector2((float)left / w, Sy(sideHigh)),
                 };
-                // Read by Res50 and WarmBind, and kept for later cache hits along with the
+                // Read by Res and WarmBind, and kept for later cache hits along with the
                 // corners.
                 plinthH = h;
                 // Makes the plinth as tall in world units as the cell: a 100-texel cell at 64 ppu
