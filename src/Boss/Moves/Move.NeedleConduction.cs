@@ -5,7 +5,7 @@
  * caches the sting frames and asks for sounds; both must run before StartBind. StartBind wraps a
  * Run in a BindRun, which the caller ticks each frame until Done or cancels with Drop. Run
  * moves each needle through Wait, Tear, Sweep, Hold and Gone, picks the boss's body frame, and
- * times the Glass cell. Art50 and GlassSplit build the cell's sprites from texture read-backs
+ * times the Glass cell. CellArt and GlassSplit build the cell's sprites from texture read-backs
  * and cache them in static fields.
  */
 using System;
@@ -272,7 +272,7 @@ namespace Vespa.Boss.Moves
 
         /// <summary>
         /// Builds the same blurred sprites that Glass.Seal will ask for, with the same sprites
-        /// and radii, so that Art50.Blur's cache (keyed by sprite name and radius) already holds
+        /// and radii, so that CellArt.Blur's cache (keyed by sprite name and radius) already holds
         /// them when the cell seals.
         /// </summary>
         internal static void WarmBind(int plinthBand, float closeBlurMid, float closeBlurSmall)
@@ -287,33 +287,33 @@ namespace Vespa.Boss.Moves
             // PlinthParts returns (whole, face, rim), so pface receives the whole plinth, prim its
             // face and pwhole its rim. That matches Seal, which blurs the whole sprite softly
             // and the face and rim at the close radii.
-            var (pface, prim, pwhole) = Art50.PlinthParts(cell, plinthBand);
-            if (pface != null && prim != null && pwhole != null && Art50.PlinthCorners != null)
+            var (pface, prim, pwhole) = CellArt.PlinthParts(cell, plinthBand);
+            if (pface != null && prim != null && pwhole != null && CellArt.PlinthCorners != null)
             {
                 soft = pface;
                 split = prim;
                 front = pwhole;
                 // Scales blur radii by texel density. A 200-texel plinth standing in for a
                 // 100-texel cell gives res 2, so the base radius 4 becomes 8.
-                res = Art50.PlinthHeight > 0
-                    ? Art50.PlinthHeight / Mathf.Max(1f, cell.rect.height)
+                res = CellArt.PlinthHeight > 0
+                    ? CellArt.PlinthHeight / Mathf.Max(1f, cell.rect.height)
                     : 1f;
             }
             // Neither the plinth nor the split gave both halves, so there is nothing to warm.
             if (split == null || front == null) return;
-            Art50.Blur(soft, Mathf.RoundToInt(4f * res));
+            CellArt.Blur(soft, Mathf.RoundToInt(4f * res));
             var mid = Mathf.RoundToInt(closeBlurMid * res);
             var small = Mathf.RoundToInt(closeBlurSmall * res);
             // A radius that rounds to zero is skipped, just as Seal skips it.
             if (mid > 0)
             {
-                Art50.Blur(split, mid);
-                Art50.Blur(front, mid);
+                CellArt.Blur(split, mid);
+                CellArt.Blur(front, mid);
             }
             if (small > 0)
             {
-                Art50.Blur(split, small);
-                Art50.Blur(front, small);
+                CellArt.Blur(split, small);
+                CellArt.Blur(front, small);
             }
         }
 
@@ -1593,8 +1593,8 @@ namespace Vespa.Boss.Moves
             /// Texel density of the plinth relative to the cell, used to scale blur radii. It is 1
             /// when the cell art is used.
             /// </summary>
-            float Res => plinth && cellSprite != null && Art50.PlinthHeight > 0
-                ? Art50.PlinthHeight / Mathf.Max(1f, cellSprite.rect.height)
+            float Res => plinth && cellSprite != null && CellArt.PlinthHeight > 0
+                ? CellArt.PlinthHeight / Mathf.Max(1f, cellSprite.rect.height)
                 : 1f;
 
             /// <summary>
@@ -1607,8 +1607,8 @@ namespace Vespa.Boss.Moves
                 var (face, rim) = GlassSplit.Get(cellSprite);
                 flash = cellSprite;
                 plinth = false;
-                var (whole, pface, prim) = Art50.PlinthParts(cellSprite, b.PlinthBand);
-                var corners = Art50.PlinthCorners;
+                var (whole, pface, prim) = CellArt.PlinthParts(cellSprite, b.PlinthBand);
+                var corners = CellArt.PlinthCorners;
                 if (whole != null && pface != null && prim != null && corners != null)
                 {
                     flash = whole;
@@ -1619,7 +1619,7 @@ namespace Vespa.Boss.Moves
                     // 150 rim gives a width of two thirds of the height.
                     Size = new Vector2(Size.y * prim.rect.width / prim.rect.height, Size.y);
                     // A 12-texel inset at the plinth's height, converted to world units.
-                    float inset = 12f / Mathf.Max(1, Art50.PlinthHeight) * Size.y;
+                    float inset = 12f / Mathf.Max(1, CellArt.PlinthHeight) * Size.y;
                     SetRim(corners, inset);
                 }
                 if (face == null || rim == null) return;
@@ -1635,23 +1635,23 @@ namespace Vespa.Boss.Moves
                 rimCrisp = rim;
                 // The soft blur comes from the flash sprite, which is the whole plinth when one is
                 // used.
-                soft = Art50.Blur(flash ?? cellSprite, Mathf.RoundToInt(4f * Res));
+                soft = CellArt.Blur(flash ?? cellSprite, Mathf.RoundToInt(4f * Res));
                 int mid = Mathf.RoundToInt(b.CloseBlurMid * Res);
                 int small = Mathf.RoundToInt(b.CloseBlurSmall * Res);
                 if (mid > 0)
                 {
-                    faceSoftMid = Art50.Blur(face, mid);
-                    rimSoftMid = Art50.Blur(rim, mid);
+                    faceSoftMid = CellArt.Blur(face, mid);
+                    rimSoftMid = CellArt.Blur(rim, mid);
                 }
                 if (small > 0)
                 {
-                    faceSoftSmall = Art50.Blur(face, small);
-                    rimSoftSmall = Art50.Blur(rim, small);
+                    faceSoftSmall = CellArt.Blur(face, small);
+                    rimSoftSmall = CellArt.Blur(rim, small);
                 }
             }
 
             /// <summary>
-            /// Starts the activation flash as its own object at the cell's centre. Glow50Fx keeps
+            /// Starts the activation flash as its own object at the cell's centre. GlowFx keeps
             /// it on the hero with a fixed offset and destroys it when done.
             /// </summary>
             public void Glow()
@@ -1663,7 +1663,7 @@ namespace Vespa.Boss.Moves
                 bool onOver = SortingLayer.IsValid(over);
                 // Material preference: the rig's haze material, then the additive material, then
                 // the plain one.
-                var screen = PrinceBeam.ScreenMaterial() ?? Art.Additive() ?? Art50.Plain();
+                var screen = PrinceBeam.ScreenMaterial() ?? Art.Additive() ?? CellArt.Plain();
 
                 SpriteRenderer GlowPart(string name, Sprite s, int ord)
                 {
@@ -1684,12 +1684,12 @@ namespace Vespa.Boss.Moves
                         sr.sortingLayerID = herLayer;
                         sr.sortingOrder = herOrder + ord;
                     }
-                    // Each part starts clear; Glow50Fx sets its colour from the first tick.
+                    // Each part starts clear; GlowFx sets its colour from the first tick.
                     sr.color = Color.clear;
                     return sr;
                 }
 
-                var fx = go.AddComponent<Glow50Fx>();
+                var fx = go.AddComponent<GlowFx>();
                 fx.B = bind;
                 fx.Base = rimScale;
                 fx.Stamp = GlowPart("Flash", flash ?? cellSprite, 4);
@@ -1739,7 +1739,7 @@ namespace Vespa.Boss.Moves
                 // The embers come out in a single burst. The object is destroyed after the longest
                 // life plus 0.3 s.
                 spray.Emit(bind.Embers, null);
-                var fx = go.AddComponent<Embers50Fx>();
+                var fx = go.AddComponent<EmbersFx>();
                 fx.Sp = spray;
                 fx.K = k;
                 fx.Base = Centre.y;
@@ -1758,7 +1758,7 @@ namespace Vespa.Boss.Moves
                 go.transform.localScale = new Vector3(rimScale, rimScale, 1f);
                 var sr = go.AddComponent<SpriteRenderer>();
                 sr.sprite = s;
-                var plain = Art50.Plain();
+                var plain = CellArt.Plain();
                 if (plain != null) sr.sharedMaterial = plain;
                 else if (cellMat != null) sr.sharedMaterial = cellMat;
                 sr.sortingLayerID = layer;
@@ -1796,7 +1796,7 @@ namespace Vespa.Boss.Moves
             public void Drop(string why) => r.Drop(why);
         }
 
-        internal static class Art50
+        internal static class CellArt
         {
             static Material plain;
             static Vector2[] plinthCorners;
@@ -2155,7 +2155,7 @@ namespace Vespa.Boss.Moves
             }
         }
 
-        private sealed class Glow50Fx : MonoBehaviour
+        private sealed class GlowFx : MonoBehaviour
         {
             static readonly Color Honey = new Color(1f, 0.85f, 0.5f, 1f);
 
@@ -2241,7 +2241,7 @@ namespace Vespa.Boss.Moves
             }
         }
 
-        private sealed class Embers50Fx : MonoBehaviour
+        private sealed class EmbersFx : MonoBehaviour
         {
             static readonly float[] At = { 0.6f, 1.2f, 1.8f };
 
