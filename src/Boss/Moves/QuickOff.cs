@@ -54,7 +54,7 @@ namespace Vespa.Boss.Moves
                 var s = new StringBuilder();
                 // The Back value gets a minus sign in front of it. With the defaults this gives
                 // "push=-10,15,1+grav=1,1" and a launch of 3 frames.
-                s.Append($"evade0002!keep+rot=0+push=-{bhl(back?.Value ?? 10f)},{bhl(up?.Value ?? 15f)},1+grav=1,{bhl(gravity?.Value ?? 1f)}+sfx=mantis_lord_misc_jump_2,1,0.6:{launch?.Value ?? 3} ");
+                s.Append($"evade0002!keep+rot=0+push=-{N(back?.Value ?? 10f)},{N(up?.Value ?? 15f)},1+grav=1,{N(gravity?.Value ?? 1f)}+sfx=mantis_lord_misc_jump_2,1,0.6:{launch?.Value ?? 3} ");
                 // One turn is four frames of b each, so the default b of 4 gives 16 frames per
                 // turn.
                 string turn = $"spin1!keep+land=keep:{b} spin3!keep+land=keep:{b} spin5!keep+land=keep:{b} ball4!keep+land=keep:{b} ";
@@ -77,6 +77,6 @@ namespace Vespa.Boss.Moves
         /// Uses the invariant culture so the decimal point is always '.'. For example, 10f gives
         /// "10" and 0.33333f gives "0.333".
         /// </summary>
-        internal static string bhl(float v) => v.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
+        internal static string N(float v) => v.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
     }
 }
