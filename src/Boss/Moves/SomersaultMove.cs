@@ -175,7 +175,7 @@ internal sealed class SomersaultMove : ScriptMove
         var hero = (Vector2)k.HeroPos;
         (float toward, Vector2 feet) at = (hero.x >= me.x ? 1 : -1, new(hero.x, k.Floor + 0.3f));
         // how far the aim from a top to his feet falls outside the throw's angles: 0 when it aims
-        float Btb(Vector2 top, out float wants)
+        float AimMiss(Vector2 top, out float wants)
         {
             // When the top is within 0.05 across of his feet, the side toward Hornet from her is
             // used.
@@ -186,8 +186,8 @@ internal sealed class SomersaultMove : ScriptMove
             return (wants < NeedleThrow.AimShallowest) ? NeedleThrow.AimShallowest - wants
                 : (wants > NeedleThrow.AimSteepest) ? wants - NeedleThrow.AimSteepest : 0;
         }
-        var toFront = Btb(new(TopX(k, me.x, true), me.y + arc.up), out _);
-        var toBack = Btb(new(TopX(k, me.x, false), me.y + arc.up), out _);
+        var toFront = AimMiss(new(TopX(k, me.x, true), me.y + arc.up), out _);
+        var toBack = AimMiss(new(TopX(k, me.x, false), me.y + arc.up), out _);
         // When set, the brain's judgment replaces the angle check, but the ranking of misses still
         // uses toFront and toBack.
         bool frontAims = BrainAims?.Invoke(k, me.x, true) ?? toFront <= 0;
