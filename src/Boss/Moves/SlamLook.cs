@@ -780,20 +780,20 @@ namespace Vespa.Boss.Moves
                 // Rows below pivot.y − 0.8661269 × pixelsPerUnit are dropped, clamped so at least
                 // one row remains. A pivot at row 400 with 100 pixels per unit cuts 313 rows.
                 int cutPx = Mathf.Clamp(Mathf.RoundToInt(s.pivot.y - 0.8661269f * worldH), 0, h - 1);
-                var texture2D = new Texture2D(w, h - cutPx, TextureFormat.RGBA32, false) { name = "Vespa Slam shaft" };
-                texture2D.filterMode = FilterMode.Bilinear;
-                texture2D.wrapMode = TextureWrapMode.Clamp;
+                var cut = new Texture2D(w, h - cutPx, TextureFormat.RGBA32, false) { name = "Vespa Slam shaft" };
+                cut.filterMode = FilterMode.Bilinear;
+                cut.wrapMode = TextureWrapMode.Clamp;
                 // Reads from the sprite's rectangle in its atlas, starting cutPx rows up, into the
                 // new texture's origin.
-                texture2D.ReadPixels(new Rect(Mathf.Round(rect.x), Mathf.Round(rect.y) + cutPx, w, h - cutPx), 0, 0);
+                cut.ReadPixels(new Rect(Mathf.Round(rect.x), Mathf.Round(rect.y) + cutPx, w, h - cutPx), 0, 0);
                 RenderTexture.active = previous;
                 RenderTexture.ReleaseTemporary(readable);
                 // Uploads to the GPU and drops the CPU copy.
-                texture2D.Apply(false, true);
-                Object.DontDestroyOnLoad(texture2D);
+                cut.Apply(false, true);
+                Object.DontDestroyOnLoad(cut);
                 // Pivot x at the middle of the rims (157 / w), y at the new bottom row, with the
                 // source pixels per unit so world size matches.
-                var sprite = Sprite.Create(texture2D, new Rect(0f, 0f, w, h - cutPx), new Vector2((RimL + RimR) * 0.5f / w, 0f), worldH, 0, SpriteMeshType.FullRect);
+                var sprite = Sprite.Create(cut, new Rect(0f, 0f, w, h - cutPx), new Vector2((RimL + RimR) * 0.5f / w, 0f), worldH, 0, SpriteMeshType.FullRect);
                 sprite.name = "Vespa Slam shaft";
                 return Kept(sprite);
             }
@@ -816,12 +816,11 @@ namespace Vespa.Boss.Moves
                 Graphics.Blit(texture, readable);
                 var previous = RenderTexture.active;
                 RenderTexture.active = readable;
-                var texture2D = new Texture2D(w, h, TextureFormat.RGBA32, false) { name = "Vespa Slam edge" }; texture2D.filterMode = FilterMode.Bilinear; texture2D.wrapMode = TextureWrapMode.Clamp;
-                var texture2D2 = texture2D;
-                texture2D2.ReadPixels(new Rect(Mathf.Round(rect.x), Mathf.Round(rect.y) + EdgeRow0, w, h), 0, 0);
+                var cut = new Texture2D(w, h, TextureFormat.RGBA32, false) { name = "Vespa Slam edge" }; cut.filterMode = FilterMode.Bilinear; cut.wrapMode = TextureWrapMode.Clamp;
+                cut.ReadPixels(new Rect(Mathf.Round(rect.x), Mathf.Round(rect.y) + EdgeRow0, w, h), 0, 0);
                 RenderTexture.active = previous;
                 RenderTexture.ReleaseTemporary(readable);
-                var colours = texture2D2.GetPixels32();
+                var colours = cut.GetPixels32();
                 for (int i = 0; i < colours.Length; i++)
                 {
                     // Standard luma weights 0.299, 0.587 and 0.114 turn each pixel grey; alpha is
@@ -829,12 +828,12 @@ namespace Vespa.Boss.Moves
                     byte lum = (byte)Mathf.Clamp(Mathf.RoundToInt(0.299f * colours[i].r + 0.587f * (float)colours[i].g + 0.114f * colours[i].b), 0, 255);
                     colours[i] = new Color32(lum, lum, lum, colours[i].a);
                 }
-                texture2D2.SetPixels32(colours);
-                texture2D2.Apply(false, true);
-                Object.DontDestroyOnLoad(texture2D2);
+                cut.SetPixels32(colours);
+                cut.Apply(false, true);
+                Object.DontDestroyOnLoad(cut);
                 // Pivot 9.2 pixels from the left at the bottom row, so Begin's position puts the
                 // line's foot on the floor.
-                var sprite = Sprite.Create(texture2D2, new Rect(0f, 0f, w, h), new Vector2(EdgeOut / (float)w, 0f), s.pixelsPerUnit, 0, SpriteMeshType.FullRect);
+                var sprite = Sprite.Create(cut, new Rect(0f, 0f, w, h), new Vector2(EdgeOut / (float)w, 0f), s.pixelsPerUnit, 0, SpriteMeshType.FullRect);
                 sprite.name = "Vespa Slam edge";
                 return Kept(sprite);
             }
