@@ -590,7 +590,7 @@ Update = () =>
                 int f = i;
                 (f <= last ? beats : riseBeats).Add(new Beat { Frames = 1, Act = () =>
                 {
-                    var flt = clip.Boss[f];
+                    var row = clip.Boss[f];
                     // The landing is laid once more when the look reaches it,
                     // from where Hornet is by then.
                     if (f == layFrom)
@@ -602,9 +602,9 @@ Update = () =>
                         DX = dx; DY = dy; SIn = sIn;
                     }
                     // Uses the current layout, so rows after the relaid landing follow it.
-                    var p = At(flt, f);
+                    var p = At(row, f);
                     var t = k.Self.transform;
-                    if (flt.Drawing == null)
+                    if (row.Drawing == null)
                     {
                         // Nothing drawn: she is hidden and can't be hit, but her
                         // body still moves along with the clip.
@@ -619,12 +619,12 @@ Update = () =>
                         // Drawn rows inside the gone range stay invincible; outside it she can be
                         // hit again.
                         WorldState(goneFrom < 0 || f < goneFrom || f > goneTo);
-                        int cel = DrawingIndex(flt.Drawing);
+                        int cel = DrawingIndex(row.Drawing);
                         if (cel >= 0) k.Hold(ClipSplice, cel);
                         // Side mirrors the turn and width, so a mirrored hop turns the other way.
-                        t.rotation = Quaternion.Euler(0, 0, Side(f) * flt.Rot);
-                        t.localScale = new Vector3(Side(f) * flt.Face * flt.Sx * baseScale,
-                            flt.Sy * baseScale, 1);
+                        t.rotation = Quaternion.Euler(0, 0, Side(f) * row.Rot);
+                        t.localScale = new Vector3(Side(f) * row.Face * row.Sx * baseScale,
+                            row.Sy * baseScale, 1);
                         // Her feet stand where the clip drew them: move her there
                         t.position = new Vector3(p.x, p.y, t.position.z);
                         if (k.Body != null) k.Body.position = p;
@@ -632,7 +632,7 @@ Update = () =>
                     }
                     // Dust rises where a floor row borders a row that is empty or off the floor,
                     // as she leaves the floor or reaches it.
-                    if (flt.Drawing != null && AtFloor(p))
+                    if (row.Drawing != null && AtFloor(p))
                     {
                         bool grounded = f < last
                             && (clip.Boss[f + 1].Drawing == null || !AtFloor(At(clip.Boss[f + 1], f + 1)));
