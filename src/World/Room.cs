@@ -1481,14 +1481,14 @@ internal static class Room
         if (pd.IsCurrentCrestTemp) went.Add($"a temporary crest is on ({pd.CurrentCrestID}): NOT undone");
         // Her silk back to what she came in with.
         if (pd.HasStoredMemoryState
-            && HeroController.instance is HeroController sb
+            && HeroController.instance is HeroController hero
             && pd.silk > pd.PreMemoryState.Silk)
         {
             // Takes the excess over her stored silk, reading a negative stored value as 0. Stored
             // 3 and current 9 takes 6. Nothing is taken without a stored memory state, a hero, or
             // more silk than she came in with.
             int off_ = pd.silk - Mathf.Max(0, pd.PreMemoryState.Silk);
-            sb.TakeSilk(off_);
+            hero.TakeSilk(off_);
             went.Add($"silk back to {pd.silk} (it came in with {pd.PreMemoryState.Silk})");
         }
         VespaPlugin.Log.LogInfo(
@@ -1590,11 +1590,11 @@ internal static class Room
         // The clashes' backing on the camera.
         Camera cam = GameCameras.instance != null
             ? GameCameras.instance.mainCamera : Camera.main;
-        Transform tfrom = clashes.transform.Find("backing");
-        if (cam != null && tfrom != null)
+        Transform clashBacking = clashes.transform.Find("backing");
+        if (cam != null && clashBacking != null)
         {
-            Vector3 d = new Vector3(cam.transform.position.x - tfrom.position.x,
-                cam.transform.position.y - tfrom.position.y, 0f);
+            Vector3 d = new Vector3(cam.transform.position.x - clashBacking.position.x,
+                cam.transform.position.y - clashBacking.position.y, 0f);
             clashes.transform.position += d;
         }
         clashes.SetActive(true);
