@@ -965,8 +965,7 @@ internal static class Room
         if (!Settings.CombEdges.Value) return;
         if (gold == null)
         {
-            Sprite remapped = Remapped(cell.GetComponent<SpriteRenderer>().sprite);
-            gold = remapped;
+            gold = Remapped(cell.GetComponent<SpriteRenderer>().sprite);
         }
         Sprite edging = gold;
         if (edging != null)
@@ -1487,8 +1486,7 @@ internal static class Room
             // Takes the excess over her stored silk, reading a negative stored value as 0. Stored
             // 3 and current 9 takes 6. Nothing is taken without a stored memory state, a hero, or
             // more silk than she came in with.
-            int off_ = pd.silk - Mathf.Max(0, pd.PreMemoryState.Silk);
-            hero.TakeSilk(off_);
+            hero.TakeSilk(pd.silk - Mathf.Max(0, pd.PreMemoryState.Silk));
             went.Add($"silk back to {pd.silk} (it came in with {pd.PreMemoryState.Silk})");
         }
         VespaPlugin.Log.LogInfo(
