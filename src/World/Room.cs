@@ -1041,7 +1041,7 @@ internal static class Room
             float f = Mathf.Clamp01(((float)c.g - t) / 23f);
             float rr = c.g + (Mathf.Min(c.g, 217f) - c.g) * f;
             float gg = c.b + (c.b * 104f / 140f - c.b) * f;
-            px[i] = new Color32((byte)c.r, (byte)Mathf.RoundToInt(rr),
+            px[i] = new Color32(c.r, (byte)Mathf.RoundToInt(rr),
                 (byte)Mathf.RoundToInt(gg), c.a);
             rim++;
         }
