@@ -219,13 +219,13 @@ namespace Vespa.Boss.Moves {
                 var own = pics[nn.name];
                 var touches = band[nn.name];
                 var buf = new Color32[nn.w * nn.h];
-                var twn = Twin.TryGetValue(nn.name, out var twin) ? pics[twin] : null;
-                var twnt = twn != null ? band[twin] : null;
+                var twinPic = Twin.TryGetValue(nn.name, out var twin) ? pics[twin] : null;
+                var twinTouches = twinPic != null ? band[twin] : null;
                 // The pivot difference aligns the twin: for 0008 from 0009, tdx = round(338.92 -
                 // 332.92) = 6 and tdy = round(100.92 - 115.92) = -15, so frame pixel (x, y) reads
                 // twin pixel (x - 6, y + 15).
-                int tdx = twn != null ? Mathf.RoundToInt(nn.px - twn.PivX) : 0;
-                int tdy = twn != null ? Mathf.RoundToInt(nn.py - twn.PivY) : 0;
+                int tdx = twinPic != null ? Mathf.RoundToInt(nn.px - twinPic.PivX) : 0;
+                int tdy = twinPic != null ? Mathf.RoundToInt(nn.py - twinPic.PivY) : 0;
                 int recovered = 0;
                 for (int yy = 0; yy < nn.h; yy++)
                     for (int xx = 0; xx < nn.w; xx++)
@@ -237,20 +237,20 @@ namespace Vespa.Boss.Moves {
                         // smear and is cleared.
                         if (touches[k].r < 128) { buf[k] = own.Px[k]; continue; }
                         buf[k] = new Color32(0, 0, 0, 0);
-                        if (twn == null) continue;
+                        if (twinPic == null) continue;
                         int sx = xx - tdx, sy = yy - tdy;
-                        if (sx < 0 || sy < 0 || sx >= twn.W || sy >= twn.H) continue;
-                        int b2 = (twn.H - 1 - sy) * twn.W + sx;
+                        if (sx < 0 || sy < 0 || sx >= twinPic.W || sy >= twinPic.H) continue;
+                        int b2 = (twinPic.H - 1 - sy) * twinPic.W + sx;
                         // Twin pixels that the twin's own mask marks as smear are skipped, so no
                         // smear is copied in.
-                        if (twnt[b2].r >= 128) continue;
-                        buf[k] = twn.Px[b2];
+                        if (twinTouches[b2].r >= 128) continue;
+                        buf[k] = twinPic.Px[b2];
                         // Only mostly opaque copies count toward the logged total.
                         if (buf[k].a >= 128) recovered++;
                     }
                 var body = Tex("Vespa " + nn.name + "c", nn.w, nn.h, buf);
                 bodies["tele_slash" + nn.name + "c"] = body;
-                if (twn != null)
+                if (twinPic != null)
                     VespaPlugin.Log.LogInfo($"charge arcs: tele_slash{nn.name}c, its smear cut out, {recovered} px of her body from tele_slash{twin} (shift {tdx:+0;-0}, {tdy:+0;-0})");
             }
             made = true;
