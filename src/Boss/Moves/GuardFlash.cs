@@ -79,9 +79,9 @@ internal sealed class GuardFlash : MonoBehaviour
             return true;
         }
 
-        tk2dSpriteAnimation anim2 = BossKit.Core.Library.Get(Library);
-        clip = anim2 != null ? anim2.GetClipByName(Clip) : null;
-        if (anim2 == null || clip == null || clip.frames.Length == 0)
+        tk2dSpriteAnimation library = BossKit.Core.Library.Get(Library);
+        clip = library != null ? library.GetClipByName(Clip) : null;
+        if (library == null || clip == null || clip.frames.Length == 0)
         {
             VespaPlugin.Log.LogWarning($"guard flash: no {Clip} in {Library}");
             return false;
@@ -91,7 +91,7 @@ internal sealed class GuardFlash : MonoBehaviour
         // The sprite starts on the clip's first frame's collection and id.
         tk2dBaseSprite.AddComponent<tk2dSprite>(go, clip.frames[0].spriteCollection, clip.frames[0].spriteId);
         anim = go.AddComponent<tk2dSpriteAnimator>();
-        anim.Library = anim2;
+        anim.Library = library;
         // Hides the flash when the clip finishes.
         anim.AnimationCompleted = (a, _) => a.gameObject.SetActive(false);
         body = GetComponent<MeshRenderer>();
