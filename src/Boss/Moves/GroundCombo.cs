@@ -278,20 +278,20 @@ internal sealed class GroundCombo : Move
 
             // The hitbox follows the drawing. Objects are toggled only when the wanted one
             // changes, and a drawing with no polygon turns the lit one off.
-            GameObject want2 = r.Drawing != null && hits.TryGetValue(r.Drawing, out GameObject g2) ? g2 : null;
-            if (lit != want2)
+            GameObject wantLit = r.Drawing != null && hits.TryGetValue(r.Drawing, out GameObject box) ? box : null;
+            if (lit != wantLit)
             {
                 if (lit != null)
                 {
                     lit.SetActive(false);
                 }
 
-                if (want2 != null)
+                if (wantLit != null)
                 {
-                    want2.SetActive(true);
+                    wantLit.SetActive(true);
                 }
 
-                lit = want2;
+                lit = wantLit;
             }
 
             // Rows are drawn once each in rising order, so each cue fires once. Before the fork
