@@ -327,8 +327,8 @@ internal static class Challenge
 
         // The cloak sound at the end of the taunt.
         var cloak = Table("small_movement_cloak");
-        if (cloak != null && HeroController.instance is { } hh)
-            Sound.Play(cloak.SelectClip(true), hh.transform.position, cloak.SelectPitch(), cloak.SelectVolume());
+        if (cloak != null && HeroController.instance is { } heroAtCloak)
+            Sound.Play(cloak.SelectClip(true), heroAtCloak.transform.position, cloak.SelectPitch(), cloak.SelectVolume());
 
         // The taunt's clip plays out (for at most a second more), then to idle.
         if (anim != null && taunt != null)
@@ -339,9 +339,9 @@ internal static class Challenge
                 yield return null;
         }
         // The instance is fetched again because it may have changed across the waits.
-        if (HeroController.instance is { } h2)
+        if (HeroController.instance is { } heroToIdle)
         {
-            h2.StartAnimationControlToIdle();
+            heroToIdle.StartAnimationControlToIdle();
             VespaPlugin.Log.LogInfo("challenge: Hornet's taunt done: to idle");
         }
         if (v != visit || a == null) yield break;
@@ -375,10 +375,10 @@ internal static class Challenge
         float until = Time.realtimeSinceStartup + 10f;
         while (v == visit && a != null && !a.Started && Time.realtimeSinceStartup < until) yield return null;
 
-        if (HeroController.instance is { } h3)
+        if (HeroController.instance is { } heroInControl)
         {
-            h3.StartAnimationControl();
-            h3.RegainControl();
+            heroInControl.StartAnimationControl();
+            heroInControl.RegainControl();
             VespaPlugin.Log.LogInfo("challenge: Hornet's control back");
         }
     }
