@@ -121,7 +121,7 @@ internal sealed class BladeBreak : Part<Kit>
     /// <summary>
     /// Raw overlap results for Near before they are filtered.
     /// </summary>
-    private static readonly List<Collider2D> found2 = new List<Collider2D>();
+    private static readonly List<Collider2D> overlaps = new List<Collider2D>();
 
     public override string Name => "Blade Break";
 
@@ -570,10 +570,10 @@ internal sealed class BladeBreak : Part<Kit>
         Rigidbody2D body = k.Self.GetComponent<Rigidbody2D>();
         her = k.Mover.Placed != Vector2.zero ? k.Mover.Placed : body != null ? body.linearVelocity : Vector2.zero;
         float pad = (her.magnitude + 70f) * window + 1f;
-        found2.Clear();
+        overlaps.Clear();
         near.Clear();
-        Physics2D.OverlapArea((Vector2)b.min - new Vector2(pad, pad), (Vector2)b.max + new Vector2(pad, pad), filter, found2);
-        foreach (Collider2D col in found2)
+        Physics2D.OverlapArea((Vector2)b.min - new Vector2(pad, pad), (Vector2)b.max + new Vector2(pad, pad), filter, overlaps);
+        foreach (Collider2D col in overlaps)
         {
             if (col != null && col.enabled && Tool(col, out GameObject go, out ToolBreak.Kind kind))
             {
