@@ -346,11 +346,11 @@ internal static class TPSpot
         float hornet = g.Hornet;
         float lo = k.Left + a.Margin;
         float hi = k.Right - a.Margin;
-        // Example: hero at 20 and Left at 15 give far = +1, so far-first candidates fall at 27 to
+        // Example: hero at 20 and Left at 15 give farSide = +1, so far-first candidates fall at 27 to
         // 29.
-        float far = (!(hornet >= a.Left)) ? (-1f) : 1f;
+        float farSide = (!(hornet >= a.Left)) ? (-1f) : 1f;
         float near = Mathf.Min(a.Lo, a.Hi);
-        float far2 = Mathf.Max(a.Lo, a.Hi);
+        float far = Mathf.Max(a.Lo, a.Hi);
         for (int pass = 1; pass <= 2; pass++)
         {
             // With the defaults, pass 2 relaxes the distance from Left from 4 to min(4, 3) = 3.
@@ -361,8 +361,8 @@ internal static class TPSpot
                 g.Tried++;
                 // With FarFirst, the first 50 tries of each pass go to the far side; the rest pick
                 // a side by coin toss.
-                float dir = ((a.FarFirst && t < 50) ? far : ((UnityEngine.Random.value < 0.5f) ? 1f : (-1f)));
-                float x = hornet + dir * UnityEngine.Random.Range(near, far2);
+                float dir = ((a.FarFirst && t < 50) ? farSide : ((UnityEngine.Random.value < 0.5f) ? 1f : (-1f)));
+                float x = hornet + dir * UnityEngine.Random.Range(near, far);
                 // Checks run in order and a candidate is counted only under its first failure, so
                 // one outside the walls and near the hero counts only as Walls.
                 if (x < lo || x > hi)
@@ -394,13 +394,13 @@ internal static class TPSpot
         // hero 10, Left 12: 12 is within 6 of 10, and |2-10| = 8 < |30-10| = 20, so X = 30.
         g.Terminal = true;
         g.Pass = 0;
-        float x2 = Mathf.Clamp(a.Left, lo, hi);
-        if (Mathf.Abs(x2 - hornet) < a.Guard)
+        float fallbackX = Mathf.Clamp(a.Left, lo, hi);
+        if (Mathf.Abs(fallbackX - hornet) < a.Guard)
         {
             g.TerminalWall = true;
-            x2 = ((Mathf.Abs(lo - hornet) >= Mathf.Abs(hi - hornet)) ? lo : hi);
+            fallbackX = ((Mathf.Abs(lo - hornet) >= Mathf.Abs(hi - hornet)) ? lo : hi);
         }
-        g.X = x2;
+        g.X = fallbackX;
         return Done(g, a);
     }
 
