@@ -63,7 +63,7 @@ namespace Vespa.Boss.Moves {
                 if (!has.Contains(n)) adds.Add(new tk2dSpriteDefinition {
                     name = n, materialId = 0, normals = new Vector3[0], tangents = new Vector4[0],
                     texelSize = coll.spriteDefinitions.Length > 0 && coll.spriteDefinitions[0] != null
-                        ? coll.spriteDefinitions[0].texelSize : new Vector2(1f / 64, 1f / 64)
+                        ? coll.spriteDefinitions[0].texelSize : new Vector2(1f / Ppu, 1f / Ppu)
                 });
             if (adds.Count > 0)
             {

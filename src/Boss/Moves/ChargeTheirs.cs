@@ -497,10 +497,10 @@ internal static class ChargeTheirs
                 float lit = 0f;
                 // At each place the brightest alpha across is found first; the edges are then the
                 // last steps, out from the spine, still at half that alpha or more.
-                for (float o = -1.35f; o <= Reach; o += 0.005f) lit = Mathf.Max(lit, s3.Sample(tipA + dir * at + perp * (SpineAt(at) + o)).a);
+                for (float o = -Reach; o <= Reach; o += 0.005f) lit = Mathf.Max(lit, s3.Sample(tipA + dir * at + perp * (SpineAt(at) + o)).a);
                 float lower = 0f, upper = 0f;
                 for (float o = 0f; o <= Reach; o += 0.005f) { if (s3.Sample(tipA + dir * at + perp * (SpineAt(at) + o)).a < 0.5f * lit) break; upper = o; }
-                for (float o = 0f; o >= -1.35f; o -= 0.005f) { if (s3.Sample(tipA + dir * at + perp * (SpineAt(at) + o)).a < 0.5f * lit) break; lower = o; }
+                for (float o = 0f; o >= -Reach; o -= 0.005f) { if (s3.Sample(tipA + dir * at + perp * (SpineAt(at) + o)).a < 0.5f * lit) break; lower = o; }
                 // Each place adds a quarter of its width, so hw is half their mean width. Example:
                 // widths 0.4 and 0.6 give hw 0.25.
                 hw += 0.25f * (upper - lower);

@@ -356,7 +356,7 @@ internal static class TPSpot
             // With the defaults, pass 2 relaxes the distance from Left from 4 to min(4, 3) = 3.
             float floor = ((pass == 1) ? a.Self : Mathf.Min(a.Self, a.SelfLast));
             // Up to 100 candidates per pass, over two passes.
-            for (int t = 0; t < 100; t++)
+            for (int t = 0; t < Tries; t++)
             {
                 g.Tried++;
                 // With FarFirst, the first 50 tries of each pass go to the far side; the rest pick
