@@ -50,17 +50,17 @@ internal static class TPOut
     /// </summary>
     private static readonly (string Link, string Seam, Func<string> Join, bool Turned, string About)[] Joins = new (string, string, Func<string>, bool, string)[]
     {
-        ("TPOutDP", "dp.crest", () => "attack_uppercut0008!keep+grav=0+brake=1,0.75:6 ",
+        ("TPOutDP", "dp.crest", () => DPTop,
             false, "The DP's top: her top drawing, then her hop out."),
-        ("TPOutDashFlip", "dd.gather", () => "ddspin6!keep+grav=0+brake=0.75,0.75+lock:4 ddstance!keep:3 ",
+        ("TPOutDashFlip", "dd.gather", () => DashFlipTop,
             true, "Her dash's flip at its top: her last ball, her stance, then her hop out."),
-        ("TPOutAerialDash", "dd.air", () => "ddflat!keep+grav=0+brake=0.75,0.75+lock:4 ddstance!keep:4 ddstandup!keep+rot=0:2 ",
+        ("TPOutAerialDash", "dd.air", () => AerialDashStop,
             true, "Her aerial dash missed: her shot route's stop, then her hop out."),
-        ("TPOutDoubleSlash", "ds.end", () => "tele_slash0015!keep+grav=0+brake=0.75,0.75+lock:3 tele_slash0016!keep:4 ",
+        ("TPOutDoubleSlash", "ds.end", () => DoubleSlashStop,
             true, "Both cuts of her double slash missed: her slash's last two drawings, then her hop out."),
         ("TPOutChargeFall", "ds.chargefall", () => ChargeFallStop,
             true, "Both cuts of her double slash missed with the chained charge lit: ds.end's join (the charge put out), then her hop out."),
-        ("TPOutSomersaultTop", "som.top", () => "ddstance!keep+grav=0+brake=0.75,0.75+lock:3 ",
+        ("TPOutSomersaultTop", "som.top", () => SomersaultTop,
             true, "The air throw's or aerial volley's somersault at its top: her last ball, her dash stance, then her hop out.")
     };
 
@@ -208,7 +208,7 @@ internal static class TPOut
                 return Joins[i].Join() + HopFor(Joins[i].Turned);
             }
         }
-        return "jump0001!keep+airhop=land,tp,0,3,here:1 ";
+        return Hop;
     }
 
     /// <summary>
@@ -220,15 +220,15 @@ internal static class TPOut
         {
             if (!turned)
             {
-                return "jump0001!keep+airhop=land,tp,0,3,here:1 ";
+                return Hop;
             }
-            return "jump0001!keep+airhop=land,tp,0,3,here,turn:1 ";
+            return HopTurned;
         }
         if (!turned)
         {
-            return "jump0001!keep+airhop=out,here:1 ";
+            return HopOut;
         }
-        return "jump0001!keep+airhop=out,here,turn:1 ";
+        return HopOutTurned;
     }
 
     internal static void Register()
