@@ -235,7 +235,7 @@ internal sealed class GroundCombo : Move
             // -1, rowX 2.0, r.X 2.5 and at.x 10, px is 9.5; the clamp keeps her one unit inside
             // the arena edges.
             float px = at.x + s * (r.X - rowX);
-            float x = Mathf.Clamp(px, k.Left + 1, k.Right - 1);
+            float x = Mathf.Clamp(px, k.Left + WallMargin, k.Right - WallMargin);
             rowX = r.X;
             // Unlike X, Y is absolute: her start height plus the row's rise above the rest row.
             Vector2 want = new Vector2(x, startY + (r.Y - y0));
