@@ -863,7 +863,7 @@ internal sealed class Volley : ScriptMove
         // Settings are read once per build, so a change applies from the next volley.
         var sh = new[] { new AirShot(0), new AirShot(1), new AirShot(2) };
         bool dbl = airDouble?.Value ?? true;
-        float acG = airFallGravity?.Value ?? 0.51f;
+        float fallGravity = airFallGravity?.Value ?? 0.51f;
         int post = Mathf.Max(1, airPost?.Value ?? 3);
 
         // The floor brake goes only on shots 2 and 3, and only in the double shot.
@@ -918,7 +918,7 @@ internal sealed class Volley : ScriptMove
         // post3 is Pose+5, the frame after shot 3's release where her fall gravity and drag start.
         int post3 = sh[2].Pose + 5;
         // Gravity stays off there when shot 3's own delay runs past it.
-        string trust3 = $"+grav={(sh[2].Delay > post3 ? "0" : "1," + N(acG))}+brake={N(sh[2].Drag)},1";
+        string trust3 = $"+grav={(sh[2].Delay > post3 ? "0" : "1," + N(fallGravity))}+brake={N(sh[2].Drag)},1";
         string recover = "";
         string land;
         if (dbl)
@@ -937,8 +937,8 @@ internal sealed class Volley : ScriptMove
             // A delayed gravity start is placed at its offset, with the shot's arc gravity, or
             // with the fall's when the delay is at or past post3. If it falls past the last beat,
             // the fall gravity goes to the first fall beat.
-            if (sh[2].Delay > 0 && !At(bs, segStart2, sh[2].Delay, $"+grav=1,{N(sh[2].Delay >= post3 ? acG : sh[2].Gravity)}"))
-                recover += $"+grav=1,{N(acG)}";
+            if (sh[2].Delay > 0 && !At(bs, segStart2, sh[2].Delay, $"+grav=1,{N(sh[2].Delay >= post3 ? fallGravity : sh[2].Gravity)}"))
+                recover += $"+grav=1,{N(fallGravity)}";
             bs[bs.Count - 1].Parts += "+idlenow";
             land = $"fall0!keep{recover}+near=0.25:3 fall1!keep+near=0.25:3 fall2!keep+near=0.25:3 "
                 + "[ fall0!keep+near=0.25:3 fall1!keep+near=0.25:3 fall2!keep+near=0.25:3 ]x12 "
@@ -955,7 +955,7 @@ internal sealed class Volley : ScriptMove
             if (sh[2].Delay > 0 && sh[2].Delay < post3)
                 At(bs, segStart2, sh[2].Delay, $"+grav=1,{N(sh[2].Gravity)}");
             else if (sh[2].Delay > post3)
-                trust3 = $"+grav=1,{N(acG)}+brake={N(sh[2].Drag)},1";
+                trust3 = $"+grav=1,{N(fallGravity)}+brake={N(sh[2].Drag)},1";
             land = $"tele_in0004+rot=0+free{trust3}+near=0.25:3 "
                 + "[ fall0!keep+near=0.25:3 fall1!keep+near=0.25:3 fall2!keep+near=0.25:3 ]x12 "
                 + "antic0002!keep+brake=0.7,1+sfx=Vespa_land,1.2,0.3:3 antic0001+push=0,0,0:3 antic0000:3";
