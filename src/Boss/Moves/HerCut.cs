@@ -39,16 +39,16 @@ internal static class HerCut
     static Sprite Make(string name)
     {
         // The drawn copy first, else the game's own sprite; neither loaded, no smear.
-        var se = Drawings.SpriteOf(name) ?? Borrow.Get<Sprite>(name);
-        if (se == null || se.texture == null)
+        var sprite = Drawings.SpriteOf(name) ?? Borrow.Get<Sprite>(name);
+        if (sprite == null || sprite.texture == null)
         { VespaPlugin.Log.LogWarning($"verdict: clip: {name} is not loaded: no smear"); return null; }
         // `u` and `v` hold affine coefficients. As `Uv` uses them, the sheet coordinate is
         // (`u.x`·x + `u.y`·y + `u.z`, `v.x`·x + `v.y`·y + `v.z`) for a mesh-space point.
-        var vs = se.vertices; var uvs = se.uv;
+        var vs = sprite.vertices; var uvs = sprite.uv;
         Vector3 u, v;
         if (vs.Length < 3 || !Needle.Affine(vs, uvs, out u, out v))
         { VespaPlugin.Log.LogWarning($"verdict: clip: {name}'s mesh gives no map to its sheet"); return null; }
-        float ppu = se.pixelsPerUnit;
+        float ppu = sprite.pixelsPerUnit;
         // `Uv` captures these bounds. It is declared before the loop that fills them but is only
         // called after it.
         float minX = float.MaxValue, maxX = float.MinValue, minY = float.MaxValue, maxY = float.MinValue;
@@ -73,7 +73,7 @@ internal static class HerCut
         // the whole read region.
         var lo = new Vector2(corners.Min(q => q.x), corners.Min(q => q.y));
         var hi = new Vector2(corners.Max(q => q.x), corners.Max(q => q.y));
-        var l = se.texture;
+        var l = sprite.texture;
         int tw = l.width, th = l.height;
         // That region is copied at its own resolution, padded by a texel, and read back.
         int W = Mathf.Clamp(Mathf.CeilToInt((hi.x - lo.x)*tw) + 2, 2, 2048);
