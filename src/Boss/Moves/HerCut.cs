@@ -73,18 +73,18 @@ internal static class HerCut
         // the whole read region.
         var lo = new Vector2(corners.Min(q => q.x), corners.Min(q => q.y));
         var hi = new Vector2(corners.Max(q => q.x), corners.Max(q => q.y));
-        var l = sprite.texture;
-        int tw = l.width, th = l.height;
+        var sheet = sprite.texture;
+        int tw = sheet.width, th = sheet.height;
         // That region is copied at its own resolution, padded by a texel, and read back.
         int W = Mathf.Clamp(Mathf.CeilToInt((hi.x - lo.x)*tw) + 2, 2, 2048);
         int H = Mathf.Clamp(Mathf.CeilToInt((hi.y - lo.y)*th) + 2, 2, 2048);
         var src = RenderTexture.GetTemporary(W, H, 0, RenderTextureFormat.ARGBHalf, RenderTextureReadWrite.Linear);
         // A scale of `hi` - `lo` and an offset of `lo` make the target's 0..1 range cover exactly
         // the sheet region from `lo` to `hi`.
-        Graphics.Blit(l, src, hi - lo, lo);
+        Graphics.Blit(sheet, src, hi - lo, lo);
         // `p` is indexed row-major as `iy`·`W` + `ix`, with byte channels that the next loop
         // divides by 255.
-        var p = GpuCopy.ReadNow(src, GpuCopy.Encode(l));
+        var p = GpuCopy.ReadNow(src, GpuCopy.Encode(sheet));
         int n = w*h;
         var rr = new float[n]; var gg = new float[n]; var bb = new float[n]; var aa = new float[n];
         for (int y = 0; y < h; y++) for (int x = 0; x < w; x++)
