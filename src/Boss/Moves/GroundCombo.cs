@@ -235,7 +235,7 @@ internal sealed class GroundCombo : Move
             // -1, rowX 2.0, r.X 2.5 and at.x 10, px is 9.5; the clamp keeps her one unit inside
             // the arena edges.
             float px = at.x + s * (r.X - rowX);
-            float x = Mathf.Clamp(px, k.Left + 1, k.Right - 1);
+            float x = Mathf.Clamp(px, k.Left + WallMargin, k.Right - WallMargin);
             rowX = r.X;
             // Unlike X, Y is absolute: her start height plus the row's rise above the rest row.
             Vector2 want = new Vector2(x, startY + (r.Y - y0));
@@ -278,20 +278,20 @@ internal sealed class GroundCombo : Move
 
             // The hitbox follows the drawing. Objects are toggled only when the wanted one
             // changes, and a drawing with no polygon turns the lit one off.
-            GameObject want2 = r.Drawing != null && hits.TryGetValue(r.Drawing, out GameObject g2) ? g2 : null;
-            if (lit != want2)
+            GameObject wantLit = r.Drawing != null && hits.TryGetValue(r.Drawing, out GameObject box) ? box : null;
+            if (lit != wantLit)
             {
                 if (lit != null)
                 {
                     lit.SetActive(false);
                 }
 
-                if (want2 != null)
+                if (wantLit != null)
                 {
-                    want2.SetActive(true);
+                    wantLit.SetActive(true);
                 }
 
-                lit = want2;
+                lit = wantLit;
             }
 
             // Rows are drawn once each in rising order, so each cue fires once. Before the fork

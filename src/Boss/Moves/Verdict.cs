@@ -50,17 +50,17 @@ internal static class TPOut
     /// </summary>
     private static readonly (string Link, string Seam, Func<string> Join, bool Turned, string About)[] Joins = new (string, string, Func<string>, bool, string)[]
     {
-        ("TPOutDP", "dp.crest", () => "attack_uppercut0008!keep+grav=0+brake=1,0.75:6 ",
+        ("TPOutDP", "dp.crest", () => DPTop,
             false, "The DP's top: her top drawing, then her hop out."),
-        ("TPOutDashFlip", "dd.gather", () => "ddspin6!keep+grav=0+brake=0.75,0.75+lock:4 ddstance!keep:3 ",
+        ("TPOutDashFlip", "dd.gather", () => DashFlipTop,
             true, "Her dash's flip at its top: her last ball, her stance, then her hop out."),
-        ("TPOutAerialDash", "dd.air", () => "ddflat!keep+grav=0+brake=0.75,0.75+lock:4 ddstance!keep:4 ddstandup!keep+rot=0:2 ",
+        ("TPOutAerialDash", "dd.air", () => AerialDashStop,
             true, "Her aerial dash missed: her shot route's stop, then her hop out."),
-        ("TPOutDoubleSlash", "ds.end", () => "tele_slash0015!keep+grav=0+brake=0.75,0.75+lock:3 tele_slash0016!keep:4 ",
+        ("TPOutDoubleSlash", "ds.end", () => DoubleSlashStop,
             true, "Both cuts of her double slash missed: her slash's last two drawings, then her hop out."),
         ("TPOutChargeFall", "ds.chargefall", () => ChargeFallStop,
             true, "Both cuts of her double slash missed with the chained charge lit: ds.end's join (the charge put out), then her hop out."),
-        ("TPOutSomersaultTop", "som.top", () => "ddstance!keep+grav=0+brake=0.75,0.75+lock:3 ",
+        ("TPOutSomersaultTop", "som.top", () => SomersaultTop,
             true, "The air throw's or aerial volley's somersault at its top: her last ball, her dash stance, then her hop out.")
     };
 
@@ -208,7 +208,7 @@ internal static class TPOut
                 return Joins[i].Join() + HopFor(Joins[i].Turned);
             }
         }
-        return "jump0001!keep+airhop=land,tp,0,3,here:1 ";
+        return Hop;
     }
 
     /// <summary>
@@ -220,15 +220,15 @@ internal static class TPOut
         {
             if (!turned)
             {
-                return "jump0001!keep+airhop=land,tp,0,3,here:1 ";
+                return Hop;
             }
-            return "jump0001!keep+airhop=land,tp,0,3,here,turn:1 ";
+            return HopTurned;
         }
         if (!turned)
         {
-            return "jump0001!keep+airhop=out,here:1 ";
+            return HopOut;
         }
-        return "jump0001!keep+airhop=out,here,turn:1 ";
+        return HopOutTurned;
     }
 
     internal static void Register()
@@ -346,23 +346,23 @@ internal static class TPSpot
         float hornet = g.Hornet;
         float lo = k.Left + a.Margin;
         float hi = k.Right - a.Margin;
-        // Example: hero at 20 and Left at 15 give far = +1, so far-first candidates fall at 27 to
+        // Example: hero at 20 and Left at 15 give farSide = +1, so far-first candidates fall at 27 to
         // 29.
-        float far = (!(hornet >= a.Left)) ? (-1f) : 1f;
+        float farSide = (!(hornet >= a.Left)) ? (-1f) : 1f;
         float near = Mathf.Min(a.Lo, a.Hi);
-        float far2 = Mathf.Max(a.Lo, a.Hi);
+        float far = Mathf.Max(a.Lo, a.Hi);
         for (int pass = 1; pass <= 2; pass++)
         {
             // With the defaults, pass 2 relaxes the distance from Left from 4 to min(4, 3) = 3.
             float floor = ((pass == 1) ? a.Self : Mathf.Min(a.Self, a.SelfLast));
             // Up to 100 candidates per pass, over two passes.
-            for (int t = 0; t < 100; t++)
+            for (int t = 0; t < Tries; t++)
             {
                 g.Tried++;
                 // With FarFirst, the first 50 tries of each pass go to the far side; the rest pick
                 // a side by coin toss.
-                float dir = ((a.FarFirst && t < 50) ? far : ((UnityEngine.Random.value < 0.5f) ? 1f : (-1f)));
-                float x = hornet + dir * UnityEngine.Random.Range(near, far2);
+                float dir = ((a.FarFirst && t < 50) ? farSide : ((UnityEngine.Random.value < 0.5f) ? 1f : (-1f)));
+                float x = hornet + dir * UnityEngine.Random.Range(near, far);
                 // Checks run in order and a candidate is counted only under its first failure, so
                 // one outside the walls and near the hero counts only as Walls.
                 if (x < lo || x > hi)
@@ -394,13 +394,13 @@ internal static class TPSpot
         // hero 10, Left 12: 12 is within 6 of 10, and |2-10| = 8 < |30-10| = 20, so X = 30.
         g.Terminal = true;
         g.Pass = 0;
-        float x2 = Mathf.Clamp(a.Left, lo, hi);
-        if (Mathf.Abs(x2 - hornet) < a.Guard)
+        float fallbackX = Mathf.Clamp(a.Left, lo, hi);
+        if (Mathf.Abs(fallbackX - hornet) < a.Guard)
         {
             g.TerminalWall = true;
-            x2 = ((Mathf.Abs(lo - hornet) >= Mathf.Abs(hi - hornet)) ? lo : hi);
+            fallbackX = ((Mathf.Abs(lo - hornet) >= Mathf.Abs(hi - hornet)) ? lo : hi);
         }
-        g.X = x2;
+        g.X = fallbackX;
         return Done(g, a);
     }
 
